@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using SpectrumAnalyzerControl.Properties;
-using SpectrumNetwork;
 using System.Threading;
 
 namespace SpectrumAnalyzerControl

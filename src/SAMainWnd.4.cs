@@ -372,7 +372,7 @@ namespace SpectrumAnalyzerControl
             float pm_Bw = float.NaN;
             // NaN marks "not present" for the marker and PM values handed to writeSccFile: the
             // marker frequency only when marker 0 is not disabled, PM values only when PM is on.
-            if (_spectrumPanel.Markers[0].Type != Marker.DIS)
+            if (_spectrumPanel.Markers[0].Type != Marker.None)
             {
                 markerFrequency = _spectrumPanel.Markers[0].LocationOnSpectrum.X;
             }
@@ -934,9 +934,9 @@ namespace SpectrumAnalyzerControl
             {
                 return;
             }
-            else if (_spectrumPanel.PropertyInEdit >= SAProperty.Marker1 &&
-                _spectrumPanel.PropertyInEdit <= SAProperty.Marker1 + _spectrumPanel.Markers.Count-1 &&
-                _spectrumPanel.Markers[(int)_spectrumPanel.PropertyInEdit - (int)SAProperty.Marker1] .Type != Marker.FREQ)
+            else if (_spectrumPanel.PropertyInEdit >= SAProperty.M1 &&
+                _spectrumPanel.PropertyInEdit <= SAProperty.M1 + _spectrumPanel.Markers.Count-1 &&
+                _spectrumPanel.Markers[(int)_spectrumPanel.PropertyInEdit - (int)SAProperty.M1] .Type != Marker.FREQ)
             {
                 return;
             }

@@ -108,7 +108,7 @@ namespace SpectrumAnalyzerControl
                 // the held key changes nothing. The marker index is PropertyInEdit minus 1, so
                 // Marker1 maps to Markers[0]. The range check must come first so the list is never
                 // indexed past Count.
-                if (_spectrumPanel.PropertyInEdit >= SAProperty.Marker1 && (int)_spectrumPanel.PropertyInEdit <= (int)SAProperty.Marker1 + _spectrumPanel.Markers.Count - 1 &&
+                if (_spectrumPanel.PropertyInEdit >= SAProperty.M1 && (int)_spectrumPanel.PropertyInEdit <= (int)SAProperty.M1 + _spectrumPanel.Markers.Count - 1 &&
                     _spectrumPanel.Markers[(int)_spectrumPanel.PropertyInEdit - 1].Type != Marker.FREQ)
                     return;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Text;
-using GARVEREN;
 using SimpleSettings;
 using System.IO.Ports;
 using SpectrumAnalyzerControl;

@@ -1,4 +1,3 @@
-using DotNetSupport;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -12,9 +11,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.XPath;
-using SpectrumMonitoring;
-using ThreadingSupport;
-using SpectrumAnalyzerControl.Core;
 
 namespace SpectrumAnalyzerControl
 {

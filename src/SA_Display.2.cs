@@ -12,37 +12,6 @@ namespace SpectrumAnalyzerControl
 {
     public partial class SA_Display : UserControl, INotifyPropertyChanged
     {
-        //Variables
-        private Pen _minSpectrumPen;
-        private Pen _maxSpectrumPen;
-        private bool _powerMarkerEnabled;
-        private bool _powerMarkerFreqChanged;
-        private int _powerMarkerMode;
-        private int _powerMarkerFreq;
-        private int _markerLabelsDrawn;
-
-        private TelnoZa SA;
-        private SpectrumBuffer _buffer;
-        private Bitmap _minMaxHoldImg;
-        private Thread _overlayDrawProcess;
-        private Bitmap _overlay;
-        private Bitmap _exportOverlay;
-        private volatile int _overlayProgress;
-        private volatile int _activeOverlayThreads;
-
-        public List<SA_Marker> Markers;
-
-        private int _powerMarkerBw;
-        private float _markerSize;
-        private int _bwMarginDetectorUpSlopeThreshold;
-
-        public float PiBValue;
-
-        private volatile bool _stopOverlayCalc;
-        private int _activeImportId;
-
-        private bool _maskPassed;
-        private bool _showMaskStatus;
 
         //Private Functions
         private PointF[] getBwPoints(Point[] points, float cFreq, float levelDelta, out int lIndex)

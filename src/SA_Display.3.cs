@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Drawing;
 
-using ObneBex.Spectrum;
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using System.Globalization;
@@ -207,7 +206,7 @@ namespace SpectrumAnalyzerControl
         private void drawMarkerInfoArea(Graphics grfx, Rectangle _specRect)
         {
             bool someActive = false;
-            foreach (SA_Marker mk in Markers) { if (mk.Type != Marker.OFF) { someActive = true; break; } }
+            foreach (SA_Marker mk in Markers) { if (mk.Type != Marker.None) { someActive = true; break; } }
 
             if (someActive)
             {
@@ -253,7 +252,7 @@ namespace SpectrumAnalyzerControl
         private void drawMarkerIconsOnSpectrum(Graphics grfx, Rectangle _specRect)
         {
             bool someActive = false;
-            foreach (SA_Marker mk in Markers) { if (mk.Type != Marker.OFF) { someActive = true; break; } }
+            foreach (SA_Marker mk in Markers) { if (mk.Type != Marker.None) { someActive = true; break; } }
 
             if (someActive)
             {

@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
-using SpectrumAnalyzerControl.Interfaces;
-using SpectrumAnalyzerControl.Util;
 using System.ComponentModel;
 
 namespace SpectrumAnalyzerControl

@@ -330,7 +330,7 @@ namespace SpectrumAnalyzerControl
                 #region -- Blinking criteria --
 
                 // Blinking happens only once typing has started. Otherwise the value stays lit.
-                if (_propertyInEdit != SAProperty.No && _editStart == true)
+                if (_propertyInEdit != SAProperty.None && _editStart == true)
                     setBlinkState();
                 else
                     _blinkOn = true;
@@ -476,7 +476,7 @@ namespace SpectrumAnalyzerControl
 						// range check below applies to the absolute frequency.
 						if (m.Delta)
 						{
-							if (m.Parent.Type != Marker.OFF)
+							if (m.Parent.Type != Marker.None)
 								freq += m.Parent.LocationOnSpectrum.X;
 						}
 					}
@@ -492,7 +492,7 @@ namespace SpectrumAnalyzerControl
 				#endregion
 				#region -- Marker power mode --
 				case SAProperty.PMFreq:
-					if (_powerMarkerMode == (int)PowerMarkerModes.RBW)
+					if (_powerMarkerMode == (int)PowerMarkerMode.FixedPosition)
 					{
 						// In RBW mode, half the bandwidth must fit inside the sweep on each side,
 						// e.g. start 100000000 and bandwidth 2000000 need at least 101000000.
@@ -515,7 +515,7 @@ namespace SpectrumAnalyzerControl
 					break;
 				case SAProperty.PMBW:
 					// Outside RBW mode this case sets no state, so the previous state stays.
-					if (_powerMarkerMode == (int)PowerMarkerModes.RBW)
+					if (_powerMarkerMode == (int)PowerMarkerMode.FixedPosition)
 					{
 						if (SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString())
 						{
@@ -997,7 +997,7 @@ namespace SpectrumAnalyzerControl
 		/// </summary>
 		public void removeDigit()
 		{
-			if (_propertyInEdit == SAProperty.No)
+			if (_propertyInEdit == SAProperty.None)
 				return;
 
 			// Markers whose type is not FREQ cannot be edited by deleting characters.

@@ -8,7 +8,6 @@ namespace SpectrumAnalyzerControl
     using System.Globalization;
     using System.Windows.Forms;
 
-    using StitchingConfigPlugin;
 
     public partial class SA_Display : UserControl, System.ComponentModel.INotifyPropertyChanged
     {
@@ -59,7 +58,7 @@ namespace SpectrumAnalyzerControl
                                 // A delta marker is entered relative to its parent, so the
                                 // parent's frequency is added before clamping. M1 never counts as
                                 // a delta.
-                                if (_propertyInEdit != SAProperty.M1 && marker.Delta && marker.Parent.Type != Marker.NONE)
+                                if (_propertyInEdit != SAProperty.M1 && marker.Delta && marker.Parent.Type != Marker.None)
                                 {
                                     val += marker.Parent.LocationOnSpectrum.X;
                                 }
@@ -526,7 +525,7 @@ namespace SpectrumAnalyzerControl
                 {
                     // Markers of type NONE, and markers outside the current sweep, cannot be
                     // picked.
-                    if (marker.Type == Marker.NONE || marker.LocationOnSpectrum.X < SA.StartFrequency || marker.LocationOnSpectrum.X > SA.EndFrequency)
+                    if (marker.Type == Marker.None || marker.LocationOnSpectrum.X < SA.StartFrequency || marker.LocationOnSpectrum.X > SA.EndFrequency)
                     {
                         continue;
                     }
@@ -547,7 +546,7 @@ namespace SpectrumAnalyzerControl
                     return;
                 }
             }
-            if (e.Button == MouseButtons.Left && _propertyInEdit != SAProperty.Nothing)
+            if (e.Button == MouseButtons.Left && _propertyInEdit != SAProperty.None)
             {
                 Rectangle specArea = _buffer.SpectrumArea;
                 if (specArea.Contains(new Point(e.X, e.Y)))
@@ -856,7 +855,7 @@ namespace SpectrumAnalyzerControl
                     _mouseDownPos = Point.Empty;
                 }
             }
-            if (e.Button == MouseButtons.Left && _propertyInEdit != SAProperty.Nothing)
+            if (e.Button == MouseButtons.Left && _propertyInEdit != SAProperty.None)
             {
                 Rectangle specArea = _buffer.SpectrumArea;
                 // Leaving the control cancels the drag, so the later mouse-up commits nothing.

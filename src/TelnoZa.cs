@@ -201,7 +201,7 @@ namespace SpectrumAnalyzerControl
             {
               if (this._executingCmd)
                 continue;
-              if ((SweepMode) this.parameters[SAParam.SweepMode] == SpectrumAnalyzerControl.SweepMode.Continuous)
+              if ((SweepMode) this.parameters[SAParam.SweepMode] == SpectrumAnalyzerControl.SweepMode.Start)
               {
                 if (this.monitor != null)
                 {
@@ -251,7 +251,7 @@ namespace SpectrumAnalyzerControl
                             Directory.CreateDirectory(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT));
                             this.monitor.Statistics["Files Saved Today"] = (object) 0;
                           }
-                          this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + suffix + ".scc", saDisplay.Markers[0].Type != SA_MarkerType.Inactive ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
+                          this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + suffix + ".scc", saDisplay.Markers[0].Type != Marker.None ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
                           this.monitor.LastSave = DateTime.Now;
                           this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
                           this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);
@@ -297,7 +297,7 @@ namespace SpectrumAnalyzerControl
                           Directory.CreateDirectory(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT));
                           this.monitor.Statistics["Files Saved Today"] = (object) 0;
                         }
-                        this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + "_OK.scc", saDisplay.Markers[0].Type != SA_MarkerType.Inactive ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
+                        this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + "_OK.scc", saDisplay.Markers[0].Type != Marker.None ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
                         this.monitor.LastSave = DateTime.Now;
                         this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
                         this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);

@@ -1,0 +1,4 @@
+namespace SpectrumAnalyzerControl
+{
+    public delegate void UpdateUIHandler();
+}

@@ -1,0 +1,1 @@
+namespace DeviceStandIn { class Program { static void Main(string[] a) { } } }
