@@ -1,1 +1,0 @@
-namespace DeviceStandIn { class Program { static void Main(string[] a) { } } }
