@@ -537,9 +537,9 @@ namespace SpectrumAnalyzerControl
         /// </summary>
         void getDriveName()
         {
-            // && binds tighter than ||, so this returns early either for a cached drive on the
-            // same port or for any server link.
-            if (_driveName != null && _drivePort == _port.PortName || UseServer)
+            // Returns early for any server link (tested first, as the port is null then) or for
+            // a cached drive on the same port.
+            if (UseServer || _driveName != null && _drivePort == _port.PortName)
             {
                 return;
             }

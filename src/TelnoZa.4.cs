@@ -40,8 +40,9 @@ namespace SpectrumAnalyzerControl
                 foreach (SCC_IMPORT imp in _importedFiles)
                 {
                     // A file counts as a duplicate only when both the name and the modification
-                    // time match. A re-saved file with the same name is imported again.
-                    if (imp.FileName == fileName && imp.DateModified == creationTime)
+                    // time match (a recording's traces are named "<name> [n]"). A re-saved file
+                    // with the same name is imported again.
+                    if ((imp.FileName == fileName || imp.FileName.StartsWith(fileName + " [")) && imp.DateModified == creationTime)
                     {
                         TemporaryMessage = new object[] { FormatTmpMsg("{0} already imported!", imp.FileName), 3000 };
                         return res;
@@ -944,11 +945,10 @@ namespace SpectrumAnalyzerControl
 							{
 								mask = new Point[mask.Length];
 							}
-							// Points are decoded only when the computed mask is longer than the
-							// bytes left. The array is then cut to the bytes left.
-							if(data.Length-dataMaskstart>0 && mask.Length > data.Length-dataMaskstart)
+							// A mask longer than the bytes left is cut to the bytes left.
+							if(data.Length-dataMaskstart>0)
 							{								
-								mask = new Point[data.Length-dataMaskstart];
+								mask = new Point[Math.Min(mask.Length, data.Length-dataMaskstart)];
 								
 								for(int i=0; i<mask.Length; i++)
 								{

@@ -446,7 +446,7 @@ namespace SpectrumAnalyzerControl
                     parameters[SAParam.MinSpan] = (float)1000 * 1000;
                     parameters[SAParam.DetMode] = _importedFiles[fileIndex].Det;
                 }
-                else if (_importedFiles[fileIndex].Family == SpectrumFamily._433)
+                else if (_importedFiles[fileIndex].Family == SpectrumFamily._433 || _importedFiles[fileIndex].Family == SpectrumFamily.V1)
                 {
                     parameters[SAParam.FrequencyStep] = (float)500;
                     parameters[SAParam.MinSpan] = (float)100 * 1000;

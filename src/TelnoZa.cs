@@ -25,7 +25,7 @@ namespace SpectrumAnalyzerControl
       if (this.Family == SpectrumFamily.Sub3.ToString())
         str = Math.Round((double) (valueKhz / 1000000f), 5).ToString("0.00000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
       else if (this.Family == SpectrumFamily.V2.ToString())
-        str = !(this.CurrentDevice == SC_Device.SC_2_8_V2 || this.CurrentDevice == SC_Device.SC_24_40_V2 || this.CurrentDevice == SC_Device.SC_24_43_V2) ? Math.Round(Math.Floor((double) (valueKhz / 100f)) / 10000.0, 4).ToString("0.0000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "") : Math.Round(Math.Floor((double) (valueKhz / 10f)) / 100000.0, 4).ToString("0.00000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz " : "");
+        str = !(this.CurrentDevice == SC_Device.SC_2_8_V2 || this.CurrentDevice == SC_Device.SC_24_40_V2 || this.CurrentDevice == SC_Device.SC_24_43_V2) ? Math.Round(Math.Floor((double) (valueKhz / 100f)) / 10000.0, 4).ToString("0.0000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "") : Math.Round(Math.Floor((double) (valueKhz / 10f)) / 100000.0, 5).ToString("0.00000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz " : "");
       else
         str = Math.Round((double) (valueKhz / 1000000f), 3).ToString("0.000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
       return str;
@@ -97,7 +97,7 @@ namespace SpectrumAnalyzerControl
             }
             // Without auto-detect, a port missing from the system list fails right away, before
             // any open attempt.
-            if (!this._port.IsOpen)
+            if (this._port != null && !this._port.IsOpen)
             {
               if (!this._autoDetect && !list.Contains(this._port.PortName))
               {
@@ -256,7 +256,7 @@ namespace SpectrumAnalyzerControl
                           this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
                           this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);
                           if (this.monitor.SaveImages)
-                            this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(imagePath);
+                            using (FileStream jpg = File.Create(imagePath)) this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
                         }
                         catch
                         {
@@ -302,7 +302,7 @@ namespace SpectrumAnalyzerControl
                         this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
                         this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);
                         if (this.monitor.SaveImages)
-                          this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(imagePath);
+                          using (FileStream jpg = File.Create(imagePath)) this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
                       }
                       catch
                       {
@@ -450,7 +450,8 @@ namespace SpectrumAnalyzerControl
                 {
                   this.log("Restarting sweep");
                   buffer = "";
-                  this._port.ReadExisting();
+                  if (!this.UseServer)
+                    this._port.ReadExisting();
                   this.startNewSweepWithoutReset = true;
                   continue;
                 }
