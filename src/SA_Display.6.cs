@@ -150,7 +150,7 @@ namespace SpectrumAnalyzerControl
                             // here.
                             SA.Span = (int)SA.Unit * num;
 
-                            if (_AUTORBWEnabled)
+                            if (SA.RbwAuto)
                             {
                                 if (SA.Family == SpectrumFamily.Sub3.ToString())
                                 {
@@ -200,7 +200,7 @@ namespace SpectrumAnalyzerControl
                             // VBW follows RBW. Sub3 uses one tenth of the RBW, with 1 as the
                             // default. V2 maps 1000 to 10, 300 to 3, and anything else to 1. This
                             // branch reads the RBW after the block above, so the order matters.
-                            if (_AUTOVBWEnabled)
+                            if (SA.VbwAuto)
                             {
                                 if (SA.Family == SpectrumFamily.Sub3.ToString())
                                 {

@@ -346,8 +346,8 @@ namespace SpectrumAnalyzerControl
         /// assignment.
         /// </summary>
         public bool PM { get => _powerMarkerEnabled; set { _powerMarkerEnabled = value; if (_powerMarkerFreq == 0) { _powerMarkerFreq = (int)SA.CenterFrequency; _powerMarkerFreqChanged = true; } } }
-        public bool RBWbool { get => _AUTORBWEnabled; set { _AUTORBWEnabled = value; } }
-        public bool VBWbool { get => _AUTOVBWEnabled; set { _AUTOVBWEnabled = value; } }
+        public bool RBWbool { get => SA.RbwAuto; set { SA.RbwAuto = value; } }
+        public bool VBWbool { get => SA.VbwAuto; set { SA.VbwAuto = value; } }
         public bool LNAbool { get => _LNAEnabled; set { _LNAEnabled = value; } }
         public bool SignalIDbool { get => _SignalIDEnabled; set { _SignalIDEnabled = value; } }
         public int PM_Mode { get => _powerMarkerMode; set { _powerMarkerMode = value; } }
