@@ -64,9 +64,9 @@ namespace SpectrumAnalyzerControl
             Panel control_rbw = new Panel();
             control_rbw.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
             control_rbw.Location = new Point(77, 3);
-            // These panels are taller than the others (480) to fit the longer RBW and VBW lists
-            // plus AUTO.
-            control_rbw.Size = new Size(77, 480);
+            // These panels are taller than the others to fit the longer RBW and VBW lists plus
+            // AUTO: six RBW values and AUTO take seven 76-pixel rows.
+            control_rbw.Size = new Size(77, 532);
             control_rbw.Visible = false;
 
             // Each button is labelled with the integer value of the enum member, and the loop

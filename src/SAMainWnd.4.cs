@@ -34,7 +34,7 @@ namespace SpectrumAnalyzerControl
                     // Only the first visible level 2 panel is looked at, since the loop breaks on
                     // it; the marker panel forces the wide double-menu layout.
                     if (Array.IndexOf(_level2Menu, panel) == MARKER_ID) forceDoubleMenu = true;
-                    if (Array.IndexOf(_level2Menu, panel) == SWEEP_ID)
+                    if (Array.IndexOf(_level2Menu, panel) == TRACE_ID)
                     {
                         sweepTime = true;
                         break;
@@ -798,7 +798,9 @@ namespace SpectrumAnalyzerControl
                 // ".jpg" is written as EMF.
                 if (savePath.Substring(savePath.Length - 4, 4).ToLower() == ".jpg")
                 {
-                    _bitmapImage.Save(savePath, ImageFormat.Jpeg);
+                    fileStream = new FileStream(savePath, FileMode.Create);
+                    _bitmapImage.Save(fileStream, ImageFormat.Jpeg);
+                    fileStream.Close();
                 }
                 else
                 {
@@ -1135,6 +1137,10 @@ namespace SpectrumAnalyzerControl
 
         private void SAMainWnd_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // Application.Exit below raises FormClosing again for every open form, this one
+            // included; Mono has no guard against that, so the exit call itself is not handled.
+            if (e.CloseReason == CloseReason.ApplicationExitCall)
+                return;
             // A failure closing the device is ignored so the application still exits.
             try
             {

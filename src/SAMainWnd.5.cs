@@ -382,7 +382,7 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = false;
                     }
                     // Run 3_4
-                    if (SA.Family == SpectrumFamily.Sub3.ToString() && SA.CurrentDevice == SC_Device.SC_0_34)
+                    else if (SA.Family == SpectrumFamily.Sub3.ToString() && SA.CurrentDevice == SC_Device.SC_0_34)
                     {
                         ((SA_Button)_level2Menu[FREQ_ID].Controls[RBW_ID]).Enabled = !SA.ImportedMode;
                         ((SA_Button)_level2Menu[FREQ_ID].Controls[VBW_ID]).Enabled = !SA.ImportedMode;
@@ -531,12 +531,12 @@ namespace SpectrumAnalyzerControl
                     if (SA.Family == SA.parameters[SAParam.Family].ToString())
                     {
                         if ((SA.Family != SpectrumFamily.V1.ToString()) && !SA.ImportedMode)
-                            _level2Menu[SWEEP_ID].Controls[DETECT_ID].Enabled = true;
+                            _level2Menu[TRACE_ID].Controls[DETECT_ID].Enabled = true;
                         else
-                            _level2Menu[SWEEP_ID].Controls[DETECT_ID].Enabled = false;
+                            _level2Menu[TRACE_ID].Controls[DETECT_ID].Enabled = false;
                     }
                     else
-                        _level2Menu[SWEEP_ID].Controls[DETECT_ID].Enabled = false;
+                        _level2Menu[TRACE_ID].Controls[DETECT_ID].Enabled = false;
                 }));
             }
             catch (Exception e)

@@ -81,7 +81,7 @@ namespace SpectrumAnalyzerControl
                             {
                                 if (((SA_Button)_level3Menu[MARKER_ID][j].Controls[3]).IsSelected)
                                 {
-                                    ((SA_Button)_level3Menu[MARKER_ID][j].Controls[_spectrumPanel.Markers[j].Type == Marker.FREQ ? 0 : _spectrumPanel.Markers[j].Type == Marker.MAX ? 1 : 2]).setSelected(true);
+                                    ((SA_Button)_level3Menu[MARKER_ID][j].Controls[_spectrumPanel.Markers[j].Type == Marker.MAX ? 0 : _spectrumPanel.Markers[j].Type == Marker.MIN ? 1 : _spectrumPanel.Markers[j].Type == Marker.FREQ ? 2 : 3]).setSelected(true);
                                 }
                             }
                         }
@@ -319,7 +319,8 @@ namespace SpectrumAnalyzerControl
                         {
                             if (SA.UseServer && (SA.server.ipAddress != SimpleSettings.AppSettings.SCServerAddress ||
                                                 SA.server.user != SimpleSettings.AppSettings.SCServerUsername ||
-                                                SA.server.password != SimpleSettings.AppSettings.SCServerPassword))
+                                                SA.server.password != SimpleSettings.AppSettings.SCServerPassword ||
+                                                SA.server.port != SimpleSettings.AppSettings.TelnetPort))
                             {
                                 restartSA = true;
                             }
@@ -358,7 +359,7 @@ namespace SpectrumAnalyzerControl
                             {
                             }
                             setDefaultGuiState();
-                            _spectrumPanel.resetMarkers(5);
+                            _spectrumPanel.resetMarkers(_markerCount);
                         }
                     }
                 }

@@ -146,9 +146,9 @@ namespace SpectrumAnalyzerControl
 
 			SA.AutoDetect = SimpleSettings.AppSettings.AutoDetect;
 			
-			// The analyzer is opened only when no file is given; with a file the window starts on
-			// imported data without touching the port or server.
-			if (loadFile == null)
+			// The analyzer is opened only when no file or a monitoring file is given; with curve
+			// files the window starts on imported data without touching the port or server.
+			if (loadFile == null || loadFile.Trim('"').EndsWith(SpectrumMonitor.FILE_EXTENSION))
 				SA.open();
 
 			// The display must exist and be added before InitializeComponent so that the designer
@@ -297,6 +297,17 @@ namespace SpectrumAnalyzerControl
 			addFont("SpectrumAnalyzerControl.Resources.OpenSans-Bold.ttf");
 			addFont("SpectrumAnalyzerControl.Resources.helvetica_condensed.ttf");
 			addFont("SpectrumAnalyzerControl.Resources.OpenSans-Semibold.ttf");
+
+			// Under Mono, libgdiplus draws only boxes with the fonts of a private collection, and each
+			// family looked up in it invalidates the ones looked up before (the first Font made from
+			// them crashes), so there the installed fonts of these names are used.
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				FontBold = new FontFamily("Open Sans");
+				FontCondensed = new FontFamily("Helvetica Neue");
+				FontSemiBold = new FontFamily("Open Sans Semibold");
+				return;
+			}
 		
 			FontBold = new FontFamily("Open Sans", PrivateFontCollection);
 			FontCondensed = new FontFamily("Helvetica Neue", PrivateFontCollection);
@@ -445,11 +456,11 @@ namespace SpectrumAnalyzerControl
 
 			_toolTip.SetToolTip(_level2Menu[TRACE_ID].Controls[AVG_ID], "Trace Averaging Settings");
 			_toolTip.SetToolTip(_level2Menu[TRACE_ID].Controls[HOLD_ID], "Trace Hold Settings");
-			_toolTip.SetToolTip(_level2Menu[SWEEP_ID].Controls[SWEEP_ID], "Sweep Settings");
+			_toolTip.SetToolTip(_level2Menu[TRACE_ID].Controls[SWEEP_ID], "Sweep Settings");
 			foreach (var ctrl in _level3Menu[TRACE_ID][AVG_ID].Controls)
 				_toolTip.SetToolTip(ctrl as Control, "Average trace from " + (ctrl as Control).Text + " last sweeps");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[0] as Control, "MIN Hold Trace + Current Sweep Trace");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[1] as Control, "MAX Hold Trace + Current Sweep Trace");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[0] as Control, "MAX Hold Trace + Current Sweep Trace");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[1] as Control, "MIN Hold Trace + Current Sweep Trace");
 			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[2] as Control, "MIN/MAX Hold Traces + Current Sweep Trace");
 			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[0] as Control, "Continious Sweep");
 			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[1] as Control, "Sweeps only once; If activated after continious sweep, current sweep is finished and stopped");
@@ -470,7 +481,7 @@ namespace SpectrumAnalyzerControl
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][IMPORT_MENU_ID].Controls[IMPORT_GPX_ID], "Load GPS coordinates from GPX File(s)");
 
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_ENABLE_ID], "Show/Hide spectrum mask line");
-			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_LINE_MENU_ID], "Select and Edit spectrum mask");
+			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_SELECT_ID], "Select and Edit spectrum mask");
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_CENTER_ID], "Change active spectrum mask's center frequency");
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_LINE_LEVEL_ID], "Change active spectrum mask's level offset");
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_LINE_SHOW_STATUS_ID], "Show/Hide spectrum mask's Pass/Fail status");
@@ -481,8 +492,8 @@ namespace SpectrumAnalyzerControl
 			_toolTip.SetToolTip(_level2Menu[SYSTEM_ID].Controls[LEVEL_SETTINGS_ID], "Edit level Min/Max, Offset, LNA and Attenuation values");
 			_toolTip.SetToolTip(_level2Menu[SYSTEM_ID].Controls[REALTIME_ID], "Enable/Disable Realtime Mode");
 			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LEVEL_OFFSET_ID], "Change Trace Level Offset");
-			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LEVEL_MAX_ID], "Change Min Level Value");
-			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LEVEL_MIN_ID], "Change Max Level Value");
+			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LEVEL_MAX_ID], "Change Max Level Value");
+			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LEVEL_MIN_ID], "Change Min Level Value");
 			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID], "Enable/Disable LNA");
 			_toolTip.SetToolTip(_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID], "Change Attenuation Level Value");
 
@@ -583,7 +594,7 @@ namespace SpectrumAnalyzerControl
 			_level2Menu[FREQ_ID].Controls[VBW_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString()));
 			(_level3Menu[FREQ_ID][VBW_ID].Controls[(SA.Family == SpectrumFamily.Sub3.ToString() && (SA.CurrentDevice == SC_Device.SC_0_3_3)) ? 3 : SA.CurrentDevice == SC_Device.SC_0_01_3_V2 ? 3 : 4] as SA_Button).setSelected(true);
 
-			_level2Menu[SWEEP_ID].Controls[DETECT_ID].Enabled = !SA.ImportedMode && (SA.Family != SpectrumFamily.V1.ToString());
+			_level2Menu[TRACE_ID].Controls[DETECT_ID].Enabled = !SA.ImportedMode && (SA.Family != SpectrumFamily.V1.ToString());
 			// LNA and attenuation are available live on Sub3 and on three V2 models only.
 			_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString() && (SA.CurrentDevice == SC_Device.SC_0_01_3_V2 || SA.CurrentDevice == SC_Device.SC_2_8_V2 || SA.CurrentDevice == SC_Device.SC_6_20_V2)));
 			_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString() && (SA.CurrentDevice == SC_Device.SC_0_01_3_V2 || SA.CurrentDevice == SC_Device.SC_2_8_V2 || SA.CurrentDevice == SC_Device.SC_6_20_V2)));

@@ -400,8 +400,8 @@ namespace SpectrumAnalyzerControl
                 _importedTime = _importedFiles[_activeFile].SccTime;
                 parameters[SAParam.SampleCount] = _importedFiles[_activeFile].MaxDrawNumber;
                 parameters[SAParam.Family] = _importedFiles[_activeFile].Family;
-                parameters[SAParam.PowerMin] = _importedFiles[_activeFile].MinL; //relative to 0 dBm not current device/import
-                parameters[SAParam.PowerMax] = _importedFiles[_activeFile].MaxL;
+                parameters[SAParam.PowerMin] = (float)_importedFiles[_activeFile].MinL; //relative to 0 dBm not current device/import
+                parameters[SAParam.PowerMax] = (float)_importedFiles[_activeFile].MaxL;
                 _basePowerMin = _importedFiles[_activeFile].MinL;
                 _basePowerMax = _importedFiles[_activeFile].MaxL;
                 if (_importedFiles[fileIndex].Family == SpectrumFamily.Sub3)
