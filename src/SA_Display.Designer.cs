@@ -46,6 +46,21 @@ namespace SpectrumAnalyzerControl
             this.ResumeLayout(false);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (components != null)
+                    components.Dispose();
+                // The drawing threads started on Load end with the control.
+                if (_graphicsThread != null)
+                    _graphicsThread.Abort();
+                if (_bufferUpdateThread != null)
+                    _bufferUpdateThread.Abort();
+            }
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// The spectrum as shown, in the light File style, with a caption strip below giving the
         /// time and, unless NaN, the GPS position. Safe to call from any thread; the caller may
