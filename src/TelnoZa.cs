@@ -631,7 +631,8 @@ namespace SpectrumAnalyzerControl
               if ((float) this._position == (float) this.parameters[SAParam.PointsCount] && (bool) this.parameters[SAParam.SweepDone])
                 break;
             }
-            Thread.Sleep(10);
+            // No pause here: a finished sweep goes straight to the monitoring above, before the
+            // sweep manager clears SweepDone for the next one.
             continue;
           }
           this.log("Detected = " + this.IsDetected.ToString() + " Detecting ...");

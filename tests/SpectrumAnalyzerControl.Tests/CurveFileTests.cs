@@ -3,12 +3,11 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using DeviceStandIn;
 using SimpleSettings;
 using Xunit;
+using static SpectrumAnalyzerControl.Tests.Ui;
 
 namespace SpectrumAnalyzerControl.Tests
 {
@@ -16,7 +15,6 @@ namespace SpectrumAnalyzerControl.Tests
     // overlaid, cached and opened the way the program does it.
     public class CurveFileTests : IDisposable
     {
-        const BindingFlags ALL = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
         static readonly DateTime T0 = new DateTime(2024, 5, 17, 12, 30, 0);
         readonly string _dir = Path.Combine(Path.GetTempPath(), "curves_" + Guid.NewGuid().ToString("N"));
 
@@ -268,20 +266,6 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.Equal(new[] { -20, -10 }, Ys(overlay.Overlay[3].Points));
             Assert.Equal(new[] { -55 }, Ys(overlay.Overlay[6].Points));
             Assert.All(overlay.Overlay, c => Assert.All(c.Points, p => Assert.Equal((int)c.Freq, p.X)));
-        }
-
-        static object Get(object o, string name) { return o.GetType().GetField(name, ALL).GetValue(o); }
-        static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, ALL).Invoke(o, args); }
-
-        static void OnUi(Action body)
-        {
-            Exception error = null;
-            Thread t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(120000), "UI thread timed out");
-            if (error != null)
-                throw new Exception(error.Message, error);
         }
 
         static void Close(SAMainWnd w) { w.Dispose(); w.SA.close(); }

@@ -5,11 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using DeviceStandIn;
 using Xunit;
+using static SpectrumAnalyzerControl.Tests.Ui;
 
 namespace SpectrumAnalyzerControl.Tests
 {
@@ -19,7 +19,6 @@ namespace SpectrumAnalyzerControl.Tests
     /// </summary>
     public class MaskGpsFwTests : IDisposable
     {
-        const BindingFlags ALL = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
         const int TOOLS = 3, SYSTEM = 4, MASK_MENU = 2, UPDATE_FW = 1;
         readonly string _dir = Path.Combine(Path.GetTempPath(), "hH_" + Path.GetRandomFileName());
         readonly string _cacheDir = SAMainWnd.CACHE_DIR;
@@ -34,47 +33,6 @@ namespace SpectrumAnalyzerControl.Tests
         {
             SAMainWnd.CACHE_DIR = _cacheDir;
             try { Directory.Delete(_dir, true); } catch { }
-        }
-
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, ALL);
-                if (f != null) return f.GetValue(o);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        // Raises Click as a mouse click does (handlers first, then the toggle).
-        static void Click(Control c)
-        {
-            Assert.True(c.Enabled, c.Text + " disabled");
-            typeof(Control).GetMethod("InvokeOnClick", ALL).Invoke(c, new object[] { c, EventArgs.Empty });
-            Application.DoEvents();
-        }
-
-        static bool Pump(Func<bool> done, int ms = 15000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (DateTime.Now < end)
-            {
-                Application.DoEvents();
-                if (done()) return true;
-                Thread.Sleep(20);
-            }
-            return done();
-        }
-
-        static void OnUi(Action body)
-        {
-            Exception error = null;
-            Thread t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(180000), "UI thread timed out");
-            if (error != null)
-                throw new Exception(error.Message, error);
         }
 
         // Answers modal dialogs as they come up (the timer ticks inside their message loops).

@@ -211,12 +211,14 @@ namespace SpectrumAnalyzerControl.Tests
             sm.ResultsDir = _dir;
             sm.applyToSA(p);
 
-            waitFor(() => stat(sm, "Sweeps") >= 3);
-            Assert.Equal(0, stat(sm, "PiB Fails"));
-            Assert.False(Directory.Exists(Path.Combine(_dir, DateTime.Now.ToString(SpectrumMonitor.DIR_FORMAT))));
+            // The first sweep after applyToSA restarts may be judged on a display still filling.
+            waitFor(() => stat(sm, "Sweeps") >= 2);
+            int fails0 = stat(sm, "PiB Fails"), sweeps = stat(sm, "Sweeps");
+            waitFor(() => stat(sm, "Sweeps") >= sweeps + 3);
+            Assert.Equal(fails0, stat(sm, "PiB Fails"));
 
             _dev.CarrierKhz = 2300000;
-            waitFor(() => stat(sm, "PiB Fails") >= 2);
+            waitFor(() => stat(sm, "PiB Fails") >= fails0 + 2);
             _dev.CarrierKhz = 2450000;
             string day = Path.Combine(_dir, DateTime.Now.ToString(SpectrumMonitor.DIR_FORMAT));
             waitFor(() => Directory.Exists(day) && Directory.GetFiles(day, "*_OK.scc").Length > 0);
@@ -311,13 +313,19 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.True(p.PM);
 
             // the program's argument
-            using (SAMainWnd started = new SAMainWnd(file, ""))
+            SAMainWnd started = new SAMainWnd(file, "");
+            try
             {
                 Assert.NotNull(started.SA.monitor);
                 Assert.Equal(-21, started.SA.monitor.PibTarget);
                 Assert.Same(panel(started), started.SA.monitor.SAPanel);
                 Assert.Equal(Marker.FREQ, panel(started).Markers[0].Type);
                 Assert.Equal(2450000, panel(started).PMFreq);
+            }
+            finally
+            {
+                started.SA.close();     // its device link, opened for the file, ends with the test
+                started.Dispose();
             }
         }
 

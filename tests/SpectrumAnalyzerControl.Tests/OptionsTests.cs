@@ -2,12 +2,11 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using DeviceStandIn;
 using SimpleSettings;
 using Xunit;
+using static SpectrumAnalyzerControl.Tests.Ui;
 
 namespace SpectrumAnalyzerControl.Tests
 {
@@ -18,7 +17,6 @@ namespace SpectrumAnalyzerControl.Tests
     /// </summary>
     public class OptionsTests : IDisposable
     {
-        const BindingFlags ALL = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
         static readonly string SettingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Spectrum Manager", "app_settings.txt");
         static readonly string DevCfg = SAMainWnd.WORKING_DIR + "\\" + SAMainWnd.DEV_CFG_FILE;
         readonly string _before;
@@ -42,37 +40,7 @@ namespace SpectrumAnalyzerControl.Tests
             Directory.Delete(_tmp, true);
         }
 
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-                if (t.GetField(name, ALL) != null) return t.GetField(name, ALL).GetValue(o);
-            throw new MissingFieldException(name);
-        }
-
-        static void Click(Control c)
-        {
-            typeof(Control).GetMethod("InvokeOnClick", ALL).Invoke(c, new object[] { c, EventArgs.Empty });
-            Application.DoEvents();
-        }
-
         static T Find<T>(Form f, string name) where T : Control { return (T)f.Controls.Find(name, true)[0]; }
-
-        static bool Pump(Func<bool> done, int ms = 15000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
-            return done();
-        }
-
-        static void OnUi(Action body)
-        {
-            Exception error = null;
-            Thread t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(120000), "UI thread timed out");
-            if (error != null) throw new Exception(error.Message, error);
-        }
 
         // The main window as the start-up dialog opens it on the device it found; with live false,
         // on a TelnoZa made for the device but not connected (the option jobs need no sweeps).

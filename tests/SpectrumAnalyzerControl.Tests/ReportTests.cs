@@ -61,31 +61,16 @@ namespace SpectrumAnalyzerControl.Tests
         void withWindow(Action<SAMainWnd> body)
         {
             string files = "\"" + writeCurve("gps.scc", 2450) + "\"\"" + writeCurve("plain.scc", 0) + "\"";
-            Exception error = null;
-            Thread t = new Thread(() =>
+            Ui.OnUi(() =>
             {
-                SAMainWnd w = null;
-                try
-                {
-                    w = new SAMainWnd(files, "");
-                    w.Show();
-                    SCC_IMPORT gps = w.SA.ImportedFiles.First(i => i.FileName == "gps.scc");
-                    gps.Latitude = 46.0512;
-                    gps.Longitude = 14.506;
-                    gps.Altitude = 295;
-                    body(w);
-                }
-                catch (Exception e) { error = e; }
-                finally
-                {
-                    if (w != null) { w.Dispose(); w.SA.close(); }
-                }
+                SAMainWnd w = new SAMainWnd(files, "");
+                w.Show();
+                SCC_IMPORT gps = w.SA.ImportedFiles.First(i => i.FileName == "gps.scc");
+                gps.Latitude = 46.0512;
+                gps.Longitude = 14.506;
+                gps.Altitude = 295;
+                body(w);
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(120000), "UI thread timed out");
-            if (error != null)
-                throw new Exception(error.Message, error);
         }
 
         static void click(SAMainWnd w, int id)

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using DeviceStandIn;
 using SimpleSettings;
 using Xunit;
+using static SpectrumAnalyzerControl.Tests.Ui;
 
 namespace SpectrumAnalyzerControl.Tests
 {
@@ -14,48 +15,9 @@ namespace SpectrumAnalyzerControl.Tests
     // buttons driven as a click drives them, results read from TelnoZa and the stand-in.
     public class SAMainWndTests
     {
-        const BindingFlags ALL = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-
-        static T Get<T>(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-                if (t.GetField(name, ALL) != null) return (T)t.GetField(name, ALL).GetValue(o);
-            throw new MissingFieldException(name);
-        }
-
-        static void Call(object o, string name, params object[] args) { o.GetType().GetMethod(name, ALL).Invoke(o, args); }
         static void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, ALL).Invoke(c, new object[] { e }); }
         static void MouseClick(Control c) { Raise(c, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)); }
         static bool Sel(Control c) { return ((SA_Button)c).IsSelected; }
-
-        // Handlers first, then the toggle, as a mouse click.
-        static void Click(Control c)
-        {
-            Assert.True(c.Enabled, c.Text + " disabled");
-            typeof(Control).GetMethod("InvokeOnClick", ALL).Invoke(c, new object[] { c, EventArgs.Empty });
-            Application.DoEvents();
-        }
-
-        static bool Pump(Func<bool> done, int ms = 15000)
-        {
-            for (DateTime end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(20))
-            {
-                Application.DoEvents();
-                if (done()) return true;
-            }
-            return done();
-        }
-
-        // The windows live on one thread that pumps their messages.
-        static void OnUi(Action body)
-        {
-            Exception error = null;
-            Thread t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(180000), "UI thread timed out");
-            if (error != null) throw new Exception(error.Message, error);
-        }
 
         class Wnd
         {
