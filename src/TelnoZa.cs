@@ -631,8 +631,10 @@ namespace SpectrumAnalyzerControl
               if ((float) this._position == (float) this.parameters[SAParam.PointsCount] && (bool) this.parameters[SAParam.SweepDone])
                 break;
             }
-            // No pause here: a finished sweep goes straight to the monitoring above, before the
-            // sweep manager clears SweepDone for the next one.
+            // A finished sweep goes straight to the monitoring above, before the sweep manager
+            // clears SweepDone for the next one.
+            if (!(bool) this.parameters[SAParam.SweepDone])
+              Thread.Sleep(10);
             continue;
           }
           this.log("Detected = " + this.IsDetected.ToString() + " Detecting ...");
