@@ -54,14 +54,7 @@ namespace SpectrumAnalyzerControl.Tests
             public SAMainWnd W; public TelnoZa SA; public SA_Display D; public StandIn Dev; public Panel[] L2; public Panel[][] L3;
             public Control Mask(int i) { return L3[TOOLS][MASK_MENU].Controls[i]; }
 
-            public void Type(string text)
-            {
-                Panel pad = (Panel)Get(W, "pNumPad");
-                foreach (char ch in text)
-                    typeof(Control).GetMethod("OnMouseClick", ALL).Invoke(pad.Controls.Cast<Control>().First(c => c.Text == (ch == '-' ? "+/-" : ch.ToString())),
-                        new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
-                Click((Control)Get(W, "_bEnter"));
-            }
+            public void Type(string text) { TypeOnPad(W, text); }
 
             public void Close() { W.Close(); Application.DoEvents(); Dev.Dispose(); }
         }

@@ -28,12 +28,7 @@ namespace SpectrumAnalyzerControl.Tests
             public SA_Button Btn(string field) { return Get<SA_Button>(W, field); }
             public Control Pad(string text) { return Get<Panel>(W, "pNumPad").Controls.Cast<Control>().First(c => c.Text == text); }
 
-            public void Type(string text)
-            {
-                foreach (char ch in text)
-                    MouseClick(Pad(ch == '-' ? "+/-" : ch.ToString()));
-                Click(Btn("_bEnter"));
-            }
+            public void Type(string text) { TypeOnPad(W, text); }
 
             public bool Sent(params string[] prefixes) { return Pump(() => prefixes.All(p => Dev.Commands.Any(c => c.StartsWith(p)))); }
         }
@@ -394,12 +389,12 @@ namespace SpectrumAnalyzerControl.Tests
                 Raise(w.W, "OnKeyDown", new KeyEventArgs(Keys.Left));
                 Assert.True(Pump(() => w.SA.CenterFrequency == 4000000f, 3000));
                 Raise(w.W, "OnKeyUp", new KeyEventArgs(Keys.Left));
-                Thread.Sleep(200);  // the repeat thread ends
+                Assert.True(Pump(() => !Get<Thread>(w.W, "_sliderChangeThread").IsAlive, 3000), "the repeat thread did not end");
 
                 Slider s = Get<Slider>(w.W, "slider1");
                 Raise(s, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, s.Width / 2 + 10, 5, 0));
                 Assert.Equal(10, s.Increment);
-                Thread.Sleep(700);
+                Pump(() => false, 700);
                 Raise(s, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, s.Width / 2 + 10, 5, 0));
                 Assert.Equal(0, s.Increment);
                 Assert.True(w.SA.CenterFrequency >= 4000000f + 10000f, "slider did not move the centre");

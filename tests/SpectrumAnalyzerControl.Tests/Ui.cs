@@ -37,6 +37,16 @@ namespace SpectrumAnalyzerControl.Tests
             Application.DoEvents();
         }
 
+        // Types the value on the main window's number pad ('-' is the +/- key) and presses ENTER.
+        public static void TypeOnPad(SAMainWnd w, string text)
+        {
+            Panel pad = Get<Panel>(w, "pNumPad");
+            foreach (char ch in text)
+                typeof(Control).GetMethod("OnMouseClick", ALL).Invoke(pad.Controls.Cast<Control>().First(c => c.Text == (ch == '-' ? "+/-" : ch.ToString())),
+                    new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+            Click(Get<Control>(w, "_bEnter"));
+        }
+
         public static bool Pump(Func<bool> done, int ms = 15000)
         {
             for (DateTime end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(20))
