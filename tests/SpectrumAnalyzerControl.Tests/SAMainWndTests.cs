@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using DeviceStandIn;
@@ -18,6 +20,13 @@ namespace SpectrumAnalyzerControl.Tests
         static void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, ALL).Invoke(c, new object[] { e }); }
         static void MouseClick(Control c) { Raise(c, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)); }
         static bool Sel(Control c) { return ((SA_Button)c).IsSelected; }
+
+        // Real mouse clicks through the X server (XTest), read by the window as a user's clicks.
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, ulong delay);
+        [DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr display, uint button, int press, ulong delay);
 
         class Wnd
         {
@@ -352,6 +361,28 @@ namespace SpectrumAnalyzerControl.Tests
                     w.W.Close();  // closing ends the device link
                     Assert.False(w.SA.IsDetected);
                 });
+            });
+        }
+
+        [Fact]
+        public void PadTapsInQuickSuccession_EachCount()
+        {
+            WithWindow("V2", w =>
+            {
+                Click(w.Main(0));
+                Click(w.L2[0].Controls[0]);  // CENTER
+                IntPtr x = XOpenDisplay(null);
+                foreach (string key in new[] { "2", "4", "4", "4" })  // 0.1 s apart, within the double-click time
+                {
+                    Point p = w.Pad(key).PointToScreen(new Point(20, 20));
+                    XTestFakeMotionEvent(x, -1, p.X, p.Y, 0);
+                    XTestFakeButtonEvent(x, 1, 1, 0);
+                    XTestFakeButtonEvent(x, 1, 0, 0);
+                    XFlush(x);
+                    Pump(() => false, 100);
+                }
+                XCloseDisplay(x);
+                Assert.Equal("2444", Get<string>(w.D, "_valueInEdit"));
             });
         }
 
