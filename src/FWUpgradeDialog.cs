@@ -50,7 +50,6 @@ namespace SpectrumAnalyzerControl
         public string SelectedFile
         {
             get { return _lbFiles.SelectedItem as string; }
-            set { _lbFiles.SelectedItem = value; }
         }
 
         /// <summary>

@@ -8,20 +8,17 @@ using System.Windows.Forms;
 namespace SpectrumAnalyzerControl
 {
     /// <summary>
-    /// Chooses a saved mask, makes one from the current trace or edits its points, saves it as a
-    /// .mask file and applies it with <see cref="TelnoZa.setMask(SCRefLine)"/>. Shown modeless.
+    /// Chooses a saved mask or edits its points, saves it as a .mask file and applies it with
+    /// <see cref="TelnoZa.setMask(SCRefLine)"/>. Shown modeless.
     /// </summary>
     public class MaskEditor : Form
     {
         public static string MASK_FILTER = "Spectrum mask (*.mask)|*.mask";
-        // A mask made from a trace has at most twice this many points: a flat step per segment.
-        public static int TRACE_SEGMENTS = 50;
 
         private TelnoZa SA;
         private TextBox _tbName = new TextBox();
         private CheckBox _cbRelative = new CheckBox();
         private CheckBox _cbOverride = new CheckBox();
-        private NumericUpDown _nuMargin = new NumericUpDown();
         private DataGridView _grid = new DataGridView();
 
         public MaskEditor(SCRefLine current, TelnoZa sa)
@@ -30,7 +27,7 @@ namespace SpectrumAnalyzerControl
             Text = "Spectrum Mask";
             Icon = AppRes.AppIcon;
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            ClientSize = new Size(360, 470);
+            ClientSize = new Size(360, 410);
 
             Label lName = new Label() { Text = "Name", Location = new Point(10, 13), AutoSize = true };
             _tbName.SetBounds(80, 10, 270, 22);
@@ -49,22 +46,14 @@ namespace SpectrumAnalyzerControl
             _grid.Columns[1].Width = 140;
             setHeaders();
 
-            Label lMargin = new Label() { Text = "Margin above trace (dB)", Location = new Point(10, 373), AutoSize = true };
-            _nuMargin.SetBounds(180, 370, 60, 22);
-            _nuMargin.Minimum = 0;
-            _nuMargin.Maximum = 50;
-            _nuMargin.Value = 3;
-            Button bFromTrace = makeButton("From Trace", 250, 368);
-            bFromTrace.Click += delegate { fromTrace(); };
-
-            Button bLoad = makeButton("Load...", 10, 405);
+            Button bLoad = makeButton("Load...", 10, 370);
             bLoad.Click += delegate
             {
                 SCRefLine line = SCRefLine.LoadRefLine(SA, null);
                 if (line != null)
                     show(line);
             };
-            Button bSave = makeButton("Save...", 95, 405);
+            Button bSave = makeButton("Save...", 95, 370);
             bSave.Click += delegate
             {
                 SaveFileDialog dlg = new SaveFileDialog();
@@ -75,12 +64,12 @@ namespace SpectrumAnalyzerControl
                 if (dlg.ShowDialog() == DialogResult.OK)
                     saveTo(dlg.FileName);
             };
-            Button bApply = makeButton("Apply", 180, 405);
+            Button bApply = makeButton("Apply", 180, 370);
             bApply.Click += delegate { apply(); };
-            Button bClose = makeButton("Close", 265, 405);
+            Button bClose = makeButton("Close", 265, 370);
             bClose.Click += delegate { Close(); };
 
-            Controls.AddRange(new Control[] { lName, _tbName, _cbRelative, _cbOverride, _grid, lMargin, _nuMargin, bFromTrace, bLoad, bSave, bApply, bClose });
+            Controls.AddRange(new Control[] { lName, _tbName, _cbRelative, _cbOverride, _grid, bLoad, bSave, bApply, bClose });
 
             if (current != null)
                 show(current);
@@ -125,40 +114,6 @@ namespace SpectrumAnalyzerControl
         }
 
         /// <summary>
-        /// Fills the points from the live trace (SA.spectrumPoints): the trace is cut into at most
-        /// TRACE_SEGMENTS pieces and each gets a flat step at its highest level plus the margin.
-        /// Relative points are offsets from the centre frequency and levels from the trace peak.
-        /// </summary>
-        public void fromTrace()
-        {
-            Point[] trace = SA.spectrumPoints;
-            if (trace == null || trace.Length < 2)
-                return;
-            int margin = (int)_nuMargin.Value;
-            int peak = int.MinValue;
-            foreach (Point p in trace)
-                peak = Math.Max(peak, p.Y);
-            int centre = (int)SA.CenterFrequency;
-            bool relative = _cbRelative.Checked;
-
-            _grid.Rows.Clear();
-            int segments = Math.Min(TRACE_SEGMENTS, trace.Length);
-            for (int s = 0; s < segments; s++)
-            {
-                int first = s * trace.Length / segments;
-                int last = (s + 1) * trace.Length / segments - 1;
-                int max = int.MinValue;
-                for (int i = first; i <= last; i++)
-                    max = Math.Max(max, trace[i].Y);
-                int level = relative ? max - peak + margin : max + margin;
-                _grid.Rows.Add((trace[first].X - (relative ? centre : 0)).ToString(), level.ToString());
-                if (last > first)
-                    _grid.Rows.Add((trace[last].X - (relative ? centre : 0)).ToString(), level.ToString());
-            }
-            _tbName.Text = "Trace mask";
-        }
-
-        /// <summary>
         /// The mask as edited, points sorted by frequency; null (after a message) when a row does
         /// not hold two whole numbers or fewer than two points are given.
         /// </summary>
@@ -191,16 +146,6 @@ namespace SpectrumAnalyzerControl
             SCRefLine line = new SCRefLine(name, points.ToArray(), _cbRelative.Checked);
             line.OverrideEmbedded = _cbOverride.Checked;
             return line;
-        }
-
-        /// <summary>Shows the mask in a .mask file; false when it cannot be read.</summary>
-        public bool loadFrom(string path)
-        {
-            SCRefLine line = SCRefLine.LoadRefLine(SA, path);
-            if (line == null)
-                return false;
-            show(line);
-            return true;
         }
 
         /// <summary>Writes the edited mask to a .mask file.</summary>

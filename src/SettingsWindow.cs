@@ -20,16 +20,16 @@ namespace SpectrumAnalyzerControl
         static readonly Color[] Colors = { Color.FromArgb(255, 169, 170, 173), Color.FromArgb(255, 31, 31, 31), Color.FromArgb(255, 192, 0, 0), Color.FromArgb(255, 255, 234, 1), Color.FromArgb(255, 132, 190, 8), Color.FromArgb(255, 0, 190, 0), Color.FromArgb(255, 0, 0, 170), Color.FromArgb(255, 140, 0, 170) };
         // Presets as indexes into Colors: background, max hold, min hold, trace, mask. "Default" is
         // AppSettings' own defaults; "Custom" keeps the colours picked one by one.
-        static readonly string[] PresetNames = { "Default", "Light", "Custom" };
-        static readonly int[][] Presets = { new int[] { 1, 6, 2, 3, 7 }, new int[] { 0, 2, 6, 1, 7 } };
+        static readonly string[] PresetNames = { "Default", "Custom" };
+        static readonly int[][] Presets = { new int[] { 1, 6, 2, 3, 7 } };
 
         SA_Display _display;
         RadioButton _rbSerial, _rbServer;
         ComboBox _cbPort, _cbServerType, _cbPreset;
         ComboBox[] _cbColors = new ComboBox[5];
         CheckBox _chAutoDetect, _chSweepPosition, _chQuickSave;
-        TextBox _tbAddress, _tbUser, _tbPassword, _tbWorkingDir, _tbImageOptions;
-        NumericUpDown _nTelnetPort, _nDrawTimeout, _nBwDelta;
+        TextBox _tbAddress, _tbUser, _tbPassword;
+        NumericUpDown _nTelnetPort;
         bool _applyingPreset = false;
         int _y;
 
@@ -85,17 +85,11 @@ namespace SpectrumAnalyzerControl
             }
             _cbPreset.SelectedIndex = Math.Max(0, Array.IndexOf(PresetNames, AppSettings.StylePreset));
             _cbPreset.SelectedIndexChanged += presetChanged;
-            _nDrawTimeout = row(gDisplay, "Draw timeout (ms)", new NumericUpDown { Name = "_nDrawTimeout", Minimum = 1, Maximum = 10000 });
-            _nDrawTimeout.Value = AppSettings.DrawTimeout;
             _chSweepPosition = row(gDisplay, "", new CheckBox { Name = "_chSweepPosition", Text = "Show sweep position", Checked = AppSettings.ShowSweepPosition });
-            _nBwDelta = row(gDisplay, "BW detector delta (dB)", new NumericUpDown { Name = "_nBwDelta", Minimum = 0, Maximum = 100 });
-            _nBwDelta.Value = AppSettings.BwDetectorLevelDelta;
 
             GroupBox gSave = group("Saving", 560);
             _y = 20;
             _chQuickSave = row(gSave, "", new CheckBox { Name = "_chQuickSave", Text = "Quick save (no dialog)", Checked = AppSettings.QuickSave });
-            _tbWorkingDir = row(gSave, "Working directory", new TextBox { Name = "_tbWorkingDir", Text = AppSettings.WorkingDirectory });
-            _tbImageOptions = row(gSave, "Image file options", new TextBox { Name = "_tbImageOptions", Text = AppSettings.ImageFileOptions });
 
             Button bSave = new Button { Name = "_bSave", Text = "Save", Location = new Point(660, 345), Size = new Size(80, 25) };
             bSave.Click += save;
@@ -160,13 +154,9 @@ namespace SpectrumAnalyzerControl
             AppSettings.MinHoldColor = Colors[_cbColors[2].SelectedIndex];
             AppSettings.TraceColor = Colors[_cbColors[3].SelectedIndex];
             AppSettings.MaskColor = Colors[_cbColors[4].SelectedIndex];
-            AppSettings.DrawTimeout = (int)_nDrawTimeout.Value;
             AppSettings.ShowSweepPosition = _chSweepPosition.Checked;
-            AppSettings.BwDetectorLevelDelta = (int)_nBwDelta.Value;
 
             AppSettings.QuickSave = _chQuickSave.Checked;
-            AppSettings.WorkingDirectory = _tbWorkingDir.Text.Trim();
-            AppSettings.ImageFileOptions = _tbImageOptions.Text.Trim();
 
             AppSettings.Save();
             // The display keeps pens made from the settings; the live display uses the dark style.

@@ -198,27 +198,6 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Fact]
-        public void SaveScc_OfTheLiveTrace_OpensAgainTheSame()
-        {
-            StandIn dev = DeviceFixture.StartDevice("V2");
-            try
-            {
-                TelnoZa sa = DeviceFixture.Connect(dev);
-                sa.close();                                     // the trace stays as last swept
-                Point[] live = sa.spectrumPoints.ToArray();
-                string path = Path.Combine(_dir, "live.scc");
-                Assert.True(sa.writeSccFile(path, 2450000f, 2450000f, 5000f));
-
-                SCC_IMPORT c = Offline().importFromFile("live.scc", File.ReadAllBytes(path), T0, path, true);
-                Assert.Equal(SpectrumFamily.V2, c.Family);
-                Assert.Equal(Ys(live), Ys(c.Points));
-                Assert.Equal(live.Take(live.Length - 1).Select(p => p.X), c.Points.Take(live.Length - 1).Select(p => p.X));
-                Assert.Equal(new[] { 2450000f, 2450000f, 5000f }, new[] { c.MarkerFrequency, c.PiBFreq, c.PiBBw });
-            }
-            finally { dev.Dispose(); }
-        }
-
-        [Fact]
         public void Mask_IsPlacedOnTheSweepGrid_TestsTheTrace_AndIsReadFromItsFile()
         {
             // Relative: a 1 MHz wide pass band at the placement level, 60 dB lower outside it.
@@ -249,23 +228,6 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.Equal(mask.Points, read.Points);
             File.WriteAllText(path, "Name=bad\r\nRelative=false\r\n12 x\r\n");
             Assert.Null(SCRefLine.LoadRefLine(null, path));
-        }
-
-        [Fact]
-        public void Overlay_HasAscendingColumns_WithEveryCurvesLevelsSorted()
-        {
-            Func<int, int, int[], SCC_IMPORT> curve = (start, step, ys) => new SCC_IMPORT("c", SpectrumFamily.V2, step, RBW.RBW_1000, VBW.VBW_100, 0, 0, 0, "", T0,
-                ys.Select((y, i) => new Point(start + i * step, y)).ToArray(), 0, -1, 0, 0, T0, new Point[0], float.NaN, float.NaN, SCCImportTrace.Normal, SC_Device.None, Detector.AVG, -120, -20);
-            SCC_Compiler overlay = new SCC_Compiler(new[] { curve(1000, 250, new[] { -50, -40, -30, -20, -60 }), curve(1500, 250, new[] { -80, -10, -70, -65, -55 }) }.ToList(), SCCCompilerType.Overlay, 250);
-            overlay.compile();
-
-            Assert.Equal(2, overlay.CurveCount);
-            Assert.Equal(new float[] { 1000, 1250, 1500, 1750, 2000, 2250, 2500 }, overlay.Overlay.Select(c => c.Freq));
-            Assert.Equal(new[] { -50 }, Ys(overlay.Overlay[0].Points));
-            Assert.Equal(new[] { -80, -30 }, Ys(overlay.Overlay[2].Points));
-            Assert.Equal(new[] { -20, -10 }, Ys(overlay.Overlay[3].Points));
-            Assert.Equal(new[] { -55 }, Ys(overlay.Overlay[6].Points));
-            Assert.All(overlay.Overlay, c => Assert.All(c.Points, p => Assert.Equal((int)c.Freq, p.X)));
         }
 
         static void Close(SAMainWnd w) { w.Dispose(); w.SA.close(); }

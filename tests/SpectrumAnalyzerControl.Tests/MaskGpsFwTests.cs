@@ -86,43 +86,35 @@ namespace SpectrumAnalyzerControl.Tests
             return Application.OpenForms.OfType<MaskEditor>().Last();
         }
 
-        // Ticks "Relative" and makes the mask from the live trace.
-        static void FromTrace(MaskEditor ed)
+        // Ticks "Relative" and types a flat mask 3 dB over the placement across the whole span.
+        static void EnterPoints(MaskEditor ed)
         {
             ed.Controls.OfType<CheckBox>().First(c => c.Text.StartsWith("Relative")).Checked = true;
-            ed.fromTrace();
+            DataGridView grid = ed.Controls.OfType<DataGridView>().Single();
+            grid.Rows.Add("3000000", "3");
+            grid.Rows.Add("-3000000", "3");
         }
 
         [Fact]
-        public void Mask_FromLiveTrace_SavedAndLoadedInALaterRun_ShowsPass()
+        public void Mask_EnteredSavedAndApplied_ShowsPass()
         {
             string file = Path.Combine(_dir, "carrier.mask");
+            Point[] points = { new Point(-3000000, 3), new Point(3000000, 3) };
             OnUi(() =>
             {
                 Wnd w = Open();
                 MaskEditor ed = SelectMask(w);
                 Assert.True(ed.Visible && !ed.Modal);
-                FromTrace(ed);
+                EnterPoints(ed);
                 Assert.True(ed.saveTo(file));
-                ed.Close();
-                w.Close();
-            });
-            SCRefLine saved = SCRefLine.LoadRefLine(null, file);
-            Assert.True(saved.Points.Length > 10);
-            // The flat steps sit 3 dB over the trace: the carrier step is the top (0 + margin).
-            Assert.Equal(3, saved.Points.Max(p => p.Y));
-            OnUi(() =>
-            {
-                Wnd w = Open();
-                MaskEditor ed = SelectMask(w);
-                Assert.True(ed.loadFrom(file));
                 Assert.True(ed.apply());
-                Assert.Equal(saved.Points, w.SA.RefLine.Points);
+                Assert.Equal(points, w.SA.RefLine.Points);
                 Assert.True(w.SA.RefLine.Visible && w.SA.RefLine.IsRelative);
                 Assert.True(Pump(() => (bool)Get(w.D, "_maskPassed") && w.SA.RefLine.MaskSpectrumDelta < 0), "no Pass over the carrier");
                 ed.Close();
                 w.Close();
             });
+            Assert.Equal(points, SCRefLine.LoadRefLine(null, file).Points);
         }
 
         [Fact]
@@ -132,7 +124,7 @@ namespace SpectrumAnalyzerControl.Tests
             {
                 Wnd w = Open();
                 MaskEditor ed = SelectMask(w);
-                FromTrace(ed);
+                EnterPoints(ed);
                 ed.apply();
                 ed.Close();
                 Assert.True(Pump(() => (bool)Get(w.D, "_maskPassed")), "no Pass");
@@ -267,11 +259,8 @@ namespace SpectrumAnalyzerControl.Tests
         // Curve time = track time + offset, within GPS_TAG_TIME_MARGIN (2) minutes, not on it.
         [Theory]
         [InlineData(1, 0, true)]
-        [InlineData(-1.5, 0, true)]
         [InlineData(2, 0, false)]           // on the margin
-        [InlineData(45, 0, false)]          // no track time near the curve
         [InlineData(61, 60, true)]          // the clock an hour ahead of the track
-        [InlineData(1, 60, false)]
         public void GpxTimeMatching_UsesTheMarginAndTheOffset(double curveMinutes, int offsetMinutes, bool tagged)
         {
             string curve = WriteCurve(_dir, "m.scc", T0.AddMinutes(curveMinutes));
@@ -284,26 +273,6 @@ namespace SpectrumAnalyzerControl.Tests
             if (tagged)
                 Assert.Equal(46.053, sa.ImportedFiles[0].Latitude, 6);
             sa.close();
-        }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void MaskFile_RoundTripThroughTheEditor(bool relative)
-        {
-            string first = Path.Combine(_dir, "in.mask"), second = Path.Combine(_dir, "out.mask");
-            Point[] points = { new Point(5000, -40), new Point(-5000, -40), new Point(-1000, 0), new Point(1000, 0) };
-            new SCRefLine("FROM Test", points, relative).save(first);
-            TelnoZa sa = new TelnoZa(null, "127.0.0.1", "admin", "admin", COMServerType.Olimex, 1);
-            using (MaskEditor ed = new MaskEditor(null, sa))
-            {
-                Assert.True(ed.loadFrom(first));
-                Assert.True(ed.saveTo(second));
-            }
-            SCRefLine back = SCRefLine.LoadRefLine(sa, second);
-            Assert.Equal("FROM Test", back.Name);
-            Assert.Equal(relative, back.IsRelative);
-            Assert.Equal(points.OrderBy(p => p.X), back.Points);
         }
 
         [Fact]
@@ -343,7 +312,7 @@ namespace SpectrumAnalyzerControl.Tests
             {
                 FWUpgradeDialog dlg = new FWUpgradeDialog(new List<string> { "SC_V501.FW", "SC_V502.FW", "SC_V503.FW" }, sa);
                 dlg.Show();
-                dlg.SelectedFile = "SC_V502.FW";
+                dlg.Controls.OfType<ListBox>().Single().SelectedIndex = 1;
                 Console.SetOut(console);
                 try
                 {

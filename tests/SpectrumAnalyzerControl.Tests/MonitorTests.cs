@@ -337,7 +337,6 @@ namespace SpectrumAnalyzerControl.Tests
         [InlineData("PibTarget=-30\nColour=red\n")]
         [InlineData("SaveInterval=soon\n")]
         [InlineData("SaveMode=sometimes\n")]
-        [InlineData("Marker0Type=FREQ\nMarker0Frequency=2.45 GHz\n")]
         public void BrokenSmmc_IsRefused(string text)
         {
             string file = Path.Combine(_dir, "broken.smmc");

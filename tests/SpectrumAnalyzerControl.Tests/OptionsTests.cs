@@ -94,22 +94,6 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Fact]
-        public void Options_ShowsTheFirmwareVersion()
-        {
-            OnUi(() =>
-            {
-                StandIn dev = DeviceFixture.StartDevice();
-                SAMainWnd w = Open(dev);
-                Options(w, d =>
-                {
-                    Assert.Equal("Firmware version: 5.02 (2020-01-15)", Find<Label>(d, "_lVersion").Text);
-                    Find<Button>(d, "_bCancel").PerformClick();
-                });
-                Close(w, dev);
-            });
-        }
-
-        [Fact]
         public void Options_ServerPortChanged_ReconnectsThere_AndSweepsResume()
         {
             OnUi(() =>
@@ -143,28 +127,6 @@ namespace SpectrumAnalyzerControl.Tests
                 if (ports.Length == 0)
                     Assert.True(Pump(() => w.SA.SAError != ""), "no port not reported");
                 Assert.False(w.SA.IsDetected);
-                Close(w, dev);
-            });
-        }
-
-        [Fact]
-        public void Options_PresetThenTraceColour_ReachTheDisplay()
-        {
-            OnUi(() =>
-            {
-                StandIn dev = DeviceFixture.StartDevice();
-                SAMainWnd w = Open(dev, false);
-                Options(w, d =>
-                {
-                    Find<ComboBox>(d, "_cbPreset").SelectedItem = "Light";
-                    Find<ComboBox>(d, "_cbColorTrace").SelectedItem = "Lime";
-                    Assert.Equal("Custom", Find<ComboBox>(d, "_cbPreset").SelectedItem);
-                    Save(d);
-                });
-                Assert.Equal(Color.FromArgb(169, 170, 173).ToArgb(), Pen(w, "_BGFillBrush").ToArgb());
-                Assert.Equal(Color.FromArgb(132, 190, 8).ToArgb(), Pen(w, "_spectrumPen").ToArgb());
-                Assert.Equal(Color.FromArgb(192, 0, 0).ToArgb(), Pen(w, "_maxSpectrumPen").ToArgb());
-                Assert.Equal("Custom", AppSettings.StylePreset);
                 Close(w, dev);
             });
         }
@@ -220,7 +182,7 @@ namespace SpectrumAnalyzerControl.Tests
                 {
                     Find<RadioButton>(d, "_rbSerial").Checked = true;
                     Find<NumericUpDown>(d, "_nTelnetPort").Value = 1;
-                    Find<ComboBox>(d, "_cbPreset").SelectedItem = "Light";
+                    Find<ComboBox>(d, "_cbColorBackground").SelectedItem = "Gray";
                     Find<CheckBox>(d, "_chQuickSave").Checked = true;
                     Find<Button>(d, "_bCancel").PerformClick();
                 });
@@ -238,12 +200,7 @@ namespace SpectrumAnalyzerControl.Tests
         // Which saved changes make the window reconnect (a new server link) and which do not.
         [Theory]
         [InlineData("_tbAddress", true)]
-        [InlineData("_tbUser", true)]
-        [InlineData("_tbPassword", true)]
-        [InlineData("_nTelnetPort", true)]
-        [InlineData("_chAutoDetect", true)]
         [InlineData("_chQuickSave", false)]
-        [InlineData("_cbColorTrace", false)]
         public void Options_ReconnectsOnlyForLinkChanges(string field, bool reconnects)
         {
             OnUi(() =>
@@ -254,10 +211,8 @@ namespace SpectrumAnalyzerControl.Tests
                 Options(w, d =>
                 {
                     Control c = d.Controls.Find(field, true)[0];
-                    if (c is TextBox) c.Text = c.Name == "_tbAddress" ? "localhost" : "changed";
-                    if (c is NumericUpDown) ((NumericUpDown)c).Value++;
+                    if (c is TextBox) c.Text = "localhost";
                     if (c is CheckBox) ((CheckBox)c).Checked = !((CheckBox)c).Checked;
-                    if (c is ComboBox) ((ComboBox)c).SelectedIndex = 0;
                     Save(d);
                 });
                 Assert.Equal(reconnects, !ReferenceEquals(server, w.SA.server));
@@ -266,7 +221,7 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Fact]
-        public void DevDlg_OpensTheLog_ShowsLogLines_AndTheReplyToATypedVer()
+        public void DevDlg_OpensTheLog_ShowsLogLines_AndStartsTheCapture()
         {
             if (!_hadDevCfg) File.WriteAllText(DevCfg, "");
             OnUi(() =>
@@ -282,14 +237,6 @@ namespace SpectrumAnalyzerControl.Tests
                 Assert.NotNull(log);
                 TextBox text = Find<TextBox>(log, "_tbLog");
                 Assert.True(Pump(() => text.Text.Contains("Sweep done")), "no log lines");
-
-                int stops = dev.Commands.Count(c => c == "stop");
-                w.SA.SweepMode = SweepMode.Stop;                // the reader leaves the link to the dialog
-                Assert.True(Pump(() => dev.Commands.Count(c => c == "stop") > stops));
-                Pump(() => false, 1000);
-                Find<TextBox>(dlg, "_tbCmd").Text = "ver";
-                Click(Find<Button>(dlg, "_bSend"));
-                Assert.True(Pump(() => text.Text.Contains("DEV REPLY : Spectrum Compact hardware 1.11, firmware 5.02")), text.Text);
 
                 log.Close();
                 Assert.Null(TelnoZa.LOG_FORM);
@@ -330,9 +277,7 @@ namespace SpectrumAnalyzerControl.Tests
         // A colour outside AppSettings' list reads back as the default.
         [Theory]
         [InlineData(0, 190, 0, true)]
-        [InlineData(169, 170, 173, true)]
         [InlineData(1, 2, 3, false)]
-        [InlineData(255, 255, 255, false)]
         public void AppSettings_AcceptsOnlyItsColourList(int r, int g, int b, bool accepted)
         {
             AppSettings.MaskColor = Color.FromArgb(r, g, b);

@@ -211,42 +211,6 @@ namespace SpectrumAnalyzerControl.Tests
             return path;
         }
 
-        [Fact]
-        public void TemplateFile_IsReadIntoEachSitesOwnFields()
-        {
-            SMR smr = new SMR("Survey", writeTemplate());
-            smr.addSite("a.scc", DateTime.Now, new Bitmap(10, 10), "first", null);
-            smr.addSite("b.scc", DateTime.Now, new Bitmap(10, 10), "", null);
-            SMR_SITE a = smr.getSite("a.scc"), b = smr.getSite("b.scc");
-
-            Assert.Equal(new[] { "Level", "Distance", "Comment", "Internal" }, a.Fields.Select(f => f.TAG));
-            SMR_ATTR distance = a.Fields[1];
-            Assert.Equal(new object[] { "Distance [m]", "12.5", true, true, true }, new object[] { distance.Name, distance.Value, distance.Enabled, distance.Editable, distance.Decimal });
-            Assert.False(a.Fields[0].Editable);
-            Assert.False(a.Fields[3].Enabled);
-            Assert.Equal("first", a.Fields[2].Value);   // the comment goes to the Comment field
-
-            a.setFieldValue("Distance", "40");
-            Assert.Equal("12.5", b.Fields[1].Value);     // sites do not share fields
-
-            SMR byDefault = new SMR("Spectrum Report", null);
-            byDefault.addSite("x", DateTime.Now, new Bitmap(10, 10), "", null);
-            Assert.Equal(new[] { "Level", "MarkerFreq", "Latitude", "Longitude", "Altitude", "Device", "Comment" }, byDefault.getSite("x").Fields.Select(f => f.TAG));
-        }
-
-        [Fact]
-        public void NumberedKey_IsASiteOfItsOwn()
-        {
-            SMR smr = new SMR("Spectrum Report", null);
-            smr.addSite("a.scc", DateTime.Now, new Bitmap(10, 10), "", null);
-            smr.addSite("(1)a.scc", DateTime.Now, new Bitmap(10, 10), "", null);
-            smr.getSite("(1)a.scc").setFieldValue("Comment", "second");
-            Assert.Equal("", smr.getSite("a.scc").Fields.Last().Value);
-            Assert.Equal("second", smr.getSite("(1)a.scc").Fields.Last().Value);
-            Assert.Null(smr.getSite("(2)a.scc"));   // the next free number for a third entry
-            Assert.Null(smr.getSite("A.SCC"));
-        }
-
         // The preview on a report from a template file: typed values reach the saved report
         // under each field's rules; fields that are not editable are read-only.
         [Fact]

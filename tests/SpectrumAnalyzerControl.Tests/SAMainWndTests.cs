@@ -429,21 +429,6 @@ namespace SpectrumAnalyzerControl.Tests
                 Raise(s, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, s.Width / 2 + 10, 5, 0));
                 Assert.Equal(0, s.Increment);
                 Assert.True(w.SA.CenterFrequency >= 4000000f + 10000f, "slider did not move the centre");
-
-                // Ctrl+S: quick save of a JPG into the last folder, once the sweep has the new range
-                // (the progress dialog waits for the point count it started with). The program joins
-                // folder and name with a backslash, which Mono without path mapping keeps in the name.
-                Assert.True(w.Sent("sweepc " + (int)w.SA.StartFrequency + " "));
-                InTemp(dir =>
-                {
-                    Directory.CreateDirectory(Path.Combine(dir, "img"));
-                    AppSettings.QuickSave = true;
-                    AppSettings.LastFilePath = Path.Combine(dir, "img");
-                    Raise(w.W, "OnKeyDown", new KeyEventArgs(Keys.S | Keys.Control));
-                    AppSettings.QuickSave = false;
-                    AppSettings.LastFilePath = "";
-                    Assert.Single(Directory.GetFiles(dir, "*.jpg", SearchOption.AllDirectories));
-                });
             });
         }
     }

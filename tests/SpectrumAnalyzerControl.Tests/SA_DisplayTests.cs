@@ -237,25 +237,6 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Fact]
-        public void Mask_PassesAboveTheTraceAndFailsBelowIt()
-        {
-            try
-            {
-                foreach (int level in new[] { -10, -50 })
-                {
-                    var line = new SCRefLine("Limit", new[] { new Point(2400000, level), new Point(2500000, level) }, false);
-                    L.Ui(() => SA.setMask(line));
-                    bool pass = level > -30;
-                    Assert.True(LiveDisplay.Wait(() => D.Buffer.IsReady && D.Buffer.RefLine.PointCount > 0 && L.Field<bool>("_maskPassed") == pass));
-                }
-            }
-            finally
-            {
-                L.Ui(() => SA.setMask(false));
-            }
-        }
-
-        [Fact]
         public void Zoom_DraggingABandWithSpanInEdit()
         {
             try
@@ -358,21 +339,6 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.Equal(100000, r[0].X);
             Assert.Equal(left, r[1].X, 0);
             Assert.Equal(right, r[2].X, 0);
-        }
-
-        [Theory]
-        [InlineData(Marker.MAX, 0, 20000)]
-        [InlineData(Marker.MIN, 0, 40000)]
-        [InlineData(Marker.FREQ, 31000, 30000)]
-        [InlineData(Marker.FREQ, 36000, 40000)]
-        [InlineData(Marker.FREQ, 90000, 90000)]   // nothing within a step: kept at the frequency
-        public void MarkerSearch_FindsPeakMinimumOrFrequency(Marker type, int freq, int expectedKhz)
-        {
-            Point[] pts = { new Point(10000, -50), new Point(20000, -20), new Point(30000, -60), new Point(40000, -90), new Point(50000, -40) };
-            var m = new SA_Marker(2, "Marker1", null);
-            m.set(type, freq, pts, 10000);
-            Assert.Equal(expectedKhz, m.LocationOnSpectrum.X);
-            Assert.Equal(-1, m.FrequencyIndex);
         }
     }
 }

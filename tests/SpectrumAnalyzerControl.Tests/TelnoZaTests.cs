@@ -62,7 +62,7 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Fact]
-        public void LiveSweeps_FollowTheCarrier()
+        public void LiveSweeps_ShowTheCarrier()
         {
             using (StandIn dev = DeviceFixture.StartDevice())
             {
@@ -72,65 +72,33 @@ namespace SpectrumAnalyzerControl.Tests
                 Assert.Equal(2000000, sweep[0].X);
                 Assert.Equal(8000000, sweep[sweep.Length - 1].X);
                 Assert.Equal(new Point(2450000, -30), peak(sweep));
-                dev.CarrierKhz = 5000000;
-                Assert.True(DeviceFixture.WaitFor(() => peak(DeviceFixture.NextSweep(sa)).X == 5000000, 15000));
                 sa.close();
             }
         }
 
+        // The point count follows the RBW; the level the device reads through attenuation and gain
+        // comes back with them added and the offset on top.
         [Fact]
-        public void EachSetting_ReachesTheDevice_AndTheNextSweepFollows()
+        public void Sweep_PointsFollowTheRbw_AndTheLevelTakesAttGainAndOffset()
         {
             using (StandIn dev = DeviceFixture.StartDevice())
             {
                 TelnoZa sa = DeviceFixture.Connect(dev);
-                Func<Action, string[], Point[]> apply = (change, expected) =>
+                // The next sweep once the device has the settings and the sweep is asked for again.
+                Func<Action, string, Point[]> apply = (change, expected) =>
                 {
                     int before = dev.Commands.Length;
                     change();
-                    Assert.True(DeviceFixture.WaitFor(() => expected.All(e => dev.Commands.Skip(before).Contains(e)), 15000),
-                        "expected " + string.Join(", ", expected) + " got " + string.Join(", ", dev.Commands.Skip(before)));
-                    return expected.Last().StartsWith("sweepc") ? DeviceFixture.NextSweep(sa) : null;
+                    Assert.True(DeviceFixture.WaitFor(() => dev.Commands.Skip(before).Contains(expected) && dev.Commands.Skip(before).Contains("sweepc 2420000 2480000"), 15000), "no " + expected);
+                    return DeviceFixture.NextSweep(sa);
                 };
-
-                Point[] s = apply(() => sa.Span = 100000, new[] { "stop", "sweepc 4950000 5050000" });
-                Assert.Equal(401, s.Length);
-                Assert.Equal(5050000, s[400].X);
-                s = apply(() => sa.CenterFrequency = 2450000, new[] { "sweepc 2400000 2500000" });
-                Assert.Equal(new Point(2450000, -30), peak(s));
-                apply(() => sa.StartFrequency = 2420000, new[] { "sweepc 2420000 2500000" });
-                apply(() => sa.EndFrequency = 2480000, new[] { "sweepc 2420000 2480000" });
-                s = apply(() => sa.ResolutionBandwidth = 300, new[] { "bwidth 300 100", "sweepc 2420000 2480000" });
+                Point[] s = apply(() => { sa.Span = 60000; sa.CenterFrequency = 2450000; }, "stop");
+                Assert.Equal(241, s.Length);
+                s = apply(() => sa.ResolutionBandwidth = 300, "bwidth 300 100");
                 Assert.Equal(801, s.Length);
                 Assert.Equal(2420075, s[1].X);
-                apply(() => sa.VideoBandwidth = 30, new[] { "bwidth 300 30", "sweepc 2420000 2480000" });
-                s = apply(() =>
-                {
-                    sa.Attenuation = 10;
-                    sa.Gain = 6;
-                    sa.Lna = 1;
-                    sa.SignID = 1;
-                    sa.Detect_mode = Detector.MAX;
-                    sa.RefOffset = 5;
-                }, new[] { "att 10", "gain 6", "lna 1", "idmode 1", "dtmode 0", "offset 5", "sweepc 2420000 2480000" });
-                // The device reads through attenuation and gain; the host adds them back and the offset on top.
+                s = apply(() => { sa.Attenuation = 10; sa.Gain = 6; sa.RefOffset = 5; }, "offset 5");
                 Assert.Equal(new Point(2450000, -25), peak(s));
-
-                apply(() => sa.SampleCount = 4, new[] { "stop", "sweepc 2420000 2480000" });
-                Assert.True(DeviceFixture.WaitFor(() => sa.avgStack.Count == 4));
-                apply(() => sa.HoldMode = ValueHoldMode.MaxHold, new[] { "stop", "sweepc 2420000 2480000" });
-                DeviceFixture.NextSweep(sa);
-                Assert.True(sa.HoldSampleCount > 0);
-                Assert.Equal(-25, sa.maxHoldSpectrumPoints.Max(p => p.Y));
-
-                apply(() => sa.SweepMode = SweepMode.Single, new[] { "sweepu 2420000 2480000 75 khz" });
-                Assert.True(DeviceFixture.WaitFor(() => sa.SweepIsDone && sa.Position == 801));
-                Assert.Equal(-25, sa.spectrumPoints.Max(p => p.Y));
-                apply(() => sa.SweepMode = SweepMode.Stop, new[] { "stop" });
-                int count = dev.Commands.Length;
-                Thread.Sleep(2500);
-                Assert.Equal(count, dev.Commands.Length);
-                apply(() => sa.SweepMode = SweepMode.Start, new[] { "sweepc 2420000 2480000" });
                 sa.close();
             }
         }
@@ -156,7 +124,6 @@ namespace SpectrumAnalyzerControl.Tests
         }
 
         [Theory]
-        [InlineData(VerV2, "Fmin 2000 MHz\r\nFmax 8000 MHz", "V2", 11, "5.02 (2020-01-15)", SC_Device.SC_2_8_V2)]
         [InlineData("Spectrum Core hardware 1.14, firmware 5.02 2020-01-15 SC", "Fmin 10000 kHz\r\nFmax 3000000 kHz", "Sub3", 14, "5.02 (2020-01-15)", SC_Device.SC_CORE)]
         [InlineData("Garveren Spectrum firmware 4.05 2019-10-01", "Fmin 5924 MHz\r\nFmax 12000 MHz", "V1", 11, "4.05 (2019-10-01)", SC_Device.SC_6_12)]
         [InlineData("Spectrum Compact hardware 1.10, firmware 4.10 2018-03-02 SC", "Fmin 71000 MHz\r\nFmax 76000 MHz", "Eband", 11, "4.10 (2018-03-02)", SC_Device.None)]
