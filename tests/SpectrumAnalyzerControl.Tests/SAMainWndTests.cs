@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -18,7 +18,6 @@ namespace SpectrumAnalyzerControl.Tests
     public class SAMainWndTests
     {
         static void Raise(Control c, string method, EventArgs e) { typeof(Control).GetMethod(method, ALL).Invoke(c, new object[] { e }); }
-        static void MouseClick(Control c) { Raise(c, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)); }
         static bool Sel(Control c) { return ((SA_Button)c).IsSelected; }
 
         // Real mouse clicks through the X server (XTest), read by the window as a user's clicks.

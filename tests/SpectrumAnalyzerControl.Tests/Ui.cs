@@ -37,13 +37,15 @@ namespace SpectrumAnalyzerControl.Tests
             Application.DoEvents();
         }
 
+        // Raises MouseClick as a left click does (the number pad and DEL listen to it).
+        public static void MouseClick(Control c) { typeof(Control).GetMethod("OnMouseClick", ALL).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) }); }
+
         // Types the value on the main window's number pad ('-' is the +/- key) and presses ENTER.
         public static void TypeOnPad(SAMainWnd w, string text)
         {
             Panel pad = Get<Panel>(w, "pNumPad");
             foreach (char ch in text)
-                typeof(Control).GetMethod("OnMouseClick", ALL).Invoke(pad.Controls.Cast<Control>().First(c => c.Text == (ch == '-' ? "+/-" : ch.ToString())),
-                    new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+                MouseClick(pad.Controls.Cast<Control>().First(c => c.Text == (ch == '-' ? "+/-" : ch.ToString())));
             Click(Get<Control>(w, "_bEnter"));
         }
 
