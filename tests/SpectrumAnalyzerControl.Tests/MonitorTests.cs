@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,8 +17,6 @@ namespace SpectrumAnalyzerControl.Tests
     // MessageBox for a broken file block, so those calls are made as the handlers make them.
     public class MonitorTests : IClassFixture<MonitorTests.Live>
     {
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-
         // One program window, live on the stand-in, for the whole class: every window left behind
         // keeps its display threads running.
         public class Live : IDisposable
@@ -81,7 +78,7 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.True(done(), "timed out");
         }
 
-        static SA_Display panel(SAMainWnd w) { return (SA_Display)typeof(SAMainWnd).GetField("_spectrumPanel", Private).GetValue(w); }
+        static SA_Display panel(SAMainWnd w) { return Ui.Get<SA_Display>(w, "_spectrumPanel"); }
 
         static int stat(SpectrumMonitor sm, string name) { return Convert.ToInt32(sm.Statistics[name]); }
 
@@ -306,7 +303,7 @@ namespace SpectrumAnalyzerControl.Tests
             p.PM = false;
 
             var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
-            typeof(SAMainWnd).GetMethod("SAMainWnd_DragDrop", Private).Invoke(w, new object[] { w, drop });
+            Ui.Call(w, "SAMainWnd_DragDrop", w, drop);
             Assert.NotNull(w.SA.monitor);
             Assert.Equal(-21, w.SA.monitor.PibTarget);
             Assert.Equal(Marker.FREQ, p.Markers[0].Type);

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -17,7 +16,6 @@ namespace SpectrumAnalyzerControl.Tests
     public class ReportTests : IDisposable
     {
         const int ADD = 2, SHOW = 3, NEW = 4;   // buttons of TOOLS -> EXPORT
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
         readonly string _dir = Path.Combine(Path.GetTempPath(), "ReportTests_" + Guid.NewGuid().ToString("N"));
         readonly string _oldTemplateDir = SAMainWnd.TEMPLATE_DIR, _oldTempDir = SAMainWnd.TEMP_DIR;
@@ -75,20 +73,20 @@ namespace SpectrumAnalyzerControl.Tests
 
         static void click(SAMainWnd w, int id)
         {
-            Control button = ((Panel[][])typeof(SAMainWnd).GetField("_level3Menu", Private).GetValue(w))[3][3].Controls[id];
-            typeof(SAMainWnd).GetMethod("export_settings_click", Private).Invoke(w, new object[] { button, EventArgs.Empty });
+            Control button = Ui.Get<Panel[][]>(w, "_level3Menu")[3][3].Controls[id];
+            Ui.Call(w, "export_settings_click", button, EventArgs.Empty);
         }
 
         static SMR report(SAMainWnd w)
         {
-            return (SMR)typeof(SAMainWnd).GetField("_report", Private).GetValue(w);
+            return Ui.Get<SMR>(w, "_report");
         }
 
         // Adds the active import, then the next one.
         static void addBoth(SAMainWnd w)
         {
             click(w, ADD);
-            typeof(SAMainWnd).GetMethod("nextFileClick", Private).Invoke(w, new object[] { null, EventArgs.Empty });
+            Ui.Call(w, "nextFileClick", null, EventArgs.Empty);
             click(w, ADD);
         }
 
@@ -135,7 +133,7 @@ namespace SpectrumAnalyzerControl.Tests
                 string first = w.SA.ActiveImport.FileName;
                 Assert.Contains(first + " added to report", (string)w.SA.TemporaryMessage[0]);
                 Assert.True(Directory.Exists(SAMainWnd.TEMPLATE_DIR));
-                typeof(SAMainWnd).GetMethod("nextFileClick", Private).Invoke(w, new object[] { null, EventArgs.Empty });
+                Ui.Call(w, "nextFileClick", null, EventArgs.Empty);
                 click(w, ADD);
 
                 SMR_SITE gps = report(w).getSite("gps.scc"), plain = report(w).getSite("plain.scc");
@@ -219,7 +217,7 @@ namespace SpectrumAnalyzerControl.Tests
             withWindow(w =>
             {
                 SMR smr = new SMR("Spectrum Report", writeTemplate());
-                typeof(SAMainWnd).GetField("_report", Private).SetValue(w, smr);
+                typeof(SAMainWnd).GetField("_report", Ui.ALL).SetValue(w, smr);
                 click(w, ADD);
                 string file = smr.createReport(SAMainWnd.TEMP_DIR);
 

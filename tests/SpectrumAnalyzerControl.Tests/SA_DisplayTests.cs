@@ -66,7 +66,7 @@ namespace SpectrumAnalyzerControl.Tests
 
         public T Field<T>(string name)
         {
-            return (T)typeof(SA_Display).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(D);
+            return Tests.Ui.Get<T>(D, name);
         }
 
         public int X(float freqKhz)
@@ -205,8 +205,7 @@ namespace SpectrumAnalyzerControl.Tests
             {
                 L.Ui(() => D.Markers[1].set(Marker.FREQ, 2420000, D.Buffer.Points, (int)SA.FrequencyStep));
                 Assert.True(LiveDisplay.Wait(() => D.Markers[1].FrequencyIndex >= 0));
-                Point on = L.Ui(() => (Point)typeof(SA_Display).GetMethod("specPointToScreen", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(D, new object[] { D.Markers[1].LocationOnSpectrum, D.Buffer.SpectrumArea }));
+                Point on = L.Ui(() => (Point)Ui.Call(D, "specPointToScreen", D.Markers[1].LocationOnSpectrum, D.Buffer.SpectrumArea));
                 L.Mouse("Down", on.X, on.Y - 2 * 12);
                 L.Mouse("Up", on.X, on.Y - 2 * 12);
                 Assert.Equal(SA_Display.MARKER_CLICK_EVENT, raised);
