@@ -56,10 +56,11 @@ namespace SpectrumAnalyzerControl
 		{
 			try
 			{
-				FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write);
-				byte[] b = exportToFile(markerFreq, pibFreq, pibBw);
-				fs.Write(b, 0, b.Length);
-				fs.Close();
+				using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write))
+				{
+					byte[] b = exportToFile(markerFreq, pibFreq, pibBw);
+					fs.Write(b, 0, b.Length);
+				}
 				return true;
 			}
 			catch (Exception exx)
@@ -80,8 +81,12 @@ namespace SpectrumAnalyzerControl
 			//точка начала спектра
 			int startPointFreq = (int)StartFrequency;
 			//проверяем точку начала спектра на "ступеньку"
+			int firstPoint = 0;
 			if (((int)spectrumPoints[1].X - spectrumPoints[0].X) < 2500)
+			{
 				startPointFreq = spectrumPoints[1].X;
+				firstPoint = 1;
+			}
 			//точка конца спектра
 			int endPointFreq = (int)EndFrequency;
 			//проверяем точку конца спектра на "ступеньку"
@@ -276,9 +281,8 @@ namespace SpectrumAnalyzerControl
 			res[57] = (byte)currTime.Second;
 			#endregion
 
-			// This aliases spectrumPoints, so the overlay loop below writes into the live trace
-			// and does not work on a copy.
-			Point[] savedPoints = spectrumPoints;
+			// A copy, so the overlay loop below does not write into the live trace.
+			Point[] savedPoints = (Point[])spectrumPoints.Clone();
             #region overlay
 			if (Overlay != null)
 			{
@@ -291,10 +295,10 @@ namespace SpectrumAnalyzerControl
 				res[18] = (byte)(nc & 0xFF);
 				foreach (SCC_CompilerPoint p in Overlay.Overlay)
 				{
-					if (p.Freq >= StartFrequency && p.Freq <= EndFrequency)
+					if (p.Freq >= StartFrequency && p.Freq <= EndFrequency && c < savedPoints.Length)
 					{
 						// Only overlay entries inside the current band are taken, each one's last
-						// sample. The count c must not exceed spectrumPoints.Length.
+						// sample, and no more than the trace holds.
 						savedPoints[c] = p.Points[p.Points.Length - 1];
 						c++;
 					}
@@ -344,7 +348,7 @@ namespace SpectrumAnalyzerControl
 			{
 				// The double cast keeps the low 8 bits as a signed level. Values outside -128 to
 				// 127 wrap around.
-				res[i + 64] = (byte)(sbyte)savedPoints[i].Y;
+				res[i + 64] = (byte)(sbyte)savedPoints[i + firstPoint].Y;
 			}
             #endregion 
 			#region Compliment line data

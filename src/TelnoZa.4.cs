@@ -1145,14 +1145,20 @@ namespace SpectrumAnalyzerControl
                             }
 
 							// In V2 recordings, the first block after drawCount traces becomes the
-							// max hold and the second the min hold. Each one ends the loop without
-							// being imported as a trace.
+							// max hold and the second the min hold. Neither is imported as a trace:
+							// the max hold goes on to the block after it, if the file holds one,
+							// and the min hold ends the loop.
 							if(traceCount>draw)
 							{
 								if(traceCount-draw==1)
 								{
 									maxHoldSpectrumPoints = traceData;
-									break;
+									if (data.Length < dataStart + traceData.Length * 2)
+										break;
+									traceCount++;
+									traceData = new Point[frequency_step];
+									dataStart = headerLength + extraHeaderLen + traceData.Length * (traceCount - 1);
+									continue;
 								}
 								else if(traceCount-draw==2)
 								{
@@ -1276,7 +1282,7 @@ namespace SpectrumAnalyzerControl
                         {
                             // Non-V1 traces lie back to back after the header, so each start is
                             // computed from the trace index.
-                            dataStart = headerLength + traceData.Length * (traceCount - 1);
+                            dataStart = headerLength + extraHeaderLen + traceData.Length * (traceCount - 1);
                         }
 
                         

@@ -115,8 +115,8 @@ namespace SpectrumAnalyzerControl
         {
             if (_importedFiles == null)
                 return;
-            // With a single file there is nothing to step to.
-            if (_importedFiles.Count == 1)
+            // With a single file, or none left, there is nothing to step to.
+            if (_importedFiles.Count <= 1)
                 return;
             int newIndex = _activeFile + changeBy;
 
@@ -144,8 +144,10 @@ namespace SpectrumAnalyzerControl
             // Setting -1 forces filterImportData to treat the chosen index as a new file and
             // reload its parameters, even when the index number stays the same.
             _activeFile = -1;                                       //fool filterImportData this is a new active file
-            // After removing the last entry, the selection moves to the new last entry.
-            filterImportData(oldIndex >= _importedFiles.Count ? _importedFiles.Count - 1 : oldIndex);
+            // After removing the last entry, the selection moves to the new last entry; with no
+            // entry left there is nothing to show.
+            if (_importedFiles.Count > 0)
+                filterImportData(oldIndex >= _importedFiles.Count ? _importedFiles.Count - 1 : oldIndex);
         }
 
         /// <summary>
@@ -730,9 +732,9 @@ namespace SpectrumAnalyzerControl
             {
                 list[list.Count - 1] = new Point(end, list[list.Count - 2].Y); //floating point/rounding base conversion loss protection (full span)
 
-                if ((int)((ValueHoldMode)parameters[SAParam.ValueHold]) == (int)ValueHoldMode.None)
+                if (type == SCCImportTrace.MaxHold)
                     listMax[listMax.Count - 1] = new Point(end, listMax[listMax.Count - 2].Y);
-                else if (((ValueHoldMode)parameters[SAParam.ValueHold])==ValueHoldMode.MinMaxHold || overwrite)
+                else if (type == SCCImportTrace.MinMaxHold || overwrite)
                 {
 
                     listMax[listMax.Count - 1] = new Point(end, listMax[listMax.Count - 2].Y);
@@ -755,7 +757,7 @@ namespace SpectrumAnalyzerControl
             }
             else if (_importedFiles[_activeFile].TraceType == SCCImportTrace.MinHold)
             {
-                minHoldSpectrumPoints = listMax.ToArray();
+                minHoldSpectrumPoints = listMin.ToArray();
             }
 
             // Playback position restarts at the first sample of the new point set.

@@ -69,6 +69,7 @@ namespace SpectrumAnalyzerControl
                     }
                     catch
                     {
+                        try { _port.Close(); } catch { }
                         SAError = "DEVICE NOT FOUND";
                         _executingCmd = false;
                         return;
@@ -172,8 +173,10 @@ namespace SpectrumAnalyzerControl
                     // Adds a five-pixel black border on every side: 272 + 10 by 480 + 10.
                     Bitmap framed = new Bitmap(282, 490);
                     Graphics graphics = Graphics.FromImage(framed);
-                    graphics.FillRectangle(new SolidBrush(Color.Black), new Rectangle(0, 0, framed.Width, framed.Height));
+                    graphics.FillRectangle(Brushes.Black, new Rectangle(0, 0, framed.Width, framed.Height));
                     graphics.DrawImage(raw, new Point(5, 5));
+                    graphics.Dispose();
+                    raw.Dispose();
 
                     // Rotating after framing turns the border with the image, so a rotated capture
                     // comes out 490 by 282.
@@ -189,7 +192,8 @@ namespace SpectrumAnalyzerControl
                     // The name is relative, so the file lands in the process's current directory;
                     // the second-level timestamp keeps repeated captures apart.
                     string fileName = "SA_SCREENCAP_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss") + ".bmp";
-                    framed.Save(fileName);
+                    framed.Save(fileName, ImageFormat.Bmp);
+                    framed.Dispose();
                     try
                     {
                         // Opens the bitmap with whatever program the shell links to .bmp; failing

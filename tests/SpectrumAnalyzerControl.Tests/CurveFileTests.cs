@@ -39,10 +39,10 @@ namespace SpectrumAnalyzerControl.Tests
 
         // Layout (b): 0xAA 0x55, 128-byte little-endian header, kHz, level = -byte; RBW 1000, VBW 10.
         static byte[] Sub3V2(int start, int stop, int step, int marker, DateTime t, int[] data, int n = 0, int draw = 0, int rscMs = 0,
-            int pibF = 0, int pibBw = 0, int maskStart = 0, int[] mask = null)
+            int pibF = 0, int pibBw = 0, int maskStart = 0, int[] mask = null, int extra = 0)
         {
-            byte[] h = new byte[128];
-            h[0] = 0xAA; h[1] = 0x55;
+            byte[] h = new byte[128 + extra];
+            h[0] = 0xAA; h[1] = 0x55; h[2] = (byte)extra;
             Le(h, 4, start, 4); Le(h, 8, stop, 4);
             Le(h, 18, -120, 2); Le(h, 20, -20, 2); Le(h, 22, draw, 2); Le(h, 24, marker, 4);
             Le(h, 28, pibBw, 4); Le(h, 32, pibF, 4);
@@ -130,8 +130,8 @@ namespace SpectrumAnalyzerControl.Tests
                 Date(sep, 16, T0.AddSeconds(2));
                 rsc = Cat(V1(2400, 2402, 0, T0, t1.Select(v => -v).ToArray()), sep, Bytes(t2.Select(v => -v).ToArray()));
             }
-            else if (family == "Sub3")   // two traces and a third block past the trace count
-                rsc = Sub3V2(2400000, 2401000, 250, 0, T0, t1.Concat(t2).Concat(t2).ToArray(), n: 5, draw: 2, rscMs: 4000);
+            else if (family == "Sub3")   // an extra header, two traces and a third block past the trace count
+                rsc = Sub3V2(2400000, 2401000, 250, 0, T0, t1.Concat(t2).Concat(t2).ToArray(), n: 5, draw: 2, rscMs: 4000, extra: 4);
             else                         // two traces, then the max- and min-hold blocks
                 rsc = Sub3V2(5000000, 5001000, 250, 0, T0, t1.Concat(t2).Concat(t1).Concat(t2).ToArray(), n: 5, draw: 2, rscMs: 4000);
 
@@ -141,6 +141,8 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.Equal(t1.Select(v => -v), Ys(sa.ImportedFiles[0].Points));
             Assert.Equal(t2.Select(v => -v), Ys(sa.ImportedFiles[1].Points));
             Assert.Equal(new[] { T0, T0.AddSeconds(2) }, sa.ImportedFiles.Select(c => c.SccTime));
+            if (family == "V2")
+                Assert.Equal(new[] { t1.Select(v => -v), t2.Select(v => -v) }, new[] { Ys(sa.maxHoldSpectrumPoints), Ys(sa.minHoldSpectrumPoints) });
 
             // Same name and time: skipped. A single curve likewise; another time imports it again.
             sa.importFromFile("rec.rsc", rsc, T0, "rec.rsc", true);
@@ -149,6 +151,35 @@ namespace SpectrumAnalyzerControl.Tests
             Assert.Equal(3, sa.TotalImportCount);
             sa.importFromFile("a.scc", Sample("Sub3"), T0.AddHours(1), "a.scc", true);
             Assert.Equal(4, sa.TotalImportCount);
+        }
+
+        [Fact]
+        public void PlainCurveEndingOffTheGrid_IsShown_AndTheLastCanBeRemoved()
+        {
+            TelnoZa sa = Offline();
+            sa.importFromFile("a.scc", Sub3V2(2400000, 2401100, 250, 0, T0, new[] { 60, 61, 62, 63, 64 }), T0, "a.scc", true);
+            Assert.Equal(2401100f, sa.EndFrequency);
+            Assert.Equal(new Point(2401100, -63), sa.spectrumPoints.Last());
+
+            sa.removeActiveImport();
+            sa.changeActiveFile(1);
+            Assert.Empty(sa.ImportedFiles);
+        }
+
+        [Fact]
+        public void EbandExport_StartsAtTheFirstPointOnTheGrid_AndLeavesTheTraceAsShown()
+        {
+            TelnoZa sa = Offline();
+            sa.importFromFile("a.scc", Sample("V1"), T0, "a.scc", true);        // 500 kHz steps: the first and last are off the 2500 grid
+            Assert.Equal(new byte[] { unchecked((byte)-70) }, sa.exportToFileEband(float.NaN, float.NaN, float.NaN).Skip(64).ToArray());
+
+            sa = Offline();
+            sa.importFromFile("a.scc", Sample("Sub3"), T0, "a.scc", true);
+            sa.importFromFile("v.scc", Sub3V2(2400000, 2401000, 250, 0, T0, new[] { 70, 71, 72, 73, 74 }), T0, "v.scc", true);
+            sa.calculateOverlay(SCCCompilerType.Overlay);
+            int[] shown = Ys(sa.spectrumPoints);
+            sa.exportToFileEband(float.NaN, float.NaN, float.NaN);
+            Assert.Equal(shown, Ys(sa.spectrumPoints));
         }
 
         [Fact]
