@@ -195,7 +195,7 @@ namespace SpectrumAnalyzerControl
 
                     return;
                 }
-                else if (m.WParam.ToInt64() == 0xF010 || m.WParam.ToInt64() == 0xF120)
+                else if (m.Msg == 0x0112 && (m.WParam.ToInt64() == 0xF010 || m.WParam.ToInt64() == 0xF120))
                 {
                     this.MinimumSize = new Size(1024, (this.Height > 720 ? 899 : 720));
                     this.WindowState = FormWindowState.Normal;

@@ -71,17 +71,17 @@ namespace SpectrumAnalyzerControl
 
 
                     }
-                    // The 500 ms wait is cut into 50 ms sleeps so the thread ends within 50 ms
-                    // after KeyUp clears keyDown. The loop only stops when it sees keyDown is
-                    // false.
-                    for (int i = 0; i < updates; i += 50)
-                    {
-                        if (!keyDown)
-                            return;
-                        Thread.Sleep(50);
-                    }
                 }
                 catch { }
+                // The 500 ms wait is cut into 50 ms sleeps so the thread ends within 50 ms
+                // after KeyUp clears keyDown, also after a step that threw. The loop only stops
+                // when it sees keyDown is false.
+                for (int i = 0; i < updates; i += 50)
+                {
+                    if (!keyDown)
+                        return;
+                    Thread.Sleep(50);
+                }
             }
         }
 

@@ -148,27 +148,28 @@ namespace SpectrumAnalyzerControl {
             }
             csv.Append("\r\n");
 
-            string Title = SA.ImportedFiles[0].FileName.Substring(0, SA.ImportedFiles[0].FileName.IndexOf(' ')) + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
+            string groupName = SA.ImportedFiles[0].FileName.Split(' ')[0];
+            string Title = groupName + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
             string filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + @"\" + AppRes.AppName;
 
             foreach (SCC_IMPORT sccFileContents in SA.ImportedFiles) {
 
-                // Files are grouped by the part of the name before the first space, so every name
-                // must contain a space. Title holds the current group; when a file's prefix isn't
-                // found in it, the rows gathered so far are written under the old Title and a new
-                // CSV is started. This is a substring test, so a prefix that occurs inside the
-                // current Title joins that group.
-                if (!Title.Contains(sccFileContents.FileName.Substring(0, sccFileContents.FileName.IndexOf(' ')))) {
+                // Files are grouped by the part of the name before the first space (the whole
+                // name when it has none). groupName holds the current group; when a file's prefix
+                // differs from it, the rows gathered so far are written under the old Title and a
+                // new CSV is started.
+                if (sccFileContents.FileName.Split(' ')[0] != groupName) {
 
                     if (SA.Overlay != null) {
-                        Title = sccFileContents.FileName.Substring(0, sccFileContents.FileName.IndexOf(' ')) + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
+                        Title = groupName + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
                     }
                     if (AppSettings.LastFilePath != "") {
                         filePath = AppSettings.LastFilePath;
                     }
                     System.IO.File.WriteAllText(filePath + @"\" + Title, csv.ToString());
 
-                    Title = sccFileContents.FileName.Substring(0, sccFileContents.FileName.IndexOf(' ')) + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
+                    groupName = sccFileContents.FileName.Split(' ')[0];
+                    Title = groupName + "_" + AppRes.DevicePreffix + "_Overlay_Max_Hold_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
                     csv = new StringBuilder();
                     currentDateTime = DateTime.Now;
 

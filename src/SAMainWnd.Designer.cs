@@ -294,6 +294,7 @@ namespace SpectrumAnalyzerControl
                 {
                     SettingsWindow setWin = new SettingsWindow(_spectrumPanel, SA.Version);
                     setWin.ShowDialog();
+                    setWin.Dispose();
 
                     if (setWin.saved && !SA.ImportedMode)
                     {
@@ -355,8 +356,9 @@ namespace SpectrumAnalyzerControl
                                 SA.AutoDetect = SimpleSettings.AppSettings.AutoDetect;
                                 SA.open();
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                MessageBox.Show("Failed to reconnect " + AppRes.DeviceName + "! Error = " + ex.Message, "Connection Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                             setDefaultGuiState();
                             _spectrumPanel.resetMarkers(_markerCount);
@@ -399,8 +401,10 @@ namespace SpectrumAnalyzerControl
                                         }
                                         File.Copy(inDialog.FileName, SA.Drive + "FIRMWARE\\" + new FileInfo(inDialog.FileName).Name, true);
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
+                                        MessageBox.Show("Failed to copy firmware file! Error = " + ex.Message, AppRes.DeviceName + " Firmware Upgrade", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        return;
                                     }
                                 }
                             }
@@ -587,7 +591,7 @@ namespace SpectrumAnalyzerControl
                                 {
                                     SA.ResolutionBandwidth = 1000;
                                 }
-                                if (SA.Span >= 30000) SA.ResolutionBandwidth = 300;
+                                else if (SA.Span >= 30000) SA.ResolutionBandwidth = 300;
                                 else if (SA.Span >= 10000) SA.ResolutionBandwidth = 100;
                                 else if (SA.Span >= 3000) SA.ResolutionBandwidth = 30;
                                 else SA.ResolutionBandwidth = 10;
@@ -611,7 +615,7 @@ namespace SpectrumAnalyzerControl
                     ((SA_Button)((SA_Button)sender).Parent.Controls[i]).setSelected(false);
                 }
             }
-            if (SA.Span < SA.ResolutionBandwidth * ((SA.ResolutionBandwidth == 1000) ? 50 : 100))
+            if (SA.Span < SA.MinimumSpan)
             {
                 SA.TemporaryMessage = new object[] { "Span changed", 2000 };
                 SA.Span = SA.MinimumSpan;

@@ -330,9 +330,8 @@ namespace SpectrumAnalyzerControl
 				// the managed array into a CoTaskMem block.
 				PrivateFontCollection.AddMemoryFont(data, (int)stream.Length);
 				stream.Close();
-				// The block is freed right after AddMemoryFont, and a failure before this line
-				// leaves it allocated.
-				Marshal.FreeCoTaskMem(data);
+				// The block is not freed: the collection reads the font from it for as long as it
+				// lives, which is the program's lifetime.
 			}
 			catch (Exception)
 			{

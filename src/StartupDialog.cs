@@ -348,8 +348,8 @@ namespace SpectrumAnalyzerControl
 				if (_detectThread != null && _detectThread.IsAlive)
 				{
 					_detectThread.Abort();
-					releasePorts(true);
 				}
+				releasePorts(true);
 				// With no device selected, the main window opens with no device and no files.
 				Form main = new SAMainWnd("", "");
 				main.Show();

@@ -79,7 +79,7 @@ namespace SimpleSettings
                             // is kept. For example "Port = COM3" gives name "Port" and value
                             // "COM3".
                             string name = item.Split('=')[0].Trim();
-                            string val = item.Substring(name.Length, item.Length - name.Length).TrimStart().TrimStart('=').TrimStart();
+                            string val = item.TrimStart().Substring(name.Length).TrimStart().TrimStart('=').TrimStart();
 
                             // A duplicate name makes Add throw; the catch skips it, so the first
                             // occurrence wins.

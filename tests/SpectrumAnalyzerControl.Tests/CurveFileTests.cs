@@ -316,6 +316,7 @@ namespace SpectrumAnalyzerControl.Tests
         {
             string a = Write("a.scc", Sample("Sub3")), b = Write("b.scc", V2WithMask(-25, 5010000));
             string r = Write("r.rsc", Sub3V2(2400000, 2401000, 250, 0, T0, Enumerable.Repeat(64, 10).ToArray(), n: 5, draw: 2, rscMs: 2000));
+            string xr = Write("xr.rsc", File.ReadAllBytes(r));
             string csvDir = Path.Combine(_dir, "csv"), last = AppSettings.LastFilePath;
             Directory.CreateDirectory(csvDir);
             AppSettings.LastFilePath = csvDir;
@@ -328,17 +329,34 @@ namespace SpectrumAnalyzerControl.Tests
                     Close(w);
 
                     Close(new SAMainWnd("\"" + a + "\"\"" + b + "\"", ".scc"));
-                    Close(new SAMainWnd("\"" + r + "\"", ".rsc"));
+                    // r.rsc is a part of xr.rsc's name, yet a group of its own.
+                    Close(new SAMainWnd("\"" + xr + "\"\"" + r + "\"", ".rsc"));
                 });
                 string[] csv = Directory.GetFiles(csvDir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
-                Assert.Equal(3, csv.Length);
+                Assert.Equal(4, csv.Length);
                 Assert.StartsWith("a.scc_", csv[0]);
                 Assert.StartsWith("b.scc_", csv[1]);
                 Assert.StartsWith("r.rsc_", csv[2]);
+                Assert.StartsWith("xr.rsc_", csv[3]);
                 string[] rows = File.ReadAllLines(Path.Combine(csvDir, csv[0]));
                 Assert.Equal("file name,time,trace,2400.000,2400.250,2400.500,2400.750,2401.000", rows[1]);
                 Assert.Equal("\"a.scc\",\"" + T0 + "\",\"normal\",-60,-67,-74,-81,-88", rows[2]);
                 Assert.Equal(4, File.ReadAllLines(Path.Combine(csvDir, csv[2])).Length);   // both traces
+
+                // With an overlay each group, a recording's traces or a curve, keeps its own file.
+                Array.ForEach(Directory.GetFiles(csvDir), File.Delete);
+                OnUi(() =>
+                {
+                    SAMainWnd w = new SAMainWnd("\"" + r + "\"\"" + a + "\"", "");
+                    w.SA.calculateOverlay(SCCCompilerType.Overlay);
+                    Call(w, "rsc_csv");
+                    Close(w);
+                });
+                csv = Directory.GetFiles(csvDir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+                Assert.Equal(2, csv.Length);
+                Assert.StartsWith("a.scc_", csv[0]);
+                Assert.Equal("\"a.scc\"", File.ReadAllLines(Path.Combine(csvDir, csv[0]))[2].Split(',')[0]);
+                Assert.Equal(4, File.ReadAllLines(Path.Combine(csvDir, csv[1])).Length);
             }
             finally { AppSettings.LastFilePath = last; }
         }
