@@ -531,12 +531,14 @@ namespace SpectrumAnalyzerControl
             lgb.Blend = blend;
 
             grfx.FillPolygon(lgb, connectorPoints);
+            lgb.Dispose();
 
             // The symbol gets a lighter outline only while this marker is being edited.
             if ((int)(_propertyInEdit) == (1 + markerId))
             {
-                grfx.DrawPath(new Pen(lightenColor(baseColor, 0.4), _markerOutlineWidth), ellipse);
+                using (Pen pen = new Pen(lightenColor(baseColor, 0.4), _markerOutlineWidth)) grfx.DrawPath(pen, ellipse);
             }
+            ellipse.Dispose();
 
             int offset = 0;
             // Ids other than "C" are nudged 1 px right to look centered. drawMarkerInfo applies
