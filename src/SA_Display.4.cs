@@ -187,7 +187,7 @@ namespace SpectrumAnalyzerControl
                     // outline.
                     r.Inflate(tOffset, tOffset);
 
-                    grfx.DrawPath(new Pen(_propertyInEditColors[_propertyInEditState], 2), getRoundedRectangle(r, roundRadius));
+                    using (GraphicsPath p = getRoundedRectangle(r, roundRadius)) using (Pen pen = new Pen(_propertyInEditColors[_propertyInEditState], 2)) grfx.DrawPath(pen, p);
                 }
             }
 
@@ -211,7 +211,7 @@ namespace SpectrumAnalyzerControl
                 // drawn.
                 if (xCoord > SA.StartFrequency && xCoord < SA.EndFrequency)
                 {
-                    grfx.DrawLine(new Pen(_propertyInEditColors[_propertyInEditState], 1),
+                    using (Pen pen = new Pen(_propertyInEditColors[_propertyInEditState], 1)) grfx.DrawLine(pen,
                         specPointToScreen(new Point(xCoord, (int)SA.MinimumPower), _specRect),
                         specPointToScreen(new Point(xCoord, (int)SA.MaximumPower), _specRect));
                 }
