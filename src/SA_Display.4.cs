@@ -382,7 +382,7 @@ namespace SpectrumAnalyzerControl
                     // The first hold box sits 360 px into the row. With min/max hold, the max box
                     // follows 60 px further, matching the 60 px per box reserved above.
                     Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
-                    grfx.FillPath(_minSpectrumPen.Brush, getRoundedRectangle(rectmin, 8));
+                    using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
                     grfx.DrawString(minfreq, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
@@ -401,7 +401,7 @@ namespace SpectrumAnalyzerControl
                                                 Math.Round(markerPower2, 2).ToString(CultureInfo.InvariantCulture));
 
                     Rectangle rectmax = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
-                    grfx.FillPath(_maxSpectrumPen.Brush, getRoundedRectangle(rectmax, 8));
+                    using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
                     grfx.DrawString(maxfreq, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
@@ -427,13 +427,13 @@ namespace SpectrumAnalyzerControl
                                                 Math.Round(markerPower2, 2).ToString(CultureInfo.InvariantCulture));
 
                     Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
-                    grfx.FillPath(_minSpectrumPen.Brush, getRoundedRectangle(rectmin, 8));
+                    using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
                     grfx.DrawString(minfreq, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
 
                     Rectangle rectmax = new Rectangle(drawPoint.X + 420, drawPoint.Y + 3, 45, s_height - 8);
-                    grfx.FillPath(_maxSpectrumPen.Brush, getRoundedRectangle(rectmax, 8));
+                    using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
                     grfx.DrawString(maxfreq, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 420, drawPoint.Y,
                                         45, s_height), _drawCenter);
@@ -450,7 +450,7 @@ namespace SpectrumAnalyzerControl
                     Rectangle r = new Rectangle(drawPoint.X, drawPoint.Y, 360 + drawWidth, s_height);
                     r.Inflate(tOffset, tOffset);
 
-                    grfx.DrawPath(new Pen(_propertyInEditColors[_propertyInEditState], 2), getRoundedRectangle(r, roundRadius));
+                    using (GraphicsPath p = getRoundedRectangle(r, roundRadius)) using (Pen pen = new Pen(_propertyInEditColors[_propertyInEditState], 2)) grfx.DrawPath(pen, p);
                 }
             }
 
