@@ -642,10 +642,10 @@ namespace SpectrumAnalyzerControl
                 Rectangle r = new Rectangle(valueRect.X, (int)onLoc.Y, valueRect.Width, valueRect.Height + neededForName.Height);
                 r.Inflate(outline, outline);
 
-                grfx.FillPath(_propertyInEditColors[_propertyInEditState], getRoundedRectangle(r, radius));
+                using (GraphicsPath p = getRoundedRectangle(r, radius)) grfx.FillPath(_propertyInEditColors[_propertyInEditState], p);
                 // Shrinks by -3 + 1 = -2 per side, so the ring is about 2 px thick.
                 r.Inflate(-1 * outline + 1, (-1 * outline) + 1);
-                grfx.FillPath(_BGFillBrush, getRoundedRectangle(r, radius));
+                using (GraphicsPath p = getRoundedRectangle(r, radius)) grfx.FillPath(_BGFillBrush, p);
             }
 
             GraphicsPath leftPath, rightPath;
@@ -661,6 +661,7 @@ namespace SpectrumAnalyzerControl
             leftPath.AddArc(valueRect.X, valueRect.Y + valueRect.Height - radius, radius, radius, 90, 90);
             leftPath.CloseAllFigures();
             grfx.FillPath(valueBg, leftPath);
+            leftPath.Dispose();
 
             rightPath = new GraphicsPath();
             rightPath.AddLine(valueRect.X + nameWidth, valueRect.Y, valueRect.X + valueRect.Width - radius, valueRect.Y);
@@ -670,6 +671,7 @@ namespace SpectrumAnalyzerControl
             rightPath.AddLine(valueRect.X + valueRect.Width - radius, valueRect.Y + valueRect.Height, valueRect.X + nameWidth, valueRect.Y + valueRect.Height);
             rightPath.CloseAllFigures();
             grfx.FillPath(_labelColorBG, rightPath);
+            rightPath.Dispose();
 
             // Text is drawn after both fills so the fills do not cover it.
             grfx.DrawString(name, _saPropertyNameFont, _labelColorUnitDark, namePt);
