@@ -202,18 +202,20 @@ namespace SpectrumAnalyzerControl
 
                 gLgb.InterpolationColors = cb;
                 grfx.FillPath(gLgb, roundedRect);
+                gLgb.Dispose();
+                roundedRect.Dispose();
 
-                grfx.DrawString("1", _legendFont, new SolidBrush(Color.White), new Point(legendRect.X + 14, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
+                using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString("1", _legendFont, brush, new Point(legendRect.X + 14, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 string str = SA.Overlay.CurveCount.ToString();
                 // The right end shows at least 2 even with fewer curves.
                 if (SA.Overlay.CurveCount < 2)
                     str = "2";
 
                 Size len = getStringWidth(str, _legendFont);
-                grfx.DrawString(str, _legendFont, new SolidBrush(Color.White), new Point(legendRect.X + (legendRect.Width + 1) - len.Width / 2, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
+                using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString(str, _legendFont, brush, new Point(legendRect.X + (legendRect.Width + 1) - len.Width / 2, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 // The middle label appears only above four curves, as count/2 rounded up, e.g. 7
                 // gives 4.
-                grfx.DrawString((SA.Overlay.CurveCount > 4 ? ((int)Math.Ceiling((double)(SA.Overlay.CurveCount / 2.0f))).ToString() : ""), _legendFont, new SolidBrush(Color.White), new Point(legendRect.X + (int)(legendRect.Width * 0.500f) + 1, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
+                using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString((SA.Overlay.CurveCount > 4 ? ((int)Math.Ceiling((double)(SA.Overlay.CurveCount / 2.0f))).ToString() : ""), _legendFont, brush, new Point(legendRect.X + (int)(legendRect.Width * 0.500f) + 1, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 grfx.SmoothingMode = SmoothingMode.None;
             }
 		}
