@@ -121,7 +121,7 @@ namespace SpectrumAnalyzerControl
                         {
                             // In file style a wider half-transparent stroke is drawn over the
                             // overlay trace so it stands out.
-                            grfx.DrawPath(new Pen(Color.FromArgb(128, _spectrumPenOverlay.Color), 3), spectrum);
+                            using (Pen pen = new Pen(Color.FromArgb(128, _spectrumPenOverlay.Color), 3)) grfx.DrawPath(pen, spectrum);
                         }
                     }
                     else
