@@ -444,6 +444,8 @@ namespace SpectrumAnalyzerControl
                     g.DrawPath(_minSpectrumPen, pathMin);
 
                 g.Dispose();
+                pathMin.Dispose();
+                pathMax.Dispose();
             }
             catch (Exception e)
             {
