@@ -994,6 +994,7 @@ namespace SpectrumAnalyzerControl
                         // abortOverlayDrawProcess would wait forever.
                         if (_stopOverlayCalc && allowAbort)
                         {
+                            overlayGraphics.Dispose();
                             _activeOverlayThreads--;
                             return;
                         }
@@ -1003,6 +1004,7 @@ namespace SpectrumAnalyzerControl
                         {
                             _overlay = null;
                             _exportOverlay = null;
+                            overlayGraphics.Dispose();
                             if (allowAbort)
                             {
                                 _activeOverlayThreads--;
@@ -1072,6 +1074,7 @@ namespace SpectrumAnalyzerControl
                             // Each run is drawn as a vertical line from the minimum power up to
                             // its level, so later (higher-colour) lines overdraw earlier ones.
                             overlayGraphics.DrawLine(overlayPen, specPointToScreen(new Point((int)cPoint.Freq, minLevel), specRect), specPointToScreen(new Point((int)cPoint.Freq, overlayLevel), specRect));
+                            overlayPen.Dispose();
                             if (j < cPoint.Points.Length)
                             {
                                 overlayLevel = cPoint.Points[pointLength - j - 1].Y + SA.RefOffset;
@@ -1144,8 +1147,10 @@ namespace SpectrumAnalyzerControl
                         }
                     }
                     log("Overdraw : Right = " + d + " Left = " + d2);
+                    b.Dispose();
                 }
             }
+            overlayGraphics.Dispose();
 
             if (allowAbort)
             {
