@@ -156,7 +156,7 @@ namespace SpectrumAnalyzerControl
                     X += (_specRect.X + _specRect.Width - X - 70 - _freqInfoRectWidth) / 2; 
                     Rectangle GPSrect = new Rectangle(X, _specRect.Y - 42, 65, 29);
 
-                    grfx.FillPath(_labelColorBGLight, getRoundedRectangle(GPSrect, 8));
+                    using (GraphicsPath p = getRoundedRectangle(GPSrect, 8)) grfx.FillPath(_labelColorBGLight, p);
                     grfx.DrawString("GPS", _saPropertyValueFont, _labelColorUnit, GPSrect, _drawCenter);
 
                     grfx.SmoothingMode = SmoothingMode.None;
@@ -173,7 +173,7 @@ namespace SpectrumAnalyzerControl
                     X += (_specRect.X + _specRect.Width - X - 70 - _freqInfoRectWidth) / 2; 
                     Rectangle MONrect = new Rectangle(X, _specRect.Y - 42, 75, 29);
 
-                    grfx.FillPath(_labelColorBGLight, getRoundedRectangle(MONrect, 8));
+                    using (GraphicsPath p = getRoundedRectangle(MONrect, 8)) grfx.FillPath(_labelColorBGLight, p);
                     grfx.DrawString("MON", _saPropertyValueFont, _labelColorUnit, MONrect, _drawCenter);
 
                     grfx.SmoothingMode = SmoothingMode.None;
