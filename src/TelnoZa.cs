@@ -23,11 +23,11 @@ namespace SpectrumAnalyzerControl
     {
       string str;
       if (this.Family == SpectrumFamily.Sub3.ToString())
-        str = Math.Round((double) (valueKhz / 1000000f), 5).ToString("0.00000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
+        str = Math.Round(valueKhz / 1000000f, 5).ToString("0.00000", CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
       else if (this.Family == SpectrumFamily.V2.ToString())
-        str = !(this.CurrentDevice == SC_Device.SC_2_8_V2 || this.CurrentDevice == SC_Device.SC_24_40_V2 || this.CurrentDevice == SC_Device.SC_24_43_V2) ? Math.Round(Math.Floor((double) (valueKhz / 100f)) / 10000.0, 4).ToString("0.0000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "") : Math.Round(Math.Floor((double) (valueKhz / 10f)) / 100000.0, 5).ToString("0.00000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz " : "");
+        str = !(this.CurrentDevice == SC_Device.SC_2_8_V2 || this.CurrentDevice == SC_Device.SC_24_40_V2 || this.CurrentDevice == SC_Device.SC_24_43_V2) ? Math.Round(Math.Floor(valueKhz / 100f) / 10000.0, 4).ToString("0.0000", CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "") : Math.Round(Math.Floor(valueKhz / 10f) / 100000.0, 5).ToString("0.00000", CultureInfo.InvariantCulture) + (showUnit ? " GHz " : "");
       else
-        str = Math.Round((double) (valueKhz / 1000000f), 3).ToString("0.000", (IFormatProvider) CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
+        str = Math.Round(valueKhz / 1000000f, 3).ToString("0.000", CultureInfo.InvariantCulture) + (showUnit ? " GHz" : "");
       return str;
     }
 
@@ -51,12 +51,12 @@ namespace SpectrumAnalyzerControl
       float measTime = time;
       // Per-point measure time is limited to 0.025 s. Values below 0.00025 are raised to 0.0005,
       // not to 0.00025. SweepTime is stored from the requested time, not the clamped one.
-      if ((double) measTime > 0.025)
+      if (measTime > 0.025)
         measTime = 0.025f;
-      else if ((double) measTime < 0.00025)
+      else if (measTime < 0.00025)
         measTime = 0.0005f;
-      this.parameters[SAParam.MeasTime] = (object) measTime;
-      this.parameters[SAParam.SweepTime] = (object) (time * (float) this.parameters[SAParam.PointsCount]);
+      this.parameters[SAParam.MeasTime] = measTime;
+      this.parameters[SAParam.SweepTime] = time * (float) this.parameters[SAParam.PointsCount];
       return true;
     }
 
@@ -75,15 +75,15 @@ namespace SpectrumAnalyzerControl
       {
         try
         {
-          this.parameters[SAParam.Version] = (object) null;
-          this.parameters[SAParam.SerialNumber] = (object) null;
-          this.parameters[SAParam.ProductCode] = (object) null;
+          this.parameters[SAParam.Version] = null;
+          this.parameters[SAParam.SerialNumber] = null;
+          this.parameters[SAParam.ProductCode] = null;
           List<string> list = new List<string>();
           if (!this.UseServer)
           {
             try
             {
-              list = new List<string>((IEnumerable<string>) SerialPort.GetPortNames());
+              list = new List<string>(SerialPort.GetPortNames());
               if (list != null)
               {
                 string str = "Ports detected: ";
@@ -122,7 +122,7 @@ namespace SpectrumAnalyzerControl
           }
           catch (Exception ex)
           {
-            Console.WriteLine((object) ex);
+            Console.WriteLine(ex);
             detected = false;
           }
           if (detected)
@@ -130,7 +130,7 @@ namespace SpectrumAnalyzerControl
             this.log("Device Detected!");
             this.getDriveName();
             this.startNewSweepWithoutReset = true;
-            this._importedFiles = (List<SCC_IMPORT>) null;
+            this._importedFiles = null;
             this._importedMode = false;
             this._activeFile = -1;
             this._importedTime = DateTime.Now;
@@ -177,7 +177,7 @@ namespace SpectrumAnalyzerControl
       string lastBuffer = "";
       int startPromptTimeout = this.UseServer ? 5000 : 5000;
       int restartTimeout = this.UseServer ? 2000 : 5000;
-      SA_Display saDisplay = (SA_Display) null;
+      SA_Display saDisplay = null;
       while (true)
       {
         if (this.SweepMode != SpectrumAnalyzerControl.SweepMode.Stop)
@@ -215,17 +215,17 @@ namespace SpectrumAnalyzerControl
                   {
                     // A PiB fail is counted only when a target, a delta and power measurement are
                     // all set, and the absolute error exceeds the delta.
-                    float pibError = Math.Abs(this.monitor.SAPanel.PiBValue - (float) this.monitor.PibTarget.Value);
+                    float pibError = Math.Abs(this.monitor.SAPanel.PiBValue - this.monitor.PibTarget.Value);
                     int? pibDelta = this.monitor.PibDelta;
-                    if (pibDelta.HasValue && pibError > (float) pibDelta.Value)
+                    if (pibDelta.HasValue && pibError > pibDelta.Value)
                     {
-                      this.monitor.Statistics["PiB Fails"] = (object) (Convert.ToInt32(this.monitor.Statistics["PiB Fails"]) + 1);
+                      this.monitor.Statistics["PiB Fails"] = Convert.ToInt32(this.monitor.Statistics["PiB Fails"]) + 1;
                       pibFailed = true;
                     }
                   }
                   if (this._refLine != null && this._refLine.Visible && !this._refLine.isPassing(this.spectrumPoints, (int) this.FrequencyStep))
                   {
-                    this.monitor.Statistics["Mask Fails"] = (object) (Convert.ToInt32(this.monitor.Statistics["Mask Fails"]) + 1);
+                    this.monitor.Statistics["Mask Fails"] = Convert.ToInt32(this.monitor.Statistics["Mask Fails"]) + 1;
                     maskFailed = true;
                   }
                   // Results are saved only when averaging is off or the averaging stack is full,
@@ -241,7 +241,7 @@ namespace SpectrumAnalyzerControl
                       string imagePath = this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + suffix + ".jpg";
                       // SaveInterval throttles saving. Failing sweeps that fall inside the
                       // interval are counted but leave no file and no result.
-                      if ((DateTime.Now - this.monitor.LastSave).TotalSeconds >= (double) this.monitor.SaveInterval)
+                      if ((DateTime.Now - this.monitor.LastSave).TotalSeconds >= this.monitor.SaveInterval)
                       {
                         try
                         {
@@ -249,12 +249,12 @@ namespace SpectrumAnalyzerControl
                           if (!Directory.Exists(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT)))
                           {
                             Directory.CreateDirectory(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT));
-                            this.monitor.Statistics["Files Saved Today"] = (object) 0;
+                            this.monitor.Statistics["Files Saved Today"] = 0;
                           }
                           this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + suffix + ".scc", saDisplay.Markers[0].Type != Marker.None ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
                           this.monitor.LastSave = DateTime.Now;
-                          this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
-                          this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);
+                          this.monitor.Statistics["Files Saved"] = Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1;
+                          this.monitor.Statistics["Files Saved Today"] = Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1;
                           if (this.monitor.SaveImages)
                             using (FileStream jpg = File.Create(imagePath)) this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
                         }
@@ -295,12 +295,12 @@ namespace SpectrumAnalyzerControl
                         if (!Directory.Exists(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT)))
                         {
                           Directory.CreateDirectory(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT));
-                          this.monitor.Statistics["Files Saved Today"] = (object) 0;
+                          this.monitor.Statistics["Files Saved Today"] = 0;
                         }
                         this.writeSccFile(this.monitor.ResultsDir + "\\" + dateTime.ToString(SpectrumMonitor.DIR_FORMAT) + "\\" + dateTime.ToString(SpectrumMonitor.SCC_FORMAT) + "_OK.scc", saDisplay.Markers[0].Type != Marker.None ? this.monitor.SAPanel.Markers[0].LocationOnSpectrum.X : float.NaN, saDisplay.PM ? saDisplay.PMFreq : float.NaN, saDisplay.PM ? saDisplay.PMBw : float.NaN);
                         this.monitor.LastSave = DateTime.Now;
-                        this.monitor.Statistics["Files Saved"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1);
-                        this.monitor.Statistics["Files Saved Today"] = (object) (Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1);
+                        this.monitor.Statistics["Files Saved"] = Convert.ToInt32(this.monitor.Statistics["Files Saved"]) + 1;
+                        this.monitor.Statistics["Files Saved Today"] = Convert.ToInt32(this.monitor.Statistics["Files Saved Today"]) + 1;
                         if (this.monitor.SaveImages)
                           using (FileStream jpg = File.Create(imagePath)) this.monitor.SAPanel.getSpectrumImageForFile(dateTime.ToString(TelnoZa.FORMAT_DATE_TIME), double.NaN, double.NaN, double.NaN).Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
                       }
@@ -312,9 +312,9 @@ namespace SpectrumAnalyzerControl
                       this.monitor.LastSweepFailed = false;
                     }
                   }
-                  this.monitor.Statistics["Sweeps"] = (object) (Convert.ToInt32(this.monitor.Statistics["Sweeps"]) + 1);
+                  this.monitor.Statistics["Sweeps"] = Convert.ToInt32(this.monitor.Statistics["Sweeps"]) + 1;
                   this.monitor.pushSummary();
-                  Console.WriteLine("MonProc = " + (object) (DateTime.Now - now).TotalMilliseconds);
+                  Console.WriteLine("MonProc = " + (DateTime.Now - now).TotalMilliseconds);
                   // The LCD command is sent only when the requested state changes. The argument is
                   // 1 to turn the display off.
                   if (this._lcdOn != this.monitor.LCDOn)
@@ -358,14 +358,14 @@ namespace SpectrumAnalyzerControl
                 string str = this._port.ReadExisting();
                 buffer = buffer + str;
                 if (buffer.Contains("#"))
-                  this.log("# received on " + (object) DateTime.Now);
+                  this.log("# received on " + DateTime.Now);
               }
               if (buffer.Length > 0)
                 this.successfullRead = DateTime.Now;
               // Once the start prompt is seen, data must keep arriving within startPromptTimeout.
               // Over serial this throws, which sends control to the handler that closes the port
               // and searches for the device again.
-              if (this._startPrompt && (DateTime.Now - this.successfullRead).TotalMilliseconds > (double) startPromptTimeout)
+              if (this._startPrompt && (DateTime.Now - this.successfullRead).TotalMilliseconds > startPromptTimeout)
               {
                 if (!this.UseServer)
                   throw new Exception("No response from device");
@@ -379,7 +379,7 @@ namespace SpectrumAnalyzerControl
                 }
                 this.startNewSweepWithoutReset = true;
               }
-              else if ((DateTime.Now - this.successfullRead).TotalMilliseconds > (double) TelnoZa.NO_RESPONSE_TIMEOUT)
+              else if ((DateTime.Now - this.successfullRead).TotalMilliseconds > TelnoZa.NO_RESPONSE_TIMEOUT)
               {
                 if (this.UseServer)
                 {
@@ -423,7 +423,7 @@ namespace SpectrumAnalyzerControl
               else if (this._startPrompt && buffer.Contains("->"))
               {
                 buffer = buffer.Trim().Replace("->", "");
-                this.parameters[SAParam.SweepDone] = (object) true;
+                this.parameters[SAParam.SweepDone] = true;
                 this._actualSweepTime = (DateTime.Now - TelnoZa._sweepStart).TotalSeconds;
                 this.log("Sweep done in (Prompt received): " + this._actualSweepTime.ToString() + " sec");
                 if (this.Family == SpectrumFamily.V2.ToString() && (SweepMode) this.parameters[SAParam.SweepMode] == SpectrumAnalyzerControl.SweepMode.Stop)
@@ -446,7 +446,7 @@ namespace SpectrumAnalyzerControl
                 }
                 // If no point has arrived within restartTimeout of the sweep start, the sweep is
                 // restarted. On the serial port, pending bytes are discarded first.
-                if (this._position == 0 && (DateTime.Now - TelnoZa._sweepStart).TotalMilliseconds > (double) restartTimeout)
+                if (this._position == 0 && (DateTime.Now - TelnoZa._sweepStart).TotalMilliseconds > restartTimeout)
                 {
                   this.log("Restarting sweep");
                   buffer = "";
@@ -467,7 +467,7 @@ namespace SpectrumAnalyzerControl
             catch (Exception ex)
             {
               this.log("Read thread exception : " + ex.Message.ToString());
-              this._temporaryMessage = new object[2] { (object) ex.Message.ToString(), (object) 2000 };
+              this._temporaryMessage = new object[2] { ex.Message.ToString(), 2000 };
               if (!this.UseServer)
               {
                 this.closePort(true);
@@ -498,7 +498,7 @@ namespace SpectrumAnalyzerControl
                   {
                     int startIndex = buffer.IndexOf('#');
                     Console.WriteLine(" # found before NL");
-                    Console.WriteLine(" # in position " + (object) buffer.IndexOf('#'));
+                    Console.WriteLine(" # in position " + buffer.IndexOf('#'));
                     buffer = buffer.Substring(startIndex, buffer.Length - startIndex);
                     index = buffer.IndexOf('\n');
                   }
@@ -546,10 +546,10 @@ namespace SpectrumAnalyzerControl
                 // Each data line is two hex digits, optionally followed by '^'. By default the
                 // byte is read as signed, so "F6" gives -10. For Sub3 and V2 the byte is read as
                 // unsigned and negated, so "5A" gives -90.
-                int level = (int) (sbyte) Convert.ToByte(value.TrimEnd('^'), 16);
+                int level = (sbyte) Convert.ToByte(value.TrimEnd('^'), 16);
                 if (this.parameters[SAParam.Family].ToString() == SpectrumFamily.Sub3.ToString() || this.parameters[SAParam.Family].ToString() == SpectrumFamily.V2.ToString())
                 {
-                  level = (int) Convert.ToByte(value.TrimEnd('^'), 16);
+                  level = Convert.ToByte(value.TrimEnd('^'), 16);
                   level *= -1;
                 }
                 // A trailing '^' on a three-character value marks overload for this point. Any
@@ -570,13 +570,13 @@ namespace SpectrumAnalyzerControl
                   level += (int) this.parameters[SAParam.Attenuation];
                 if ((int) this.parameters[SAParam.Gain] != 0)
                   level -= (int) this.parameters[SAParam.Gain];
-                if ((float) level < (float) this.parameters[SAParam.PowerMin])
+                if (level < (float) this.parameters[SAParam.PowerMin])
                   level = (int) (float) this.parameters[SAParam.PowerMin];
-                else if ((float) level > (float) this.parameters[SAParam.PowerMax])
+                else if (level > (float) this.parameters[SAParam.PowerMax])
                   level = (int) (float) this.parameters[SAParam.PowerMax];
                 // X is the frequency of this point: StartFrequency + FrequencyStep * position. Y
                 // is the corrected level. Both are truncated to int by the Point type.
-                Point point = new Point((int) ((float) this.parameters[SAParam.FrequencyStep] * (float) this._position + (float) this.parameters[SAParam.StartFrequency]), level);
+                Point point = new Point((int) ((float) this.parameters[SAParam.FrequencyStep] * this._position + (float) this.parameters[SAParam.StartFrequency]), level);
                 this.unmodifiedSpectrumPoints[this._position] = point;
                 this.spectrumPoints[this._position] = point;
                 if ((ValueHoldMode) this.parameters[SAParam.ValueHold] == ValueHoldMode.MaxHold || (ValueHoldMode) this.parameters[SAParam.ValueHold] == ValueHoldMode.MinMaxHold)
@@ -597,7 +597,7 @@ namespace SpectrumAnalyzerControl
               catch (Exception ex)
               {
                 if (lastBuffer != null)
-                  this.log("Error at position : " + (object) this._position + " Received : [" + lastBuffer.Replace("\n", "{NL}") + "] ERROR : " + ex.Message.ToString());
+                  this.log("Error at position : " + this._position + " Received : [" + lastBuffer.Replace("\n", "{NL}") + "] ERROR : " + ex.Message.ToString());
                 // A parse error before the first point, more than 200 ms after the sweep started,
                 // means the stream is out of step. The sweep is restarted instead of skipping the
                 // bad value.
@@ -612,23 +612,23 @@ namespace SpectrumAnalyzerControl
               }
               // Reaching PointsCount ends the sweep even if no "->" prompt has arrived. The
               // SweepDone check stops the timing from being logged twice.
-              if ((float) this._position == (float) this.parameters[SAParam.PointsCount] && !(bool) this.parameters[SAParam.SweepDone])
+              if (this._position == (float) this.parameters[SAParam.PointsCount] && !(bool) this.parameters[SAParam.SweepDone])
               {
-                this.parameters[SAParam.SweepDone] = (object) true;
+                this.parameters[SAParam.SweepDone] = true;
                 this._actualSweepTime = (DateTime.Now - TelnoZa._sweepStart).TotalSeconds;
                 try
                 {
                   if (this.UseServer)
                     this.log("Sweep done in (Points count reached): " + this._actualSweepTime.ToString() + " sec.");
                   else
-                    this.log("Sweep done in (Points count reached): " + this._actualSweepTime.ToString() + " sec. Port bytes: " + (object) this.Port.BytesToRead + " Readbuffer: " + (object) buffer.Length);
+                    this.log("Sweep done in (Points count reached): " + this._actualSweepTime.ToString() + " sec. Port bytes: " + this.Port.BytesToRead + " Readbuffer: " + buffer.Length);
                 }
                 catch (Exception)
                 {
                 }
                 break;
               }
-              if ((float) this._position == (float) this.parameters[SAParam.PointsCount] && (bool) this.parameters[SAParam.SweepDone])
+              if (this._position == (float) this.parameters[SAParam.PointsCount] && (bool) this.parameters[SAParam.SweepDone])
                 break;
             }
             // A finished sweep goes straight to the monitoring above, before the sweep manager
@@ -665,7 +665,7 @@ namespace SpectrumAnalyzerControl
         if (this.UseServer)
           this.server.answerString = "";
         string str = "";
-        this.sendCmd("offset " + (object) offset + this.NL);
+        this.sendCmd("offset " + offset + this.NL);
         if (this.UseServer)
         {
           if (this.server.readUntil(this.server.Prompt, 5000, 100))
