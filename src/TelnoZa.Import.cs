@@ -60,7 +60,7 @@ namespace SpectrumAnalyzerControl
             {
                 
                 RefOffset = 0;
-                int sweep = 0, frequency_step = 0, drawNumber = 0, maxDrawNumber = 0;
+                int step = 0, pointCount = 0, drawNumber = 0, maxDrawNumber = 0;
 
                 SCCImportTrace traceMode = SCCImportTrace.Normal;
                 Detector detector = Detector.AVG;
@@ -69,8 +69,8 @@ namespace SpectrumAnalyzerControl
                 DateTime fileDate = DateTime.MinValue;
                 float pibF = Single.NaN, pibBw = Single.NaN;
 
-                int maskLevel = -20; //by default
-                int basePower = -120; //by default
+                int minLevel = -20; //by default
+                int maxLevel = -120; //by default
                 int level = 0;
                 int maskRefLevel = 0;
 
@@ -156,12 +156,12 @@ namespace SpectrumAnalyzerControl
                             }
                         }
 
-                        maskLevel = -20;
-                        basePower = -120;
+                        minLevel = -20;
+                        maxLevel = -120;
                         try
                         {
-                            maskLevel = ebandSccIntToInt(24, data);
-                            basePower = ebandSccIntToInt(26, data);
+                            minLevel = ebandSccIntToInt(24, data);
+                            maxLevel = ebandSccIntToInt(26, data);
                         }
                         catch
                         {
@@ -189,15 +189,15 @@ namespace SpectrumAnalyzerControl
 
                         time_interval_start = termDate;
 
-                        sweep = 2500;  //  equavalent frequency step for Eband isn't exact
-                        // Point count is span/sweep + 1. A second point is added when the span is
-                        // not a whole multiple of the sweep. Example: span 1,000,000 gives 400 + 1
+                        step = 2500;  //  equavalent frequency step for Eband isn't exact
+                        // Point count is span/step + 1. A second point is added when the span is
+                        // not a whole multiple of the step. Example: span 1,000,000 gives 400 + 1
                         // = 401 points; span 1,001,000 gives 400.4, so 401 + 1 = 402.
-                        frequency_step = (int)((stop - start) / sweep) + 1;
+                        pointCount = (int)((stop - start) / step) + 1;
 
-                        if (span / sweep > frequency_step - 1)
+                        if (span / step > pointCount - 1)
                         {
-                            frequency_step = frequency_step + 1;
+                            pointCount = pointCount + 1;
                         }
 
                         pibF = pibBw = float.NaN;
@@ -244,7 +244,7 @@ namespace SpectrumAnalyzerControl
 
                         rbw = RBW.RBW_10000;
                         vbw = VBW.VBW_100;
-                        sweepStep = sweep;
+                        sweepStep = step;
                 }
                 else if (data[0] == 170 && data[1] == 85)
                 {
@@ -285,16 +285,16 @@ namespace SpectrumAnalyzerControl
                     Console.WriteLine("pibBw: " + pibBw.ToString());
 
 
-                    frequency_step = (int)sccInt32ToFreq(44, data);
+                    pointCount = (int)sccInt32ToFreq(44, data);
 
                     byte scnbyte0 = (byte)(data[48] & 0x0F);
                     byte scnbyte1 = (byte)((data[48] >> 4) & 0x0F);
                     byte scnbyte2 = (byte)(data[49] & 0x0F);
 
-                    // The sweep is a 12-bit value built from three nibbles, with the low nibble of
+                    // The step is a 12-bit value built from three nibbles, with the low nibble of
                     // byte 49 as the most significant. Example: byte 48 = 0x34 and byte 49 = 0x01
                     // give nibbles 1,3,4, so hex "134" = 308.
-                    sweep = Convert.ToInt32(scnbyte2.ToString("X") + scnbyte1.ToString("X") + scnbyte0.ToString("X"), 16);
+                    step = Convert.ToInt32(scnbyte2.ToString("X") + scnbyte1.ToString("X") + scnbyte0.ToString("X"), 16);
 
 
 
@@ -304,9 +304,9 @@ namespace SpectrumAnalyzerControl
                     if (ptcount != 0)
                     {
                         // The mask end comes from the point count and not from a stored frequency.
-                        // Example: 10 points with sweep 500 end at maskStart + 4500. A count of 0
+                        // Example: 10 points with step 500 end at maskStart + 4500. A count of 0
                         // gives maskEnd 0, which turns mask decoding off later.
-                        maskEnd = maskStart + (ptcount - 1) * sweep;
+                        maskEnd = maskStart + (ptcount - 1) * step;
                     }
                     else
                     {
@@ -424,8 +424,8 @@ namespace SpectrumAnalyzerControl
                         this.log("offset import error in file : " + fileName);
                     }
 
-                    maskLevel = -20;
-                    basePower = -120;
+                    minLevel = -20;
+                    maxLevel = -120;
 
                     // The range test uses the unscaled Sub3/V2 frequencies. Only a capture lying
                     // fully within 300000..3000000 is Sub3; anything else in this layout is
@@ -451,20 +451,20 @@ namespace SpectrumAnalyzerControl
 
                         specFam = SpectrumFamily.Sub3;
                         Family = specFam.ToString();
-                        sweepStep = sweep;
+                        sweepStep = step;
                         // For Sub3/V2, f_att holds the point count. In overwrite mode it is used
                         // as the number of bytes per frequency column.
-                        f_att = frequency_step;
+                        f_att = pointCount;
                         try
                         {
-                            maskLevel = ebandSccIntToInt(18, data);
-                            Console.WriteLine("lMin: " + maskLevel.ToString());
+                            minLevel = ebandSccIntToInt(18, data);
+                            Console.WriteLine("lMin: " + minLevel.ToString());
                             // The clamp floor and ceiling are stored without the offset, so level
                             // must already be read (offset 16 above) before this point.
-                            _basePowerMin = maskLevel-level;
-                            basePower = ebandSccIntToInt(20, data);
-                            Console.WriteLine("lMax: " + basePower.ToString());
-                            _basePowerMax = basePower-level;
+                            _basePowerMin = minLevel-level;
+                            maxLevel = ebandSccIntToInt(20, data);
+                            Console.WriteLine("lMax: " + maxLevel.ToString());
+                            _basePowerMax = maxLevel-level;
 						
                         }
                         catch
@@ -478,8 +478,8 @@ namespace SpectrumAnalyzerControl
 						isV2 = true;
 						specFam = SpectrumFamily.V2;
 						Family = specFam.ToString();
-						sweepStep = sweep;
-						f_att = frequency_step;
+						sweepStep = step;
+						f_att = pointCount;
 						try
 						{
 						    ptAtt = (byte)((data[49] >> 6) & 0x01);
@@ -490,12 +490,12 @@ namespace SpectrumAnalyzerControl
 
                             ptfrequency_gain = (byte)((data[51] >> 3 )& 0x1F) - 12;
 
-                            maskLevel = ebandSccIntToInt(18, data);
-                            Console.WriteLine("lMin: " + maskLevel.ToString());
-                            _basePowerMin = maskLevel-level;
-                            basePower = ebandSccIntToInt(20, data);
-                            Console.WriteLine("lMax: " + basePower.ToString());
-                            _basePowerMax = basePower-level;
+                            minLevel = ebandSccIntToInt(18, data);
+                            Console.WriteLine("lMin: " + minLevel.ToString());
+                            _basePowerMin = minLevel-level;
+                            maxLevel = ebandSccIntToInt(20, data);
+                            Console.WriteLine("lMax: " + maxLevel.ToString());
+                            _basePowerMax = maxLevel-level;
 						}
 						catch
 						{
@@ -623,16 +623,16 @@ namespace SpectrumAnalyzerControl
 					try
 					{	
                         // The levels are used only when at least one of them is above -256.
-                        // Otherwise maskLevel becomes -120 and basePower becomes -20.
+                        // Otherwise minLevel becomes -120 and maxLevel becomes -20.
                         if (sccIntToInt(20, data) > -256 || sccIntToInt(22, data) > -256)
                         {
-                            maskLevel = sccIntToInt(20, data);
-                            basePower = sccIntToInt(22, data);
+                            minLevel = sccIntToInt(20, data);
+                            maxLevel = sccIntToInt(22, data);
                         }
                         else
                         {
-                            maskLevel = -120;
-                            basePower = -20;
+                            minLevel = -120;
+                            maxLevel = -20;
                         }
 					}
 					catch
@@ -669,15 +669,15 @@ namespace SpectrumAnalyzerControl
                     maskEnd = sccIntToFreq(34, data) * 1000f;
 
 					drawNumber = sccIntToFreq(12, data);
-					sweep = 500;
+					step = 500;
                     // The cast applies to the span before dividing. Example: a span of 1,000,000
-                    // with sweep 500 gives 2000 + 1 = 2001 points.
-                    frequency_step = (int)(stop - start) / sweep + 1;
+                    // with step 500 gives 2000 + 1 = 2001 points.
+                    pointCount = (int)(stop - start) / step + 1;
 					specFam = SpectrumFamily.V1;
 					Family = specFam.ToString();
 					rbw = RBW.RBW_1000;
 					vbw = 0;
-					sweepStep = sweep;
+					sweepStep = step;
 				}
 
 				Point[] traceData = new Point[0];
@@ -687,23 +687,23 @@ namespace SpectrumAnalyzerControl
                     if (specFam == SpectrumFamily.Sub3 || specFam ==SpectrumFamily.V2)
                     {
                         // For Sub3/V2 the value at offset 44 went into f_att, so the point count
-                        // is rebuilt from the span and sweep here.
-                        frequency_step = (int)(stop - start) / sweep + 1;
-                        traceData = new Point[frequency_step];
+                        // is rebuilt from the span and step here.
+                        pointCount = (int)(stop - start) / step + 1;
+                        traceData = new Point[pointCount];
 
                     }
                     else
                     {
-                        traceData = new Point[frequency_step];
+                        traceData = new Point[pointCount];
                     }
 				}
 				else
 				{
-					traceData = new Point[frequency_step];
+					traceData = new Point[pointCount];
 				}
 
-				Point[] minpt = new Point[frequency_step];
-				Point[] maxpt = new Point[frequency_step];
+				Point[] minpt = new Point[pointCount];
+				Point[] maxpt = new Point[pointCount];
 
                 Point[] mask = new Point[0];
 				
@@ -739,7 +739,7 @@ namespace SpectrumAnalyzerControl
 						// dB per level row: the level range spread over calcOffset-16 rows.
 						// Example: -20 - (-120) = 100 dB over 116 - 16 = 100 rows gives 1 dB per
 						// row.
-						float cummuLevel = ((float)basePower - (float)maskLevel)/(calcOffset-16);
+						float cummuLevel = ((float)maxLevel - (float)minLevel)/(calcOffset-16);
 						
                         float mint = 100f;
                         float maxt = -200f;
@@ -768,13 +768,13 @@ namespace SpectrumAnalyzerControl
 
 								for (int j=tmpPower; j<traceData.Length; j++)
 								{
-                                    int x = (int)start + j * sweep;
+                                    int x = (int)start + j * step;
 
                                     minpt[j] = new Point(x, (int)mint);
                                     maxpt[j] = new Point(x, (int)maxt);
                                     traceData[j] = new Point(x, (int)tracevalue);
 									
-                                    if (start + j * sweep > start + recordedDataPoints * commit)
+                                    if (start + j * step > start + recordedDataPoints * commit)
 									{	
 										tmpPower = j;
 										break;
@@ -800,15 +800,15 @@ namespace SpectrumAnalyzerControl
 								
 								for (int j=1+tmpPower; j<traceData.Length; j++)
 								{
-                                    minpt[j] = new Point((int)start + j * sweep, (int)mint);
-                                    maxpt[j] = new Point((int)start + j * sweep, (int)maxt);
-                                    traceData[j] = new Point((int)start + j * sweep, (int)tracevalue);
+                                    minpt[j] = new Point((int)start + j * step, (int)mint);
+                                    maxpt[j] = new Point((int)start + j * step, (int)maxt);
+                                    traceData[j] = new Point((int)start + j * step, (int)tracevalue);
 								}
 
                                 if ((Family == SpectrumFamily.V2.ToString()) || (Family == SpectrumFamily.Sub3.ToString()))
                                 {
                                     // For Sub3/V2 the last point is moved to stop exactly, because
-                                    // start + n × sweep rarely lands on it.
+                                    // start + n × step rarely lands on it.
                                     if (traceData[traceData.Length - 1].X != stop)
                                     {
                                         traceData[traceData.Length - 1] = new Point((int)stop, traceData[traceData.Length - 1].Y);
@@ -817,7 +817,7 @@ namespace SpectrumAnalyzerControl
 							}
 							
 
-							float tmp = ( (int)(basePower - cummuLevel * levelIndex) - (float)level);
+							float tmp = ( (int)(maxLevel - cummuLevel * levelIndex) - (float)level);
 							
 							// A non-zero byte is a hit count. The row with the highest count gives
 							// the trace value; every hit row widens min and max.
@@ -850,7 +850,7 @@ namespace SpectrumAnalyzerControl
                         for (int i = 0; i < traceData.Length; i++)
                         {
 
-                            int tmp = (int)start + sweep * i;
+                            int tmp = (int)start + step * i;
 
                             if (tmp > stop)
                             {
@@ -923,11 +923,11 @@ namespace SpectrumAnalyzerControl
                             {
                                 // In Eband, Sub3 and V2 files the mask follows the trace bytes
                                 // directly.
-                                dataMaskstart = dataStart + (int)System.Math.Round((stop - start) / sweep) + 1;
+                                dataMaskstart = dataStart + (int)System.Math.Round((stop - start) / step) + 1;
                             }
                             else if (isSub3 | isV2)
                             {
-                                dataMaskstart = dataStart + (int)System.Math.Round((stop - start) / sweep) + 1;
+                                dataMaskstart = dataStart + (int)System.Math.Round((stop - start) / step) + 1;
                             }
                             else
                             {
@@ -939,9 +939,9 @@ namespace SpectrumAnalyzerControl
                             }
 							int tmpMaskStart = (int)maskStart;
 
-							mask = new Point[(int)((maskEnd - maskStart) / sweep) + 1];
+							mask = new Point[(int)((maskEnd - maskStart) / step) + 1];
 							
-							if(maskStart+mask.Length*sweep!=maskEnd)
+							if(maskStart+mask.Length*step!=maskEnd)
 							{
 								mask = new Point[mask.Length];
 							}
@@ -958,11 +958,11 @@ namespace SpectrumAnalyzerControl
                                         // Sub3/V2 mask bytes are unsigned attenuation values and
                                         // are negated. The other families store signed values.
                                         point = (-1) * data[dataMaskstart + i] + maskRefLevel;
-                                        mask[i] = new Point(tmpMaskStart + i * sweep, point);
+                                        mask[i] = new Point(tmpMaskStart + i * step, point);
                                     }
                                     else
                                     {
-                                        mask[i] = new Point(tmpMaskStart + i * sweep, point);
+                                        mask[i] = new Point(tmpMaskStart + i * step, point);
                                     }
 
 								}
@@ -972,19 +972,19 @@ namespace SpectrumAnalyzerControl
                         if (specFam == SpectrumFamily.Sub3 || specFam == SpectrumFamily.V2)
                         {
                             // Hold files hold the trace, then max hold, then min hold, each
-                            // frequency_step bytes long after the headers. The file length is
+                            // pointCount bytes long after the headers. The file length is
                             // checked before reading.
-                            if (traceMode == SCCImportTrace.MinMaxHold && data.Length >= frequency_step * 3 + headerLength + extraHeaderLen)
+                            if (traceMode == SCCImportTrace.MinMaxHold && data.Length >= pointCount * 3 + headerLength + extraHeaderLen)
                             {
-                                int minHoldIndex = frequency_step * 2 + headerLength + extraHeaderLen;
-                                int maxHoldIndex = frequency_step * 1 + headerLength + extraHeaderLen;
+                                int minHoldIndex = pointCount * 2 + headerLength + extraHeaderLen;
+                                int maxHoldIndex = pointCount * 1 + headerLength + extraHeaderLen;
 
-                                minHoldSpectrumPoints = new Point[frequency_step];
+                                minHoldSpectrumPoints = new Point[pointCount];
 
                                 for (int i = 0; i < minHoldSpectrumPoints.Length; i++)
                                 {
 
-                                    int x = (int)start + sweep * (i);
+                                    int x = (int)start + step * (i);
                                     // The hold bytes are negated, and no offset or attenuation
                                     // correction is applied.
                                     int y = (-1)*data[minHoldIndex + i];
@@ -992,12 +992,12 @@ namespace SpectrumAnalyzerControl
                                     minpt[i] = new Point(x, y);
                                 }
 
-                                maxHoldSpectrumPoints = new Point[frequency_step];
+                                maxHoldSpectrumPoints = new Point[pointCount];
 
                                 for (int i = 0; i < maxHoldSpectrumPoints.Length; i++)
                                 {
 
-                                    int x = (int)start + sweep * (i);
+                                    int x = (int)start + step * (i);
                                     int y = (-1)*data[maxHoldIndex + i];
                                     maxHoldSpectrumPoints[i] = new Point(x, y);
                                     maxpt[i] = new Point(x, y);
@@ -1008,11 +1008,11 @@ namespace SpectrumAnalyzerControl
                                 // In MaxHold files the hold data is the only trace block, and it
                                 // is read from the start of the data.
                                 int maxHoldIndex = headerLength + extraHeaderLen;
-                                maxHoldSpectrumPoints = new Point[frequency_step];
+                                maxHoldSpectrumPoints = new Point[pointCount];
 
                                 for (int i = 0; i < maxHoldSpectrumPoints.Length; i++)
                                 {
-                                    int x = (int)start + sweep * (i);
+                                    int x = (int)start + step * (i);
                                     int y = (-1)*data[maxHoldIndex + i];
                                     if (i == maxHoldSpectrumPoints.Length - 1 && x != (int)stop)
                                     {
@@ -1026,12 +1026,12 @@ namespace SpectrumAnalyzerControl
                         }
                         else
                         {
-                            if (traceMode == SCCImportTrace.MinMaxHold && data.Length >= frequency_step * 3 + headerLength + extraHeaderLen)
+                            if (traceMode == SCCImportTrace.MinMaxHold && data.Length >= pointCount * 3 + headerLength + extraHeaderLen)
                             {
-                                int minHoldIndex = frequency_step * 2 + headerLength + extraHeaderLen;
-                                int maxHoldIndex = frequency_step * 1 + headerLength + extraHeaderLen;
+                                int minHoldIndex = pointCount * 2 + headerLength + extraHeaderLen;
+                                int maxHoldIndex = pointCount * 1 + headerLength + extraHeaderLen;
 
-                                minHoldSpectrumPoints = new Point[frequency_step];
+                                minHoldSpectrumPoints = new Point[pointCount];
 
                                 for (int i = 0; i < minHoldSpectrumPoints.Length; i++)
                                 {
@@ -1039,7 +1039,7 @@ namespace SpectrumAnalyzerControl
                                     // and the x value is set to stop.
                                     if (i + minHoldIndex < data.Length)
                                     {
-                                        int x = (int)start + sweep * (i);
+                                        int x = (int)start + step * (i);
                                         int y = (sbyte)data[minHoldIndex + i] - level;
                                         minHoldSpectrumPoints[i] = new Point(x, y);
                                         minpt[i] = new Point(x, y);
@@ -1053,13 +1053,13 @@ namespace SpectrumAnalyzerControl
                                     }
                                 }
 
-                                maxHoldSpectrumPoints = new Point[frequency_step];
+                                maxHoldSpectrumPoints = new Point[pointCount];
 
                                 for (int i = 0; i < maxHoldSpectrumPoints.Length; i++)
                                 {
                                     if (i + maxHoldIndex < data.Length)
                                     {
-                                        int x = (int)start + sweep * (i);
+                                        int x = (int)start + step * (i);
                                         int y = (sbyte)data[maxHoldIndex + i] - level;
                                         maxHoldSpectrumPoints[i] = new Point(x, y);
                                         maxpt[i] = new Point(x, y);
@@ -1076,11 +1076,11 @@ namespace SpectrumAnalyzerControl
                             else if (traceMode == SCCImportTrace.MaxHold)
                             {
                                 int maxHoldIndex = headerLength + extraHeaderLen;
-                                maxHoldSpectrumPoints = new Point[frequency_step];
+                                maxHoldSpectrumPoints = new Point[pointCount];
 
-                                for (int i = 0; i < frequency_step; i++)
+                                for (int i = 0; i < pointCount; i++)
                                 {
-                                    int x = (int)start + sweep * (i);
+                                    int x = (int)start + step * (i);
                                     if (i == maxHoldSpectrumPoints.Length - 1 && x != (int)stop)
                                     {
                                         x = (int)stop;
@@ -1112,7 +1112,7 @@ namespace SpectrumAnalyzerControl
 
                         if (Family == SpectrumFamily.Sub3.ToString())
                         {	
-							int draw = (data.Length - headerLength) / frequency_step - 2;
+							int draw = (data.Length - headerLength) / pointCount - 2;
 							draw = drawCount;
 							if(detectBits != 0)
 							{
@@ -1133,7 +1133,7 @@ namespace SpectrumAnalyzerControl
 						}
 						else if(Family == SpectrumFamily.V2.ToString())
 						{
-							int draw = (data.Length - headerLength) / frequency_step - 2;
+							int draw = (data.Length - headerLength) / pointCount - 2;
 							draw = drawCount;
                             if (detectBits != 0)
                             {
@@ -1156,7 +1156,7 @@ namespace SpectrumAnalyzerControl
 									if (data.Length < dataStart + traceData.Length * 2)
 										break;
 									traceCount++;
-									traceData = new Point[frequency_step];
+									traceData = new Point[pointCount];
 									dataStart = headerLength + extraHeaderLen + traceData.Length * (traceCount - 1);
 									continue;
 								}
@@ -1171,7 +1171,7 @@ namespace SpectrumAnalyzerControl
 						{
 							// Eband timestamps use the block count from the file length. The first
 							// trace is stamped one step before time_interval_start.
-							int drawHeaderLen1 = (data.Length - headerLength) / frequency_step - 1;
+							int drawHeaderLen1 = (data.Length - headerLength) / pointCount - 1;
 							int draw = detectBits / (drawHeaderLen1 - 1);
 							termDate = time_interval_start.AddMilliseconds(draw * (traceCount - 2));
 						}
@@ -1208,7 +1208,7 @@ namespace SpectrumAnalyzerControl
 						|| traceMode == SCCImportTrace.MaxHold || traceMode == SCCImportTrace.MinMaxHold)
 						
 					{
-						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, maxpt, minpt, level, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, CurrentDevice, detector, traceMode, maskLevel, basePower);
+						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, maxpt, minpt, level, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, CurrentDevice, detector, traceMode, minLevel, maxLevel);
 						if(addToImports)
 						{
 							
@@ -1217,7 +1217,7 @@ namespace SpectrumAnalyzerControl
 					}
 					else
 					{
-						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, level, markerFreq, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, traceMode, CurrentDevice, detector, maskLevel, basePower);
+						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, level, markerFreq, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, traceMode, CurrentDevice, detector, minLevel, maxLevel);
 						if(addToImports)
 						{
 							_importedFiles.Add(res);
@@ -1274,7 +1274,7 @@ namespace SpectrumAnalyzerControl
                         }
 
 						traceCount++;
-						traceData = new Point[frequency_step];
+						traceData = new Point[pointCount];
 
                         dataStart = calInx + lengthCommonParam;
 
