@@ -74,11 +74,11 @@ namespace SpectrumAnalyzerControl
                 int level = 0;
                 int maskRefLevel = 0;
 
-                bool isSub3 = false;  bool isbslow=false;  bool isV2 = false;
+                bool isSub3 = false;  bool isEband=false;  bool isV2 = false;
                 int f_att = 192;
                 RBW rbw = RBW.RBW_300;
                 VBW vbw = VBW.VBW_100;
-                int headerLength = 64, extraHeaderLen = 0, ptAtt = 0, ptfrequency_att = 0, ptfrequency_gain = 0, detectBits = 0;
+                int headerLength = 64, extraHeaderLen = 0, ptLna = 0, ptfrequency_att = 0, ptfrequency_gain = 0, totalTimeMs = 0;
 
                 SpectrumFamily specFam = SpectrumFamily.V1;
 
@@ -91,7 +91,7 @@ namespace SpectrumAnalyzerControl
                 if (data[8] == 170 && data[9] == 170
                     && ((data[10] == 85 && data[11] == 85) || (data[10] == 204 && data[11] == 204)))
                 {
-                        isbslow = true;
+                        isEband = true;
                         RefOffset = 0;
                         // Eband frequencies are stored scaled down and multiplied by 1000 here.
                         // The other two layouts differ: Sub3/V2 values are used as stored, and V1
@@ -221,7 +221,7 @@ namespace SpectrumAnalyzerControl
 
                         // The stored value is multiplied by 256. For multi-trace Eband files it is
                         // later divided across the traces to place each trace in time.
-                        detectBits = ebandSccUIntToUInt(60, data) * 256;                        
+                        totalTimeMs = ebandSccUIntToUInt(60, data) * 256;                        
                         byte[] scoreSetting = new byte[60];
 						
 						for (int i = 0; i < 60; i += 4)
@@ -248,12 +248,12 @@ namespace SpectrumAnalyzerControl
                 }
                 else if (data[0] == 170 && data[1] == 85)
                 {
-                    int tmp = ebandSccIntToInt(2, data);
+                    int extraLength = ebandSccIntToInt(2, data);
                     // Only a length of 1..128 is accepted. Any other value leaves extraHeaderLen
                     // at 0.
-                    if (tmp != 0 && tmp > 0 && tmp < 129)
+                    if (extraLength != 0 && extraLength > 0 && extraLength < 129)
                     {
-                        extraHeaderLen = tmp;
+                        extraHeaderLen = extraLength;
                     }
                     headerLength = 128;
                     RefOffset = 0;
@@ -407,11 +407,11 @@ namespace SpectrumAnalyzerControl
                         }
                     }
 
-                    // For .rsc files the value at offset 36 replaces the plain default detectBits.
+                    // For .rsc files the value at offset 36 replaces the plain default totalTimeMs.
                     // It is later used as the total time in milliseconds, split across the traces.
                     if (multipleSpectrumLines)
                     {
-                        detectBits = (Int32)sccInt32ToFreq(36, data);
+                        totalTimeMs = (Int32)sccInt32ToFreq(36, data);
                     }
                     level = 0;
                     try
@@ -434,7 +434,7 @@ namespace SpectrumAnalyzerControl
                     {
                         isSub3 = true;
 						
-						ptAtt = (byte)((data[49] >> 6) & 0x01);
+						ptLna = (byte)((data[49] >> 6) & 0x01);
                         _basePowerMax = -20f;
                         _basePowerMin = -120f;
                         // The frequency attenuation is 5 bits: bits 0-2 of byte 51 become bits
@@ -482,7 +482,7 @@ namespace SpectrumAnalyzerControl
 						f_att = pointCount;
 						try
 						{
-						    ptAtt = (byte)((data[49] >> 6) & 0x01);
+						    ptLna = (byte)((data[49] >> 6) & 0x01);
                             byte pt2f_att0 = (byte)((data[51] & 0x07) << 2);
                             byte pt2f_att1 = (byte)(((data[50] >> 6) & 0x03));
                             ptfrequency_att = (byte)(pt2f_att0 | pt2f_att1);
@@ -721,35 +721,35 @@ namespace SpectrumAnalyzerControl
 				{
                     if (traceMode == SCCImportTrace.Overwrite)
 					{
-						int calcOffset = f_att; 
-						// Overwrite data is a grid: each column has calcOffset bytes, one per
-						// level row. dataLength is the number of columns; Sub3, V2 and Eband drop
+						int rowsPerColumn = f_att; 
+						// Overwrite data is a grid: each column has rowsPerColumn bytes, one per
+						// level row. columnCount is the number of columns; Sub3, V2 and Eband drop
 						// the last one.
-						int dataLength = (data.Length - dataStart) / calcOffset;
+						int columnCount = (data.Length - dataStart) / rowsPerColumn;
 
 						if (specFam == SpectrumFamily.Sub3 || specFam == SpectrumFamily.V2 || specFam == SpectrumFamily.Eband)
 						{
-							dataLength--;
+							columnCount--;
 						}
 						
-						// recordedDataPoints is the frequency width one column covers. A column
+						// columnWidth is the frequency width one column covers. A column
 						// closes once the trace frequency passes start + width × column number.
-						int recordedDataPoints = (int)((stop-start)/dataLength);
+						int columnWidth = (int)((stop-start)/columnCount);
 						
-						// dB per level row: the level range spread over calcOffset-16 rows.
+						// dB per level row: the level range spread over rowsPerColumn-16 rows.
 						// Example: -20 - (-120) = 100 dB over 116 - 16 = 100 rows gives 1 dB per
 						// row.
-						float cummuLevel = ((float)maxLevel - (float)minLevel)/(calcOffset-16);
+						float dbPerRow = ((float)maxLevel - (float)minLevel)/(rowsPerColumn-16);
 						
                         float mint = 100f;
                         float maxt = -200f;
 						
 						int levelIndex = 0;
-						int tmpPower = 0;
+						int nextPoint = 0;
 
-						int commit = 1;
+						int column = 1;
 						
-						int zeroCounter = 0;
+						int maxHits = 0;
 						double tracevalue = 0;
 
 						for (int i=dataStart; i<data.Length; i++)
@@ -757,16 +757,16 @@ namespace SpectrumAnalyzerControl
 							// When a column is complete, its min, max and strongest level are
 							// written to every trace point up to that column's frequency. The
 							// running values are then reset.
-							if(levelIndex > calcOffset-1)
+							if(levelIndex > rowsPerColumn-1)
 							{
 								// If no byte in the column was non-zero, the maximum level is used
 								// for the trace value.
-								if(zeroCounter==0)
+								if(maxHits==0)
 								{
 									tracevalue = maxt;
 								}
 
-								for (int j=tmpPower; j<traceData.Length; j++)
+								for (int j=nextPoint; j<traceData.Length; j++)
 								{
                                     int x = (int)start + j * step;
 
@@ -774,18 +774,18 @@ namespace SpectrumAnalyzerControl
                                     maxpt[j] = new Point(x, (int)maxt);
                                     traceData[j] = new Point(x, (int)tracevalue);
 									
-                                    if (start + j * step > start + recordedDataPoints * commit)
+                                    if (start + j * step > start + columnWidth * column)
 									{	
-										tmpPower = j;
+										nextPoint = j;
 										break;
 									}
 								}
-								commit++;
+								column++;
 								mint = -20;
 								maxt = -120;
 								
 								levelIndex = 0;
-								zeroCounter = 0;
+								maxHits = 0;
 								tracevalue = 0;
 							}
 							
@@ -793,12 +793,12 @@ namespace SpectrumAnalyzerControl
 							// values. The next byte is still counted into that column afterwards.
 							if (i == data.Length - 1)
 							{
-								if(zeroCounter==0)
+								if(maxHits==0)
 								{
 									tracevalue = maxt;
 								}
 								
-								for (int j=1+tmpPower; j<traceData.Length; j++)
+								for (int j=1+nextPoint; j<traceData.Length; j++)
 								{
                                     minpt[j] = new Point((int)start + j * step, (int)mint);
                                     maxpt[j] = new Point((int)start + j * step, (int)maxt);
@@ -817,24 +817,24 @@ namespace SpectrumAnalyzerControl
 							}
 							
 
-							float tmp = ( (int)(maxLevel - cummuLevel * levelIndex) - (float)level);
+							float rowLevel = ( (int)(maxLevel - dbPerRow * levelIndex) - (float)level);
 							
 							// A non-zero byte is a hit count. The row with the highest count gives
 							// the trace value; every hit row widens min and max.
 							if(data[i]>0)
 							{
-								if(data[i] > zeroCounter)
+								if(data[i] > maxHits)
 								{
-									zeroCounter = data[i];
-									tracevalue = tmp;
+									maxHits = data[i];
+									tracevalue = rowLevel;
 								}
-								if (tmp > maxt)
+								if (rowLevel > maxt)
 								{
-									maxt = (int)tmp;
+									maxt = (int)rowLevel;
 								}
-								if (tmp < mint)
+								if (rowLevel < mint)
 								{
-									mint = (int)tmp;
+									mint = (int)rowLevel;
 								}
 							}
 
@@ -846,21 +846,21 @@ namespace SpectrumAnalyzerControl
 					{
                         
 
-                        int maxy = -1;
+                        int lastLevel = -1;
                         for (int i = 0; i < traceData.Length; i++)
                         {
 
-                            int tmp = (int)start + step * i;
+                            int x = (int)start + step * i;
 
-                            if (tmp > stop)
+                            if (x > stop)
                             {
-                                tmp = (int)(stop);
+                                x = (int)(stop);
                             }
                             // The last point is always placed at stop, even if the sweep grid
                             // falls short of it.
                             if (i == traceData.Length - 1)
                             {
-                                tmp = (int)(stop);
+                                x = (int)(stop);
                             }
 
                             if (i + dataStart < data.Length)
@@ -872,46 +872,46 @@ namespace SpectrumAnalyzerControl
                                     // Readings are stored as positive attenuation bytes. They are
                                     // negated and corrected by attenuation and gain, and anything
                                     // below _basePowerMin is clamped to it.
-                                    if (readInt * -1 + ptfrequency_att - ptfrequency_gain + 20 + 20 * ptAtt + level < this._basePowerMin)
+                                    if (readInt * -1 + ptfrequency_att - ptfrequency_gain + 20 + 20 * ptLna + level < this._basePowerMin)
                                     {
                                         readInt = (int)_basePowerMin;
                                     }
                                     else
                                     {
                                         readInt = readInt * -1 + (Int32)ptfrequency_att - (Int32)ptfrequency_gain;
-                                        maxy = readInt;
+                                        lastLevel = readInt;
                                     }
                                 }
                                 else if (specFam == SpectrumFamily.V2)
                                 {
                                     readInt = data[dataStart + i];
-                                    if (readInt * -1 + ptfrequency_att - ptfrequency_gain + 20 + 20 * ptAtt + level < this._basePowerMin)
+                                    if (readInt * -1 + ptfrequency_att - ptfrequency_gain + 20 + 20 * ptLna + level < this._basePowerMin)
                                     {
                                         readInt = (int)_basePowerMin;
                                     }
                                     else
                                     {
                                         readInt = readInt * -1 + (Int32)ptfrequency_att - (Int32)ptfrequency_gain;
-                                        maxy = readInt;
+                                        lastLevel = readInt;
                                     }
                                 }
                                 else
                                 {
                                     // V1 and Eband bytes are signed dB values; only the offset is
                                     // removed.
-                                    maxy = readInt = readInt - level;
+                                    lastLevel = readInt = readInt - level;
 
                                     if (readInt < this._basePowerMin)
                                         readInt = (int)_basePowerMin;
                                 }
-                                traceData[i] = new Point(tmp, readInt);
+                                traceData[i] = new Point(x, readInt);
 
                             }
                             else
                             {
                                 // Points past the end of the data repeat the last good reading, or
                                 // -1 if none was read.
-                                traceData[i] = new Point(tmp, (int)maxy);
+                                traceData[i] = new Point(x, (int)lastLevel);
                             }
                         }
 
@@ -919,7 +919,7 @@ namespace SpectrumAnalyzerControl
 						{
 							int dataMaskstart=0;
 							
-                            if (isbslow)
+                            if (isEband)
                             {
                                 // In Eband, Sub3 and V2 files the mask follows the trace bytes
                                 // directly.
@@ -1114,13 +1114,13 @@ namespace SpectrumAnalyzerControl
                         {	
 							int draw = (data.Length - headerLength) / pointCount - 2;
 							draw = drawCount;
-							if(detectBits != 0)
+							if(totalTimeMs != 0)
 							{
 								// The total time is split evenly; trace n is stamped (n-1) steps
 								// after the start. For V2 the start is the file date, because
 								// time_interval_start - (time_interval_start - fileDate) equals
 								// fileDate.
-								int calc_single_drawnumber_time = detectBits / draw;
+								int calc_single_drawnumber_time = totalTimeMs / draw;
 								termDate = time_interval_start.AddMilliseconds(calc_single_drawnumber_time * (traceCount - 1));
 								Console.WriteLine(termDate);
 							}
@@ -1135,9 +1135,9 @@ namespace SpectrumAnalyzerControl
 						{
 							int draw = (data.Length - headerLength) / pointCount - 2;
 							draw = drawCount;
-                            if (detectBits != 0)
+                            if (totalTimeMs != 0)
                             {
-                                int calc_single_drawnumber_time = detectBits / draw;
+                                int calc_single_drawnumber_time = totalTimeMs / draw;
                                 TimeSpan time_diff = time_interval_start - fileDate;
                                 DateTime begin = time_interval_start - time_diff;
                                 termDate = begin.AddMilliseconds(calc_single_drawnumber_time * (traceCount - 1));
@@ -1172,7 +1172,7 @@ namespace SpectrumAnalyzerControl
 							// Eband timestamps use the block count from the file length. The first
 							// trace is stamped one step before time_interval_start.
 							int drawHeaderLen1 = (data.Length - headerLength) / pointCount - 1;
-							int draw = detectBits / (drawHeaderLen1 - 1);
+							int draw = totalTimeMs / (drawHeaderLen1 - 1);
 							termDate = time_interval_start.AddMilliseconds(draw * (traceCount - 2));
 						}
                         else if (traceCount > 1 && data[dataStart - 8] > 0 && data[dataStart - 8] < 99)
@@ -1182,7 +1182,7 @@ namespace SpectrumAnalyzerControl
                         
 					}
 					
-					bool forceFire = false;
+					bool firstImport = false;
 					
 					// The first import into an empty list switches to imported mode and closes the
 					// live device. After the record is added, it also selects and filters the
@@ -1200,7 +1200,7 @@ namespace SpectrumAnalyzerControl
 						close();
 						_detected = true;
 						
-						forceFire = true;
+						firstImport = true;
 					}
 					// Hold modes keep the min/max arrays; all other modes keep the marker
 					// frequency instead.
@@ -1208,7 +1208,7 @@ namespace SpectrumAnalyzerControl
 						|| traceMode == SCCImportTrace.MaxHold || traceMode == SCCImportTrace.MinMaxHold)
 						
 					{
-						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, maxpt, minpt, level, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, CurrentDevice, detector, traceMode, minLevel, maxLevel);
+						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptLna, fullPath, creationTime, traceData, maxpt, minpt, level, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, CurrentDevice, detector, traceMode, minLevel, maxLevel);
 						if(addToImports)
 						{
 							
@@ -1217,13 +1217,13 @@ namespace SpectrumAnalyzerControl
 					}
 					else
 					{
-						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptAtt, fullPath, creationTime, traceData, level, markerFreq, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, traceMode, CurrentDevice, detector, minLevel, maxLevel);
+						res = new SCC_IMPORT(filename, specFam, sweepStep, rbw, vbw, ptfrequency_att, ptfrequency_gain, ptLna, fullPath, creationTime, traceData, level, markerFreq, drawNumber, maxDrawNumber, termDate, mask, pibF, pibBw, traceMode, CurrentDevice, detector, minLevel, maxLevel);
 						if(addToImports)
 						{
 							_importedFiles.Add(res);
 						}
 					}
-					if(forceFire)
+					if(firstImport)
 					{
                         _activeFile = -1;
 						filterImportData(0);
