@@ -425,7 +425,7 @@ namespace SpectrumAnalyzerControl
                     this.log("Time read : " + ret);
                     // Time and date come on separate lines. Lines with ':' are read as H:M:S and
                     // lines with '.' as Y.M.D. Any field that fails to parse stays 0.
-                    string[] ttt = ret.Split(new char[] { '\r', '\n' });
+                    string[] lines = ret.Split(new char[] { '\r', '\n' });
 
                     devDatetime = new DateTime();
                     int d_year = 0;
@@ -434,7 +434,7 @@ namespace SpectrumAnalyzerControl
                     int d_hour = 0;
                     int d_min = 0;
                     int d_sec = 0;
-                    foreach (string retLine in ttt)
+                    foreach (string retLine in lines)
                     {
                         if (retLine.Trim().Length > 6)
                         {
@@ -673,8 +673,8 @@ namespace SpectrumAnalyzerControl
                 // A new compiler is built over the whole cache on every call. It compiles on its
                 // own thread, and _overlay is replaced at once, before compilation has finished.
                 SCC_Compiler newOverlay = new SCC_Compiler(_realtimeCache, SCCCompilerType.Overlay, (int)FrequencyStep);
-                Thread thrr = new Thread(newOverlay.compile);
-                thrr.Start();
+                Thread compileThread = new Thread(newOverlay.compile);
+                compileThread.Start();
                 _overlay = newOverlay;
             }
             Point[] pts = new Point[spectrumPoints.Length];
@@ -698,7 +698,7 @@ namespace SpectrumAnalyzerControl
         /// </summary>
         public void sweepManager()
         {
-            bool reset = false;
+            bool stopSent = false;
             while (true)
             {
                 try
@@ -710,10 +710,10 @@ namespace SpectrumAnalyzerControl
                             stopdrawing = true;
                             // The stop is sent only once per burst of changes, even while the loop
                             // waits for the user to finish.
-                            if (!reset)
+                            if (!stopSent)
                             {
                                 stopSweep();
-                                reset = true;
+                                stopSent = true;
                             }
                             int tmpCount = ChangedParams.Count;
                             // Waits 500 ms and restarts only if no further change arrived in that
@@ -724,7 +724,7 @@ namespace SpectrumAnalyzerControl
                                 this.log("Don't start new sweep, user is still changing params");
                                 continue;
                             }
-                            reset = false;
+                            stopSent = false;
                             this.log("Starting new sweep : changed_count = " + ChangedParams.Count);
                             SAParam[] changed;
                             // The changes are copied and cleared under the lock, so a change added
@@ -848,9 +848,9 @@ namespace SpectrumAnalyzerControl
                     {
                         if (changed.Contains(SAParam.SignalID))
                         {
-                            string freqCmd = "idmode " + ((int)parameters[SAParam.SignalID]).ToString() + "\r\n";
-                            this.log(freqCmd);
-                            sendCmd(freqCmd, 10);
+                            string idModeCmd = "idmode " + ((int)parameters[SAParam.SignalID]).ToString() + "\r\n";
+                            this.log(idModeCmd);
+                            sendCmd(idModeCmd, 10);
                             if (UseServer)
                             {
                                 server.readUntil(server.Prompt, 5000, 100);
@@ -900,9 +900,9 @@ namespace SpectrumAnalyzerControl
                         }
                         if (changed.Contains(SAParam.RBW) || changed.Contains(SAParam.VBW))
                         {
-                            string detModeCmd = "bwidth " + ((int)parameters[SAParam.RBW]).ToString() + " " + ((int)parameters[SAParam.VBW]).ToString() + NL;
-                            this.log(detModeCmd);
-                            sendCmd(detModeCmd);
+                            string bwidthCmd = "bwidth " + ((int)parameters[SAParam.RBW]).ToString() + " " + ((int)parameters[SAParam.VBW]).ToString() + NL;
+                            this.log(bwidthCmd);
+                            sendCmd(bwidthCmd);
                             if (UseServer)
                             {
                                 server.readUntil(server.Prompt, 5000, 100);
