@@ -354,16 +354,15 @@ namespace SpectrumAnalyzerControl
 			#region Compliment line data
             if (complCount > 0)
 			{
-				// Limit levels are clamped to the display range before truncation. Note that le
-				// holds the minimum and ls holds the maximum.
-				short le = (short)MinimumPower;
-				short ls = (short)MaximumPower;
+				// Limit levels are clamped to the display range before truncation.
+				short levelMin = (short)MinimumPower;
+				short levelMax = (short)MaximumPower;
 				for (int i = 0; i < _refLine.CompiledPoints.Length; i++)
 				{
 					int level = _refLine.CompiledPoints[i].Y;
 
-					if (level < le) level = le;
-					else if (level > ls) level = ls;
+					if (level < levelMin) level = levelMin;
+					else if (level > levelMax) level = levelMax;
 					res[i + 64 + countSpectrumPoints] = (byte)(sbyte)(level);
 				}
 			}

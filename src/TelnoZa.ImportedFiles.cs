@@ -272,17 +272,17 @@ namespace SpectrumAnalyzerControl
             {
                 foreach (SCC_IMPORT import in _importedFiles)
                 {
-                    foreach (DateTime gpsData in _gpsTrack.Keys)
+                    foreach (DateTime trackTime in _gpsTrack.Keys)
                     {
                         // A track point matches when the capture time lies within
                         // GPS_TAG_TIME_MARGIN minutes of the track time shifted by offset.
-                        if (Math.Abs((import.SccTime - gpsData.Add(offset)).TotalMinutes) < GPS_TAG_TIME_MARGIN)
+                        if (Math.Abs((import.SccTime - trackTime.Add(offset)).TotalMinutes) < GPS_TAG_TIME_MARGIN)
                         {
                             if (!double.IsNaN(import.Latitude))
                             {
                                 // The same position is already attached, so nothing needs to
                                 // change.
-                                if (import.Latitude == _gpsTrack[gpsData][0] && import.Longitude == _gpsTrack[gpsData][1])
+                                if (import.Latitude == _gpsTrack[trackTime][0] && import.Longitude == _gpsTrack[trackTime][1])
                                 {
                                     break;
                                 }
@@ -296,9 +296,9 @@ namespace SpectrumAnalyzerControl
                                     break;
                                 }
                             }
-                            import.Latitude = _gpsTrack[gpsData][0]; ;
-                            import.Longitude = _gpsTrack[gpsData][1]; ;
-                            import.Altitude = _gpsTrack[gpsData][2]; ;
+                            import.Latitude = _gpsTrack[trackTime][0]; ;
+                            import.Longitude = _gpsTrack[trackTime][1]; ;
+                            import.Altitude = _gpsTrack[trackTime][2]; ;
 
                             if (_gpsCache.ContainsKey(import.FullSccPath))
                             {
@@ -498,10 +498,10 @@ namespace SpectrumAnalyzerControl
                     {
                         // A mask embedded in the file replaces the current one, unless the current
                         // mask has been marked to override embedded masks.
-                        bool override1 = true;
+                        bool useEmbedded = true;
                         if (_refLine != null && _refLine.OverrideEmbedded)
-                            override1 = false;
-                        if (override1)
+                            useEmbedded = false;
+                        if (useEmbedded)
                         {
                             _refLine = _importedFiles[_activeFile].RefLine;
                             log("Show embedded reference line " + _refLine.Name);

@@ -264,26 +264,26 @@ namespace SpectrumAnalyzerControl
                         }
                         if (pibFailed | maskFailed)
                           this.monitor.LastSweepFailed = true;
-                        List<string> stringList = new List<string>();
+                        List<string> violations = new List<string>();
                         if (maskFailed)
                         {
-                          DataRow[] dataRowArray = this._refLine.getMaskViolations(this.spectrumPoints, this.FrequencyStep).Select("", "[Delta] DESC");
-                          for (int index = 0; index < dataRowArray.Length; ++index)
+                          DataRow[] rows = this._refLine.getMaskViolations(this.spectrumPoints, this.FrequencyStep).Select("", "[Delta] DESC");
+                          for (int index = 0; index < rows.Length; ++index)
                           {
-                            string freqStringMhz = this.getFreqStringMhz((float) dataRowArray[index][0], false);
-                            if (!stringList.Contains(freqStringMhz))
+                            string freqStringMhz = this.getFreqStringMhz((float) rows[index][0], false);
+                            if (!violations.Contains(freqStringMhz))
                             {
-                              stringList.Add(freqStringMhz);
-                              stringList.Add(dataRowArray[index][1].ToString());
+                              violations.Add(freqStringMhz);
+                              violations.Add(rows[index][1].ToString());
                             }
                             // Each violation takes two entries (frequency, delta), so the list is
                             // capped at MaxViolations pairs. Rows are sorted by largest delta
                             // first, and a repeated frequency is kept only once.
-                            if (stringList.Count >= this.monitor.MaxViolations * 2)
+                            if (violations.Count >= this.monitor.MaxViolations * 2)
                               break;
                           }
                         }
-                        this.monitor.pushResult(dateTime, stringList, imagePath, false);
+                        this.monitor.pushResult(dateTime, violations, imagePath, false);
                       }
                     }
                     else if (this.monitor.SaveAtAlertEnd && this.monitor.LastSweepFailed)
