@@ -82,7 +82,7 @@ namespace SpectrumAnalyzerControl
 			int startPointFreq = (int)StartFrequency;
 			//проверяем точку начала спектра на "ступеньку"
 			int firstPoint = 0;
-			if (((int)spectrumPoints[1].X - spectrumPoints[0].X) < 2500)
+			if ((spectrumPoints[1].X - spectrumPoints[0].X) < 2500)
 			{
 				startPointFreq = spectrumPoints[1].X;
 				firstPoint = 1;
@@ -90,7 +90,7 @@ namespace SpectrumAnalyzerControl
 			//точка конца спектра
 			int endPointFreq = (int)EndFrequency;
 			//проверяем точку конца спектра на "ступеньку"
-			if (((int)spectrumPoints[spectrumPoints.Length - 1].X - spectrumPoints[spectrumPoints.Length - 2].X) < 2500)
+			if ((spectrumPoints[spectrumPoints.Length - 1].X - spectrumPoints[spectrumPoints.Length - 2].X) < 2500)
 				endPointFreq = spectrumPoints[spectrumPoints.Length - 2].X;
 
 			// Assumes a 2500 step. For example, 1,000,000 to 1,010,000 gives 10000/2500 + 1 = 5

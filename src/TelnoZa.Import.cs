@@ -185,7 +185,7 @@ namespace SpectrumAnalyzerControl
 
                         termDate = DateTime.MinValue;
                         if (data[52]>0 && data[52]<99)
-                            termDate = new DateTime(data[52] + 2000, (Int32)data[53], (Int32)data[54], (Int32)data[55], (Int32)data[56], (Int32)data[57]);
+                            termDate = new DateTime(data[52] + 2000, data[53], data[54], data[55], data[56], data[57]);
 
                         time_interval_start = termDate;
 
@@ -385,7 +385,7 @@ namespace SpectrumAnalyzerControl
                     {
                         try
                         {
-                            termDate = new DateTime(data[54] + 2000, (Int32)data[55], (Int32)data[56], (Int32)data[57], (Int32)data[58], (Int32)data[59]);
+                            termDate = new DateTime(data[54] + 2000, data[55], data[56], data[57], data[58], data[59]);
                             Console.WriteLine("fileTime: " + termDate.ToString());
                         }
                         catch (Exception)
@@ -399,7 +399,7 @@ namespace SpectrumAnalyzerControl
                     {
                         try
                         {
-                            fileDate = new DateTime(data[60] + 2000, (Int32)data[61], (Int32)data[62], (Int32)data[63], (Int32)data[64], (Int32)data[65]);
+                            fileDate = new DateTime(data[60] + 2000, data[61], data[62], data[63], data[64], data[65]);
                             Console.WriteLine("starttine: " + fileDate.ToString());
                         }
                         catch (Exception)
@@ -655,7 +655,7 @@ namespace SpectrumAnalyzerControl
 					termDate = DateTime.MinValue;
 
                     if (data[40] > 0 && data[40] < 99)
-                        termDate = new DateTime(data[40] + 2000, (Int32)data[41], (Int32)data[42], (Int32)data[43], (Int32)data[44], (Int32)data[45]);
+                        termDate = new DateTime(data[40] + 2000, data[41], data[42], data[43], data[44], data[45]);
 
                     // Bit 3 of byte 11 flags a stored PIB window. Without it, pibF and pibBw stay
                     // NaN.
@@ -878,7 +878,7 @@ namespace SpectrumAnalyzerControl
                                     }
                                     else
                                     {
-                                        readInt = readInt * -1 + (Int32)ptfrequency_att - (Int32)ptfrequency_gain;
+                                        readInt = readInt * -1 + ptfrequency_att - ptfrequency_gain;
                                         lastLevel = readInt;
                                     }
                                 }
@@ -891,7 +891,7 @@ namespace SpectrumAnalyzerControl
                                     }
                                     else
                                     {
-                                        readInt = readInt * -1 + (Int32)ptfrequency_att - (Int32)ptfrequency_gain;
+                                        readInt = readInt * -1 + ptfrequency_att - ptfrequency_gain;
                                         lastLevel = readInt;
                                     }
                                 }
@@ -911,7 +911,7 @@ namespace SpectrumAnalyzerControl
                             {
                                 // Points past the end of the data repeat the last good reading, or
                                 // -1 if none was read.
-                                traceData[i] = new Point(x, (int)lastLevel);
+                                traceData[i] = new Point(x, lastLevel);
                             }
                         }
 
@@ -1177,7 +1177,7 @@ namespace SpectrumAnalyzerControl
 						}
                         else if (traceCount > 1 && data[dataStart - 8] > 0 && data[dataStart - 8] < 99)
                         {
-                            termDate = new DateTime(data[dataStart - 8] + 2000, (Int32)data[dataStart - 7], (Int32)data[dataStart - 6], (Int32)data[dataStart - 5], (Int32)data[dataStart - 4], (Int32)data[dataStart - 3]);									                        
+                            termDate = new DateTime(data[dataStart - 8] + 2000, data[dataStart - 7], data[dataStart - 6], data[dataStart - 5], data[dataStart - 4], data[dataStart - 3]);									                        
                         }
                         
 					}
@@ -1262,7 +1262,7 @@ namespace SpectrumAnalyzerControl
                             {
                                 // Mismatched separator bytes are only logged; past the 16th byte
                                 // the check stops.
-                                if (data[i] != (int)110 + (i - calInx))
+                                if (data[i] != 110 + (i - calInx))
                                 {
 									if(i-calInx>15)
 									{

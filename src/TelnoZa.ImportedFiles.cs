@@ -554,7 +554,7 @@ namespace SpectrumAnalyzerControl
             {
                 list.Add(new Point(start, (int)_basePowerMin + RefOffset));
 
-                if ((int)((ValueHoldMode)parameters[SAParam.ValueHold]) == (int)ValueHoldMode.None)
+                if ((ValueHoldMode)parameters[SAParam.ValueHold] == ValueHoldMode.None)
                     listMax.Add(new Point(start, (int)_basePowerMin + RefOffset));
                 else if (((ValueHoldMode)parameters[SAParam.ValueHold])== ValueHoldMode.MinMaxHold)
                 {
