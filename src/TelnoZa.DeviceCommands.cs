@@ -658,18 +658,18 @@ namespace SpectrumAnalyzerControl
                 {
                     _realtimeCache = new List<SCC_IMPORT>();
                 }
-                Point[] pts1 = new Point[spectrumPoints.Length];
-                // pts1 is sized from spectrumPoints but filled from unmodifiedSpectrumPoints. The
+                Point[] trace = new Point[spectrumPoints.Length];
+                // trace is sized from spectrumPoints but filled from unmodifiedSpectrumPoints. The
                 // two arrays must be the same length, or CopyTo throws.
-                unmodifiedSpectrumPoints.CopyTo(pts1, 0);
-                Point[] pts2 = new Point[0];
+                unmodifiedSpectrumPoints.CopyTo(trace, 0);
+                Point[] mask = new Point[0];
                 if (_refLine != null)
                 {
-                    pts2 = _refLine.CompiledPoints;
+                    mask = _refLine.CompiledPoints;
                 }
 
                 // Cache entries are numbered 1, 2, 3 and so on, in the order they are added.
-                _realtimeCache.Add(new SCC_IMPORT((_realtimeCache.Count + 1).ToString(), (SpectrumFamily)parameters[SAParam.Family], (float)parameters[SAParam.FrequencyStep], (RBW)parameters[SAParam.RBW], (VBW)parameters[SAParam.VBW], (int)parameters[SAParam.Attenuation], (int)parameters[SAParam.Gain], (int)parameters[SAParam.LNA], "", DateTime.Now, pts1, RefOffset, -1.0f, 0, 0, DateTime.Now, pts2, float.NaN, float.NaN, SCCImportTrace.Normal, CurrentDevice, (Detector)parameters[SAParam.DetMode], (int)parameters[SAParam.Minl], (int)parameters[SAParam.Maxl]));
+                _realtimeCache.Add(new SCC_IMPORT((_realtimeCache.Count + 1).ToString(), (SpectrumFamily)parameters[SAParam.Family], (float)parameters[SAParam.FrequencyStep], (RBW)parameters[SAParam.RBW], (VBW)parameters[SAParam.VBW], (int)parameters[SAParam.Attenuation], (int)parameters[SAParam.Gain], (int)parameters[SAParam.LNA], "", DateTime.Now, trace, RefOffset, -1.0f, 0, 0, DateTime.Now, mask, float.NaN, float.NaN, SCCImportTrace.Normal, CurrentDevice, (Detector)parameters[SAParam.DetMode], (int)parameters[SAParam.Minl], (int)parameters[SAParam.Maxl]));
                 // A new compiler is built over the whole cache on every call. It compiles on its
                 // own thread, and _overlay is replaced at once, before compilation has finished.
                 SCC_Compiler newOverlay = new SCC_Compiler(_realtimeCache, SCCCompilerType.Overlay, (int)FrequencyStep);
