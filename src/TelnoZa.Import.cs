@@ -1171,9 +1171,9 @@ namespace SpectrumAnalyzerControl
 						{
 							// Eband timestamps use the block count from the file length. The first
 							// trace is stamped one step before time_interval_start.
-							int drawHeaderLen1 = (data.Length - headerLength) / pointCount - 1;
-							int draw = totalTimeMs / (drawHeaderLen1 - 1);
-							termDate = time_interval_start.AddMilliseconds(draw * (traceCount - 2));
+							int blockCount = (data.Length - headerLength) / pointCount - 1;
+							int interval = totalTimeMs / (blockCount - 1);
+							termDate = time_interval_start.AddMilliseconds(interval * (traceCount - 2));
 						}
                         else if (traceCount > 1 && data[dataStart - 8] > 0 && data[dataStart - 8] < 99)
                         {
