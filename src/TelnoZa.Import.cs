@@ -75,7 +75,7 @@ namespace SpectrumAnalyzerControl
                 int maskRefLevel = 0;
 
                 bool isSub3 = false;  bool isEband=false;  bool isV2 = false;
-                int f_att = 192;
+                int overwriteRows = 192;
                 RBW rbw = RBW.RBW_300;
                 VBW vbw = VBW.VBW_100;
                 int headerLength = 64, extraHeaderLen = 0, ptLna = 0, ptfrequency_att = 0, ptfrequency_gain = 0, totalTimeMs = 0;
@@ -215,7 +215,7 @@ namespace SpectrumAnalyzerControl
                         maskStart = sccInt32ToFreq(40, data) * 1000;
                         maskEnd = sccInt32ToFreq(44, data) * 1000;
 
-                        f_att = ebandSccUIntToUInt(28, data);
+                        overwriteRows = ebandSccUIntToUInt(28, data);
 
                         maskRefLevel = ebandSccIntToInt(50, data);
 
@@ -452,9 +452,9 @@ namespace SpectrumAnalyzerControl
                         specFam = SpectrumFamily.Sub3;
                         Family = specFam.ToString();
                         sweepStep = step;
-                        // For Sub3/V2, f_att holds the point count. In overwrite mode it is used
+                        // For Sub3/V2, overwriteRows holds the point count. In overwrite mode it is used
                         // as the number of bytes per frequency column.
-                        f_att = pointCount;
+                        overwriteRows = pointCount;
                         try
                         {
                             minLevel = ebandSccIntToInt(18, data);
@@ -479,7 +479,7 @@ namespace SpectrumAnalyzerControl
 						specFam = SpectrumFamily.V2;
 						Family = specFam.ToString();
 						sweepStep = step;
-						f_att = pointCount;
+						overwriteRows = pointCount;
 						try
 						{
 						    ptLna = (byte)((data[49] >> 6) & 0x01);
@@ -686,7 +686,7 @@ namespace SpectrumAnalyzerControl
 				{
                     if (specFam == SpectrumFamily.Sub3 || specFam ==SpectrumFamily.V2)
                     {
-                        // For Sub3/V2 the value at offset 44 went into f_att, so the point count
+                        // For Sub3/V2 the value at offset 44 went into overwriteRows, so the point count
                         // is rebuilt from the span and step here.
                         pointCount = (int)(stop - start) / step + 1;
                         traceData = new Point[pointCount];
@@ -721,7 +721,7 @@ namespace SpectrumAnalyzerControl
 				{
                     if (traceMode == SCCImportTrace.Overwrite)
 					{
-						int rowsPerColumn = f_att; 
+						int rowsPerColumn = overwriteRows; 
 						// Overwrite data is a grid: each column has rowsPerColumn bytes, one per
 						// level row. columnCount is the number of columns; Sub3, V2 and Eband drop
 						// the last one.
