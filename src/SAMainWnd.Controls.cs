@@ -168,7 +168,7 @@ namespace SpectrumAnalyzerControl
             _bDevMenu.Location = new Point(0, 4 * 76 + 6);
             _bDevMenu.Size = new Size(76, 28);
             _bDevMenu.Visible = false;
-            _bDevMenu.Click += button1_Click;
+            _bDevMenu.Click += _bDevMenu_Click;
             pNumpadSliderControl.Controls.AddRange(new Control[] { btn_mhz, btn_ghz, _bEnter, btn_back_space, _bDevMenu });
 
             _controlPanel.Controls.Add(pMainMenu);

@@ -35,7 +35,7 @@ namespace SpectrumAnalyzerControl {
                 e.Effect = DragDropEffects.None;
             }
         }
-        private void button1_Click(object sender, EventArgs e) {
+        private void _bDevMenu_Click(object sender, EventArgs e) {
             // Opened modeless, so the main window stays usable while the dialog is open.
             DevDlg devDlg = new DevDlg(this._spectrumPanel, SA, this);
 
