@@ -285,19 +285,19 @@ namespace SpectrumAnalyzerControl
             _controlPanel.Controls.Add(control_detector);
 
             /* Level 3 Spectrum Monitor - load / save / edit config */
-            Panel control_edit_csv = new Panel();
-            control_edit_csv.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
-            control_edit_csv.Location = new Point(77, 3);
-            control_edit_csv.Size = new Size(77, 381);
-            control_edit_csv.Visible = false;
-            control_edit_csv.Controls.Add(createSimpleButton("LOAD\nCFG", MONITOR_LOAD_ID, false, monitor_settings_click, null, 12, false));
-            control_edit_csv.Controls.Add(createSimpleButton("SAVE\nCFG", MONITOR_SAVE_ID, false, monitor_settings_click, null, 12, false));
-            control_edit_csv.Controls.Add(createSimpleButton("EDIT\nCFG", MONITOR_EDIT_ID, false, monitor_settings_click, null, 12, false));
-            control_edit_csv.Controls.Add(createSimpleButton("REPORT", MONITOR_STATS_ID, false, monitor_settings_click, null, 12, false));
+            Panel control_monitor = new Panel();
+            control_monitor.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
+            control_monitor.Location = new Point(77, 3);
+            control_monitor.Size = new Size(77, 381);
+            control_monitor.Visible = false;
+            control_monitor.Controls.Add(createSimpleButton("LOAD\nCFG", MONITOR_LOAD_ID, false, monitor_settings_click, null, 12, false));
+            control_monitor.Controls.Add(createSimpleButton("SAVE\nCFG", MONITOR_SAVE_ID, false, monitor_settings_click, null, 12, false));
+            control_monitor.Controls.Add(createSimpleButton("EDIT\nCFG", MONITOR_EDIT_ID, false, monitor_settings_click, null, 12, false));
+            control_monitor.Controls.Add(createSimpleButton("REPORT", MONITOR_STATS_ID, false, monitor_settings_click, null, 12, false));
 
-            trace_mods[4] = control_edit_csv;
+            trace_mods[4] = control_monitor;
 
-            _controlPanel.Controls.Add(control_edit_csv);
+            _controlPanel.Controls.Add(control_monitor);
 
             _level3Menu[TRACE_ID] = trace_mods;
         }
