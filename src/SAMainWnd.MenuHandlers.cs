@@ -301,15 +301,15 @@ namespace SpectrumAnalyzerControl
 			// one. A Tag ending in "2" gives marker 1. A Tag too short or not numeric after the
 			// first character throws here.
 			int id  = Convert.ToInt32(((SA_Button)sender).Tag.ToString().Substring(1)) - 1;
-            int id2 = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
+            int buttonIndex = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
 
             this.setValueInput(false);
 
             for (int i = 0; i < ((Control)sender).Parent.Controls.Count; i++)
 			{     
-				if (i == id2)
+				if (i == buttonIndex)
 				{
-    				if (id2 == 0)
+    				if (buttonIndex == 0)
 					{
     					//Zero = Max; One = Min; Two = Freq; Three = < > ; Four = Del
     					this._spectrumPanel.Markers[id].set(Marker.MAX); 
@@ -318,12 +318,12 @@ namespace SpectrumAnalyzerControl
                         // markers.
                         this._spectrumPanel.PropertyInEdit = (SAProperty)(id + 1);
 					}
-					else if (id2 == 1)
+					else if (buttonIndex == 1)
 					{
 						this._spectrumPanel.Markers[id].set(Marker.MIN);
                         this._spectrumPanel.PropertyInEdit = (SAProperty)(id + 1);
 					}
-					else if (id2 == 2)
+					else if (buttonIndex == 2)
 					{
 						// A FREQ marker that is unset or outside the current span is moved to the
 						// centre frequency first, so it always starts inside the displayed range.
@@ -346,7 +346,7 @@ namespace SpectrumAnalyzerControl
                         btn_change_sign.Visible = this._spectrumPanel.Markers[id].Delta;
                         setValueInput(true);
 					}
-					else if ((id2 == 3) && (id > 0))
+					else if ((buttonIndex == 3) && (id > 0))
 					{
                         this._spectrumPanel.Markers[id].Delta = !((SA_Button)((SA_Button)this._level3Menu[1][id].Controls[i])).IsSelected; 
                         btn_change_sign.Visible = this._spectrumPanel.Markers[id].Delta;
@@ -356,7 +356,7 @@ namespace SpectrumAnalyzerControl
                             this._spectrumPanel.PropertyInEdit = (SAProperty)(1 + id);
                         }
 					}
-					else if ((id2 == 4) || ((id2 == 3) && (id == 0))) 
+					else if ((buttonIndex == 4) || ((buttonIndex == 3) && (id == 0))) 
 					{
 						this._spectrumPanel.Markers[id].set(Marker.None); 
 						this._spectrumPanel.PropertyInEdit = (SAProperty)(id + 1);
@@ -367,7 +367,7 @@ namespace SpectrumAnalyzerControl
 					// When the click was a delta toggle on a later marker, no sibling is
 					// deselected. Otherwise every sibling except the delta button is cleared,
 					// unless this is marker 0, where button 3 counts as an ordinary button.
-					if ((id2 != 3) || (id == 0))
+					if ((buttonIndex != 3) || (id == 0))
 					{
     					if ((i != 3) || (id == 0))
 						{
