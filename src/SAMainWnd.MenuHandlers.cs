@@ -276,8 +276,8 @@ namespace SpectrumAnalyzerControl
         		if (this._report != null)
 	            {
 		            String report = this._report.createReport(TEMP_DIR);
-		            SM_Report_Preview prwPg = new SM_Report_Preview(this._report, report, this.SA);
-		            prwPg.ShowDialog();
+		            SM_Report_Preview preview = new SM_Report_Preview(this._report, report, this.SA);
+		            preview.ShowDialog();
 	            }
             }
             /// Create new report
