@@ -15,16 +15,16 @@ namespace SpectrumAnalyzerControl {
         private void SAMainWnd_DragEnter(object sender, DragEventArgs e) {
             if (e.Data.GetDataPresent(DataFormats.FileDrop)) {
                 string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
-                bool fileType = true;
+                bool allAccepted = true;
                 foreach (string s in files) {
-                    string[] sa = s.Split('.');
+                    string[] parts = s.Split('.');
                     // Only the text after the last dot is compared, ignoring case. One file with
                     // another extension rejects the whole drop.
-                    if (sa[sa.Length - 1].ToLower() != "gpx" && sa[sa.Length - 1].ToLower() != "scc" && sa[sa.Length - 1].ToLower() != SpectrumMonitor.FILE_EXTENSION) {
-                        fileType = false;
+                    if (parts[parts.Length - 1].ToLower() != "gpx" && parts[parts.Length - 1].ToLower() != "scc" && parts[parts.Length - 1].ToLower() != SpectrumMonitor.FILE_EXTENSION) {
+                        allAccepted = false;
                     }
                 }
-                if (fileType) {
+                if (allAccepted) {
                     e.Effect = DragDropEffects.Copy;
                 }
                 else {
