@@ -586,8 +586,8 @@ namespace SpectrumAnalyzerControl
                     SA.log("Importing : " + s);
                     // The file type comes from the text after the last dot, compared without case.
                     // A name with no dot is tested against its whole name.
-                    string[] temp = s.Split('.');
-                    if (temp[temp.Length - 1].ToLower() == "gpx")
+                    string[] parts = s.Split('.');
+                    if (parts[parts.Length - 1].ToLower() == "gpx")
                     {
                         // GPS tracks are offered only in import mode, since they are tied to
                         // imported scans. In live mode a dropped .gpx file is ignored.
@@ -597,12 +597,12 @@ namespace SpectrumAnalyzerControl
                             gpsi.ShowDialog();
                         }
                     }
-                    else if (temp[temp.Length - 1].ToLower() == "scc")
+                    else if (parts[parts.Length - 1].ToLower() == "scc")
                     {
                         if (loadScc(s, automaticSwitchFile))
                             automaticImportSwitch = true;
                     }
-                    else if (temp[temp.Length - 1].ToLower() == SpectrumMonitor.FILE_EXTENSION)
+                    else if (parts[parts.Length - 1].ToLower() == SpectrumMonitor.FILE_EXTENSION)
                     {
                         SpectrumMonitor sm = null;
                         try
