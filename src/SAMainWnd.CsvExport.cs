@@ -73,7 +73,7 @@ namespace SpectrumAnalyzerControl {
                 // names.
                 string Title = sccFileContents.FileName + "_" + AppRes.DevicePreffix + "_" + currentDateTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".csv";
                 csv.Append("\"" + sccFileContents.FileName + "\"" + delim);
-                csv.Append("\"" + (string)sccFileContents.SccTime.ToString() + "\"" + delim);
+                csv.Append("\"" + sccFileContents.SccTime.ToString() + "\"" + delim);
 
                 if (SA.HoldMode == ValueHoldMode.None) {
                     csv.Append("\"normal\"");
@@ -186,7 +186,7 @@ namespace SpectrumAnalyzerControl {
                     csv.Append("\r\n");
                 }
                 csv.Append("\"" + sccFileContents.FileName + "\"" + delim);
-                csv.Append("\"" + (string)sccFileContents.SccTime.ToString() + "\"" + delim);
+                csv.Append("\"" + sccFileContents.SccTime.ToString() + "\"" + delim);
 
                 if (SA.HoldMode == ValueHoldMode.None) {
                     csv.Append("\"normal\"");

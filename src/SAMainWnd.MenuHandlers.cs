@@ -348,7 +348,7 @@ namespace SpectrumAnalyzerControl
 					}
 					else if ((buttonIndex == 3) && (id > 0))
 					{
-                        this._spectrumPanel.Markers[id].Delta = !((SA_Button)((SA_Button)this._level3Menu[1][id].Controls[i])).IsSelected; 
+                        this._spectrumPanel.Markers[id].Delta = !((SA_Button)this._level3Menu[1][id].Controls[i]).IsSelected; 
                         btn_change_sign.Visible = this._spectrumPanel.Markers[id].Delta;
                         if (this._spectrumPanel.Markers[id].Type == Marker.FREQ)
                         {
@@ -371,7 +371,7 @@ namespace SpectrumAnalyzerControl
 					{
     					if ((i != 3) || (id == 0))
 						{
-							((SA_Button)((SA_Button)this._level3Menu[1][id].Controls[i])).setSelected(false); 
+							((SA_Button)this._level3Menu[1][id].Controls[i]).setSelected(false); 
 						}		
 					}
 				}
@@ -406,7 +406,7 @@ namespace SpectrumAnalyzerControl
                 // its inverse. The same before-click reading applies to the other !IsSelected
                 // checks in these handlers.
                 this._spectrumPanel.PM = (!btn.IsSelected);    
-                if (!((SA_Button)btn).IsSelected)
+                if (!btn.IsSelected)
                 {
                 	// Turning PM on opens editing for whichever parameter the current mode uses:
                 	// PM_Mode 0 is bandwidth (button 2), otherwise frequency (button 3).

@@ -631,7 +631,7 @@ namespace SpectrumAnalyzerControl
 		/// </summary>
 		private void addSAControl()
 		{
-			_spectrumPanel.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right)));
+			_spectrumPanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			_spectrumPanel.Location = new Point(0, 0);
 			_spectrumPanel.Margin = new Padding(0);
 			_spectrumPanel.Name = "sA_Display1";

@@ -362,7 +362,7 @@ namespace SpectrumAnalyzerControl
 				_portCache.Remove(_devices[_chDevice.SelectedIndex].Port);
 				releasePorts(false);
 
-				Form main = new SAMainWnd(_devices[_chDevice.SelectedIndex], (string)null);
+				Form main = new SAMainWnd(_devices[_chDevice.SelectedIndex], null);
 
 				if (!_devices[_chDevice.SelectedIndex].UseServer)
 					_devices[_chDevice.SelectedIndex].Port.Open();
