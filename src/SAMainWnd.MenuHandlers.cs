@@ -564,7 +564,6 @@ namespace SpectrumAnalyzerControl
 		private void sweep_settings_click(object sender, EventArgs e) 
 		{
 			int id = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
-            SA_Button btn = (SA_Button)sender;
 
             for (int i = 0; i < ((Control)sender).Parent.Controls.Count; i++)
 			{    
@@ -598,7 +597,6 @@ namespace SpectrumAnalyzerControl
 		private void detector_settings_click(object sender, EventArgs e) 
 		{
             int id = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
-            SA_Button btn = (SA_Button)sender;
 
             for (int i = 0; i < ((Control)sender).Parent.Controls.Count; i++)
 			{    
@@ -616,7 +614,6 @@ namespace SpectrumAnalyzerControl
         private void monitor_settings_click(object sender, EventArgs e)
         {
             int id = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
-            SA_Button btn = (SA_Button)sender;
 
             if (id == MONITOR_LOAD_ID)
             {
@@ -680,7 +677,6 @@ namespace SpectrumAnalyzerControl
 		private void gain_settings_click(object sender, EventArgs e) 
 		{
             int id = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
-            SA_Button btn = (SA_Button)sender;
             for (int i = 0; i < ((Control)sender).Parent.Controls.Count; i++)
 			{    
 				if (i == id)
