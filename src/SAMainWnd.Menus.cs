@@ -26,10 +26,10 @@ namespace SpectrumAnalyzerControl
             control_settings.Visible = false;
 
             control_settings.Controls.Add(createSimpleButton("CENTER", 0, true, level_2_settings_click, SAProperty.Center.ToString()));
-            control_settings.Controls.Add(createSimpleButton("SPAN", 1, true, level_2_settings_click, SAProperty.Span.ToString()));
-            control_settings.Controls.Add(createSimpleButton("START\nSTOP", 2, true, level_2_settings_click));
-            control_settings.Controls.Add(createSimpleButton("RBW", 3, true, level_2_settings_click, SAProperty.RBW.ToString(), 12));
-            control_settings.Controls.Add(createSimpleButton("VBW", 4, true, level_2_settings_click, SAProperty.VBW.ToString(), 12));
+            control_settings.Controls.Add(createSimpleButton("SPAN", SPAN_ID, true, level_2_settings_click, SAProperty.Span.ToString()));
+            control_settings.Controls.Add(createSimpleButton("START\nSTOP", STARTSTOP_ID, true, level_2_settings_click));
+            control_settings.Controls.Add(createSimpleButton("RBW", RBW_ID, true, level_2_settings_click, SAProperty.RBW.ToString(), 12));
+            control_settings.Controls.Add(createSimpleButton("VBW", VBW_ID, true, level_2_settings_click, SAProperty.VBW.ToString(), 12));
 
             _level2Menu[FREQ_ID] = control_settings;
 
@@ -43,9 +43,9 @@ namespace SpectrumAnalyzerControl
             control_span.Size = new Size(77, 381);
             control_span.Visible = false;
 
-            control_span.Controls.Add(createSimpleButton("MIN\nSPAN", 0, false, span_settings_click));
-            control_span.Controls.Add(createSimpleButton("FULL\nSPAN", 1, false, span_settings_click));
-            freq_mods[1] = control_span;
+            control_span.Controls.Add(createSimpleButton("MIN\nSPAN", MIN_SPAN_ID, false, span_settings_click));
+            control_span.Controls.Add(createSimpleButton("FULL\nSPAN", MAX_SPAN_ID, false, span_settings_click));
+            freq_mods[SPAN_ID] = control_span;
 
             _controlPanel.Controls.Add(control_span);
 
@@ -55,9 +55,9 @@ namespace SpectrumAnalyzerControl
             control_start_stop.Size = new Size(77, 381);
             control_start_stop.Visible = false;
 
-            control_start_stop.Controls.Add(createSimpleButton("START", 0, true, start_stop_settings_click, SAProperty.Start.ToString()));
-            control_start_stop.Controls.Add(createSimpleButton("STOP", 1, true, start_stop_settings_click, SAProperty.Stop.ToString()));
-            freq_mods[2] = control_start_stop;
+            control_start_stop.Controls.Add(createSimpleButton("START", START_FREQ, true, start_stop_settings_click, SAProperty.Start.ToString()));
+            control_start_stop.Controls.Add(createSimpleButton("STOP", STOP_FREQ, true, start_stop_settings_click, SAProperty.Stop.ToString()));
+            freq_mods[STARTSTOP_ID] = control_start_stop;
 
             _controlPanel.Controls.Add(control_start_stop);
 
@@ -82,17 +82,17 @@ namespace SpectrumAnalyzerControl
 
             /* Specific rules for Sub-3 */
             if (SA.Family == SpectrumFamily.Sub3.ToString())
-                control_rbw.Controls[4].Enabled = false;
+                control_rbw.Controls[RBW1000].Enabled = false;
             else if (SA.Family == SpectrumFamily.V2.ToString())
             {
                 // Controls indices here are add order, which matches the RBW enum order from the
                 // loop above. Reordering the enum changes which buttons get disabled.
-                control_rbw.Controls[0].Enabled = false;
-                control_rbw.Controls[1].Enabled = false;
+                control_rbw.Controls[RBW10].Enabled = false;
+                control_rbw.Controls[RBW30].Enabled = false;
             }
             // The index must equal the RBW button's row in control_settings (3), because level-3
             // lookup is by level-2 position.
-            freq_mods[3] = control_rbw;
+            freq_mods[RBW_ID] = control_rbw;
 
             _controlPanel.Controls.Add(control_rbw);
 
@@ -109,7 +109,7 @@ namespace SpectrumAnalyzerControl
 
             // As with RBW, AUTO goes one row past the last VBW enum button.
             control_vbw.Controls.Add(createSimpleButton("AUTO", Enum.GetValues(typeof(VBW)).Length, true, vbw_settings_click, null, 13, false));
-            freq_mods[4] = control_vbw;
+            freq_mods[VBW_ID] = control_vbw;
 
             _controlPanel.Controls.Add(control_vbw);
 
@@ -201,12 +201,12 @@ namespace SpectrumAnalyzerControl
             control_trace.Size = new Size(77, 480);
             control_trace.Visible = false;
 
-            control_trace.Controls.Add(createSimpleButton("AVG", 0, true, level_2_settings_click));
-            control_trace.Controls.Add(createSimpleButton("HOLD", 1, true, level_2_settings_click));
-            control_trace.Controls.Add(createSimpleButton("SWEEP\nMODE", 2, true, level_2_settings_click));
-            control_trace.Controls.Add(createSimpleButton("DETECT\nMODE", 3, true, level_2_settings_click, null, 9));
+            control_trace.Controls.Add(createSimpleButton("AVG", AVG_ID, true, level_2_settings_click));
+            control_trace.Controls.Add(createSimpleButton("HOLD", HOLD_ID, true, level_2_settings_click));
+            control_trace.Controls.Add(createSimpleButton("SWEEP\nMODE", SWEEP_ID, true, level_2_settings_click));
+            control_trace.Controls.Add(createSimpleButton("DETECT\nMODE", DETECT_ID, true, level_2_settings_click, null, 9));
             control_trace.Controls.Add(createSimpleButton("SPECTRUM\nMONITOR", 4, true, level_2_settings_click, null, 9));
-            control_trace.Controls.Add(createSimpleButton("SIGNAL\nID", 5, true, level_2_settings_click, SAProperty.SignalID.ToString(), 10));
+            control_trace.Controls.Add(createSimpleButton("SIGNAL\nID", SIGNAL_ID_ID, true, level_2_settings_click, SAProperty.SignalID.ToString(), 10));
 
             _level2Menu[TRACE_ID] = control_trace;
             _controlPanel.Controls.Add(control_trace);
@@ -227,7 +227,7 @@ namespace SpectrumAnalyzerControl
                     null, 15));
             }
 
-            trace_mods[0] = control_avg;
+            trace_mods[AVG_ID] = control_avg;
 
             _controlPanel.Controls.Add(control_avg);
 
@@ -243,7 +243,7 @@ namespace SpectrumAnalyzerControl
                 control_hold.Controls.Add(createSimpleButton(_holdModes[i], i, true, hold_settings_click, null, 12));
             }
 
-            trace_mods[1] = control_hold;
+            trace_mods[HOLD_ID] = control_hold;
 
             _controlPanel.Controls.Add(control_hold);
 
@@ -262,7 +262,7 @@ namespace SpectrumAnalyzerControl
             }
             ((SA_Button)(control_sweep.Controls[0])).setSelected(true);
 
-            trace_mods[2] = control_sweep;
+            trace_mods[SWEEP_ID] = control_sweep;
 
             _controlPanel.Controls.Add(control_sweep);
 
@@ -280,7 +280,7 @@ namespace SpectrumAnalyzerControl
             }
             ((SA_Button)(control_detector.Controls[0])).setSelected(true);
 
-            trace_mods[3] = control_detector;
+            trace_mods[DETECT_ID] = control_detector;
 
             _controlPanel.Controls.Add(control_detector);
 
