@@ -589,16 +589,16 @@ namespace SpectrumAnalyzerControl
 			// RBW and VBW default to the button at index 3 for the listed devices and to index 4
 			// otherwise; the RBW list has one more device than the VBW list.
 			_level2Menu[FREQ_ID].Controls[RBW_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString()));
-			(_level3Menu[FREQ_ID][RBW_ID].Controls[(SA.Family == SpectrumFamily.Sub3.ToString() && (SA.CurrentDevice == SC_Device.SC_0_3_3)) ? 3 : SA.CurrentDevice == SC_Device.SC_0_01_3_V2 ? 3 : (SA.CurrentDevice == SC_Device.SC_0_3_15_V2) ? 3 : 4] as SA_Button).setSelected(true);
+			(_level3Menu[FREQ_ID][RBW_ID].Controls[(SA.Family == SpectrumFamily.Sub3.ToString() && (SA.CurrentDevice == SC_Device.SC_0_3_3)) ? RBW300 : SA.CurrentDevice == SC_Device.SC_0_01_3_V2 ? RBW300 : (SA.CurrentDevice == SC_Device.SC_0_3_15_V2) ? RBW300 : RBW1000] as SA_Button).setSelected(true);
 			_level2Menu[FREQ_ID].Controls[VBW_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString()));
-			(_level3Menu[FREQ_ID][VBW_ID].Controls[(SA.Family == SpectrumFamily.Sub3.ToString() && (SA.CurrentDevice == SC_Device.SC_0_3_3)) ? 3 : SA.CurrentDevice == SC_Device.SC_0_01_3_V2 ? 3 : 4] as SA_Button).setSelected(true);
+			(_level3Menu[FREQ_ID][VBW_ID].Controls[(SA.Family == SpectrumFamily.Sub3.ToString() && (SA.CurrentDevice == SC_Device.SC_0_3_3)) ? VBW30 : SA.CurrentDevice == SC_Device.SC_0_01_3_V2 ? VBW30 : VBW100] as SA_Button).setSelected(true);
 
 			_level2Menu[TRACE_ID].Controls[DETECT_ID].Enabled = !SA.ImportedMode && (SA.Family != SpectrumFamily.V1.ToString());
 			// LNA and attenuation are available live on Sub3 and on three V2 models only.
 			_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString() && (SA.CurrentDevice == SC_Device.SC_0_01_3_V2 || SA.CurrentDevice == SC_Device.SC_2_8_V2 || SA.CurrentDevice == SC_Device.SC_6_20_V2)));
 			_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID].Enabled = !SA.ImportedMode && (SA.Family == SpectrumFamily.Sub3.ToString() || (SA.Family == SpectrumFamily.V2.ToString() && (SA.CurrentDevice == SC_Device.SC_0_01_3_V2 || SA.CurrentDevice == SC_Device.SC_2_8_V2 || SA.CurrentDevice == SC_Device.SC_6_20_V2)));
-			(_level3Menu[TRACE_ID][2].Controls[0] as SA_Button).setSelected(true, true);
-			(_level3Menu[TRACE_ID][3].Controls[2] as SA_Button).setSelected(true, true);
+			(_level3Menu[TRACE_ID][SWEEP_ID].Controls[0] as SA_Button).setSelected(true, true);
+			(_level3Menu[TRACE_ID][DETECT_ID].Controls[2] as SA_Button).setSelected(true, true);
 
 			refButtonState();
 
