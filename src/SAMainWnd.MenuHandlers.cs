@@ -348,7 +348,7 @@ namespace SpectrumAnalyzerControl
 					}
 					else if ((buttonIndex == 3) && (id > 0))
 					{
-                        this._spectrumPanel.Markers[id].Delta = !((SA_Button)this._level3Menu[1][id].Controls[i]).IsSelected; 
+                        this._spectrumPanel.Markers[id].Delta = !((SA_Button)this._level3Menu[MARKER_ID][id].Controls[i]).IsSelected; 
                         btn_change_sign.Visible = this._spectrumPanel.Markers[id].Delta;
                         if (this._spectrumPanel.Markers[id].Type == Marker.FREQ)
                         {
@@ -371,7 +371,7 @@ namespace SpectrumAnalyzerControl
 					{
     					if ((i != 3) || (id == 0))
 						{
-							((SA_Button)this._level3Menu[1][id].Controls[i]).setSelected(false); 
+							((SA_Button)this._level3Menu[MARKER_ID][id].Controls[i]).setSelected(false); 
 						}		
 					}
 				}
@@ -579,9 +579,9 @@ namespace SpectrumAnalyzerControl
 			
             // The three hold buttons under TRACE_ID stay disabled until idleTimer_Tick enables
             // them again, giving the device time to take the sweep mode command first.
-            this._level3Menu[TRACE_ID][2].Controls[0].Enabled = false;
-            this._level3Menu[TRACE_ID][2].Controls[1].Enabled = false;
-            this._level3Menu[TRACE_ID][2].Controls[2].Enabled = false;
+            this._level3Menu[TRACE_ID][SWEEP_ID].Controls[0].Enabled = false;
+            this._level3Menu[TRACE_ID][SWEEP_ID].Controls[1].Enabled = false;
+            this._level3Menu[TRACE_ID][SWEEP_ID].Controls[2].Enabled = false;
             // timeOfLastActivity is read by idleTimer_Tick. Each click starts a new timer, and
             // every one of them waits for the latest timestamp, so quick repeated clicks keep the
             // hold buttons disabled until 0.8 s after the last one.
@@ -683,23 +683,23 @@ namespace SpectrumAnalyzerControl
 				{
 					// Buttons 0–4 map to gain −12, −6, 0, +6 and +12. Any other index leaves Gain
 					// unchanged.
-					if (id == 0) 
+					if (id == REF_PLUS_12) 
 					{ 
 						this.SA.Gain = -12; 
 					}  	
-					else if (id == 1) 
+					else if (id == REF_PLUS_6) 
 					{ 
 						this.SA.Gain = -6; 
 					} 	
-					else if (id == 2) 
+					else if (id == REF_DEF) 
 					{
 						this.SA.Gain = 0; 
 					} 	
-					else if (id == 3) 
+					else if (id == REF_MINUS_6) 
 					{ 
 						this.SA.Gain = 6; 
 					} 
-					else if (id == 4) 
+					else if (id == REF_MINUS_12) 
 					{ 
 						this.SA.Gain = 12; 
 					} 
@@ -733,7 +733,7 @@ namespace SpectrumAnalyzerControl
 				{
 					// Button 3 toggles LNA on and off rather than editing a value. The block after
 					// the loop then syncs that button with SA.Lna.
-					if (id == 3)
+					if (id == LNA_ID)
 					{
 						if (this.SA.Lna == 0)
 						{
@@ -762,11 +762,11 @@ namespace SpectrumAnalyzerControl
 			}
 			if (this.SA.Lna == 0)
 			{
-				((SA_Button)btn.Parent.Controls[3]).setSelected(false, true);
+				((SA_Button)btn.Parent.Controls[LNA_ID]).setSelected(false, true);
 		    }
 			else
 			{
-				((SA_Button)btn.Parent.Controls[3]).setSelected(true, true);
+				((SA_Button)btn.Parent.Controls[LNA_ID]).setSelected(true, true);
 			}
 		}
 
@@ -886,9 +886,9 @@ namespace SpectrumAnalyzerControl
 					workTimer.Stop();
 					workTimer.Dispose();
 				}
-				this.Invoke((MethodInvoker) (() => {this._level3Menu[TRACE_ID][2].Controls[0].Enabled = true;
-    					this._level3Menu[TRACE_ID][2].Controls[1].Enabled = true;
-    					this._level3Menu[TRACE_ID][2].Controls[2].Enabled = true;}));
+				this.Invoke((MethodInvoker) (() => {this._level3Menu[TRACE_ID][SWEEP_ID].Controls[0].Enabled = true;
+    					this._level3Menu[TRACE_ID][SWEEP_ID].Controls[1].Enabled = true;
+    					this._level3Menu[TRACE_ID][SWEEP_ID].Controls[2].Enabled = true;}));
 			}
 		}
 		
