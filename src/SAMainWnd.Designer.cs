@@ -34,7 +34,7 @@ namespace SpectrumAnalyzerControl
         {
             SA.HoldMode = ValueHoldMode.None;
 
-            foreach (SA_Button btn in _level3Menu[TRACE_ID][1].Controls)
+            foreach (SA_Button btn in _level3Menu[TRACE_ID][HOLD_ID].Controls)
             {
                 btn.setSelected(false);
             }
@@ -44,7 +44,7 @@ namespace SpectrumAnalyzerControl
         private void disableAveraging()
         {
             SA.SampleCount = 1;
-            foreach (SA_Button btn in _level3Menu[TRACE_ID][0].Controls)
+            foreach (SA_Button btn in _level3Menu[TRACE_ID][AVG_ID].Controls)
             {
                 btn.setSelected(false);
             }
@@ -215,7 +215,7 @@ namespace SpectrumAnalyzerControl
                     }
                     if (controlIndex > 0)
                     {
-                        ((SA_Button)_level3Menu[1][controlIndex].Controls[3]).setSelected(_spectrumPanel.Markers[controlIndex].Delta);
+                        ((SA_Button)_level3Menu[MARKER_ID][controlIndex].Controls[3]).setSelected(_spectrumPanel.Markers[controlIndex].Delta);
                     }
                 }
             }
@@ -287,7 +287,7 @@ namespace SpectrumAnalyzerControl
                 for (int i = 0; i < _level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls.Count; i++)
                 {
                     ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[i]).setSelected(false);
-                    if (i == 3 && SA.Lna == 1) ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).setSelected(true, true);
+                    if (i == LNA_ID && SA.Lna == 1) ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).setSelected(true, true);
                 }
 
                 if (controlIndex == OPTIONS_ID)
@@ -806,7 +806,7 @@ namespace SpectrumAnalyzerControl
                 {
                     _spectrumPanel.PropertyInEdit = SAProperty.Start;
                 }
-                ((SA_Button)_level3Menu[FREQ_ID][2].Controls[1]).setSelected(false);
+                ((SA_Button)_level3Menu[FREQ_ID][STARTSTOP_ID].Controls[STOP_FREQ]).setSelected(false);
             }
             else if (startStopIndex == STOP_FREQ)
             {
@@ -819,7 +819,7 @@ namespace SpectrumAnalyzerControl
                 {
                     _spectrumPanel.PropertyInEdit = SAProperty.Stop;
                 }
-                ((SA_Button)_level3Menu[FREQ_ID][2].Controls[0]).setSelected(false);
+                ((SA_Button)_level3Menu[FREQ_ID][STARTSTOP_ID].Controls[START_FREQ]).setSelected(false);
             }
             manageResize();
         }

@@ -159,7 +159,7 @@ namespace SpectrumAnalyzerControl
             {
                 // Brings up the frequency main menu only when it is not already selected. The
                 // later steps then select the level-2 button that matches the value in edit.
-                if (!((SA_Button)pMainMenu.Controls[0]).IsSelected)
+                if (!((SA_Button)pMainMenu.Controls[FREQ_ID]).IsSelected)
                 {
                     hideLevel3Menu();
                     deselectLevel2MenuControls();
@@ -167,15 +167,15 @@ namespace SpectrumAnalyzerControl
                     {
                         ((SA_Button)c).setSelected(false);
                     }
-                    ((SA_Button)pMainMenu.Controls[0]).setSelected(true);
-                    _level2Menu[0].Visible = true;
+                    ((SA_Button)pMainMenu.Controls[FREQ_ID]).setSelected(true);
+                    _level2Menu[FREQ_ID].Visible = true;
                 }
 
                 manageResize();
                 deselectLevel2MenuControls();
 
-                _level2Menu[0].Visible = true;
-                foreach (Control c in _level2Menu[0].Controls)
+                _level2Menu[FREQ_ID].Visible = true;
+                foreach (Control c in _level2Menu[FREQ_ID].Controls)
                 {
                     // START and STOP share one level-2 button with a level-3 submenu. The tag of
                     // the value in edit is matched inside that submenu, and the submenu stays
@@ -186,7 +186,7 @@ namespace SpectrumAnalyzerControl
                         {
                             if (sc.Tag.Equals(_spectrumPanel.PropertyInEdit.ToString()))
                             {
-                                _level3Menu[0][2].Visible = true;
+                                _level3Menu[FREQ_ID][STARTSTOP_ID].Visible = true;
                                 ((SA_Button)sc).setSelected(true);
                                 ((SA_Button)c).setSelected(true);
                             }
@@ -201,7 +201,7 @@ namespace SpectrumAnalyzerControl
                         // A direct match hides the start/stop submenu and stops the search. That
                         // matters because the start/stop branch can select that submenu's buttons
                         // on an earlier pass.
-                        _level3Menu[0][2].Visible = false;
+                        _level3Menu[FREQ_ID][STARTSTOP_ID].Visible = false;
                         ((SA_Button)c).setSelected(true);
                         break;
                     }
@@ -283,7 +283,7 @@ namespace SpectrumAnalyzerControl
             }
             if (data.PropertyName == "LNA") //update LNA button
             {
-                ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[3]).setSelected(SA.Lna == 1, true);
+                ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).setSelected(SA.Lna == 1, true);
             }
             if (data.PropertyName == "SignalID") //update Signal ID button
             {

@@ -151,9 +151,9 @@ namespace SpectrumAnalyzerControl
             //if we are on the sweep page, turn off the starttime and endtime button
             if (sweepTime == true)
             {
-                _level3Menu[TRACE_ID][2].Controls[0].Enabled = false;
-                _level3Menu[TRACE_ID][2].Controls[1].Enabled = false;
-                _level3Menu[TRACE_ID][2].Controls[2].Enabled = false;
+                _level3Menu[TRACE_ID][SWEEP_ID].Controls[0].Enabled = false;
+                _level3Menu[TRACE_ID][SWEEP_ID].Controls[1].Enabled = false;
+                _level3Menu[TRACE_ID][SWEEP_ID].Controls[2].Enabled = false;
                 timeOfLastActivity = DateTime.Now;
                 System.Timers.Timer idleTimer = new System.Timers.Timer();
                 idleTimer.Interval = 800;
