@@ -24,7 +24,7 @@ namespace SpectrumAnalyzerControl
             bool anyLevel2MenuVisible = false;
             bool anyLevel3MenuVisible = false;
             bool forceDoubleMenu = false;
-            bool sweepTime = false;
+            bool traceMenuVisible = false;
             //check if any of menu level 2 buttons is on
             foreach (Panel panel in _level2Menu)
             {
@@ -36,7 +36,7 @@ namespace SpectrumAnalyzerControl
                     if (Array.IndexOf(_level2Menu, panel) == MARKER_ID) forceDoubleMenu = true;
                     if (Array.IndexOf(_level2Menu, panel) == TRACE_ID)
                     {
-                        sweepTime = true;
+                        traceMenuVisible = true;
                         break;
                     }
                     break;
@@ -149,7 +149,7 @@ namespace SpectrumAnalyzerControl
                 }
             }
             //if we are on the sweep page, turn off the starttime and endtime button
-            if (sweepTime == true)
+            if (traceMenuVisible == true)
             {
                 _level3Menu[TRACE_ID][SWEEP_ID].Controls[0].Enabled = false;
                 _level3Menu[TRACE_ID][SWEEP_ID].Controls[1].Enabled = false;
