@@ -15,7 +15,7 @@ namespace SpectrumAnalyzerControl
         /// </summary>
         private void longKeyPressChange()
         {
-            int updates = 500; //update every 500ms
+            int updateInterval = 500; //update every 500ms
 
             while (true)
             {
@@ -76,7 +76,7 @@ namespace SpectrumAnalyzerControl
                 // The 500 ms wait is cut into 50 ms sleeps so the thread ends within 50 ms
                 // after KeyUp clears keyDown, also after a step that threw. The loop only stops
                 // when it sees keyDown is false.
-                for (int i = 0; i < updates; i += 50)
+                for (int i = 0; i < updateInterval; i += 50)
                 {
                     if (!keyDown)
                         return;
