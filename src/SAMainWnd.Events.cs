@@ -374,12 +374,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level2Menu[SYSTEM_ID].Controls[REF_ID]).Enabled = true;
 
 
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = false;//For subGHZ hide 10MHz button
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = false;//For subGHZ hide 10MHz button
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = false;
                     }
                     // Run 3_4
                     else if (SA.Family == SpectrumFamily.Sub3.ToString() && SA.CurrentDevice == SC_Device.SC_0_34)
@@ -390,12 +390,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).Enabled = true;
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = true;
 
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = false;//For subGHZ hide 10MHz button
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = false;//For subGHZ hide 10MHz button
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = false;
                     }
 
                     else if (SA.Family == SpectrumFamily.V2.ToString() && SA.CurrentDevice == SC_Device.SC_0_01_3_V2)
@@ -406,12 +406,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).Enabled = true;
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = true;
 
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = false;//For subGHZ hide 10MHz button
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = false;//For subGHZ hide 10MHz button
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = false;
                     }
 
                     else if (SA.Family == SpectrumFamily.V2.ToString() && SA.CurrentDevice == SC_Device.SC_2_8_V2)
@@ -422,12 +422,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).Enabled = true;
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = true;
 
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = false;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = true;
                     }
                     else if (SA.Family == SpectrumFamily.V2.ToString() && SA.CurrentDevice == SC_Device.SC_6_20_V2)
                     {
@@ -437,12 +437,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[LNA_ID]).Enabled = true;
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = true;
 
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = false;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = true;
                     }
                     else if (SA.Family == SpectrumFamily.V2.ToString() && SA.CurrentDevice == SC_Device.SC_16_26_5_V2)
                     {
@@ -452,12 +452,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = true;
 
                         ((SA_Button)_level2Menu[SYSTEM_ID].Controls[REF_ID]).Enabled = false;
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = false;//For W version hide 0.1 and 1 MHz button
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = false;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = false;//For W version hide 0.1 and 1 MHz button
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = true;
                     }
                     else if ((SA.Family == SpectrumFamily.V2.ToString() && SA.CurrentDevice == SC_Device.SC_24_40_V2) ||
                              SA.CurrentDevice == SC_Device.SC_24_43_V2
@@ -469,12 +469,12 @@ namespace SpectrumAnalyzerControl
                         ((SA_Button)_level3Menu[SYSTEM_ID][LEVEL_SETTINGS_ID].Controls[ATTENUATION_ID]).Enabled = false;
 
                         ((SA_Button)_level2Menu[SYSTEM_ID].Controls[REF_ID]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = false;//For C version hide 0.1 and 1 MHz button
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = false;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = false;//For C version hide 0.1 and 1 MHz button
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = false;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                        ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = true;
                     }
                     else if (SA.Family == SA.parameters[SAParam.Family].ToString() && !SA.ImportedMode)
                     {
@@ -482,12 +482,12 @@ namespace SpectrumAnalyzerControl
                         {
                             ((SA_Button)_level2Menu[FREQ_ID].Controls[RBW_ID]).Enabled = !SA.ImportedMode;
                             ((SA_Button)_level2Menu[FREQ_ID].Controls[VBW_ID]).Enabled = !SA.ImportedMode;
-                            ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[4]).Enabled = false;//For subGHZ hide 10MHz button
-                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[0]).Enabled = true;
-                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[1]).Enabled = true;
-                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[2]).Enabled = true;
-                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[3]).Enabled = true;
-                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[4]).Enabled = false;
+                            ((SA_Button)_level3Menu[FREQ_ID][VBW_ID].Controls[VBW100]).Enabled = false;//For subGHZ hide 10MHz button
+                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW10]).Enabled = true;
+                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW30]).Enabled = true;
+                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW100]).Enabled = true;
+                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW300]).Enabled = true;
+                            ((SA_Button)_level3Menu[FREQ_ID][RBW_ID].Controls[RBW1000]).Enabled = false;
                         }
                         else
                         {
