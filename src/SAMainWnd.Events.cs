@@ -140,10 +140,10 @@ namespace SpectrumAnalyzerControl
                 _spectrumPanel.applyValueInEdit();
             else if (e.KeyCode == Keys.Back)
                 _spectrumPanel.removeDigit();
-            else if (e.KeyValue >= 48 && e.KeyValue <= 57)
-                _spectrumPanel.addDigit((e.KeyValue - 48).ToString());
-            else if (e.KeyValue >= 96 && e.KeyValue <= 105)
-                _spectrumPanel.addDigit((e.KeyValue - 96).ToString());
+            else if (e.KeyValue >= (int)Keys.D0 && e.KeyValue <= (int)Keys.D9)
+                _spectrumPanel.addDigit((e.KeyValue - (int)Keys.D0).ToString());
+            else if (e.KeyValue >= (int)Keys.NumPad0 && e.KeyValue <= (int)Keys.NumPad9)
+                _spectrumPanel.addDigit((e.KeyValue - (int)Keys.NumPad0).ToString());
             else if (e.KeyCode == Keys.Decimal || e.KeyCode == Keys.OemPeriod || e.KeyCode == Keys.Oemcomma)
                 _spectrumPanel.addDigit(".");
             else if (e.KeyCode == Keys.Add)
