@@ -134,7 +134,7 @@ namespace SimpleSettings
             {
                 // If this write fails, for example when the folder does not exist, the file is
                 // written beside the executable instead.
-                sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + AppRes.AppName + "\\app_settings.txt", false);
+                sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + AppRes.AppName + "\\" + _cfgFile, false);
 
                 sw.Write(builder.ToString());
                 sw.Flush();
@@ -151,7 +151,7 @@ namespace SimpleSettings
                 }
                 try
                 {
-                    sw = new StreamWriter(@Application.StartupPath + "\\app_settings.txt", false);
+                    sw = new StreamWriter(@Application.StartupPath + "\\" + _cfgFile, false);
                     sw.Write(builder.ToString());
                     sw.Flush();
                     sw.Close();
