@@ -24,7 +24,7 @@ namespace SpectrumAnalyzerControl
 		private void ref_line_menu_click(object sender, EventArgs e) 
 		{
             int index = (((Control)sender).Parent.Controls.IndexOf((Control)sender));
-            SA_Button rifButton = (SA_Button)sender;
+            SA_Button refButton = (SA_Button)sender;
 
             setUnitButtons(true);
             setValueInput(false);
@@ -64,13 +64,13 @@ namespace SpectrumAnalyzerControl
             {
             	selectMask();
             }
-            else if (index == REF_CENTER_ID && !rifButton.IsSelected)
+            else if (index == REF_CENTER_ID && !refButton.IsSelected)
             {
             	((SA_Button)this._level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_LINE_LEVEL_ID]).setSelected(false);
 				setValueInput(true);
             	this._spectrumPanel.PropertyInEdit = SAProperty.RefLineFreq;
             }
-            else if (index == REF_LINE_LEVEL_ID && !rifButton.IsSelected)
+            else if (index == REF_LINE_LEVEL_ID && !refButton.IsSelected)
             {
 				((SA_Button)this._level3Menu[TOOLS_ID][REF_LINE_MENU_ID].Controls[REF_CENTER_ID]).setSelected(false);
 				this._spectrumPanel.PropertyInEdit = SAProperty.RefLineLevel;
@@ -81,7 +81,7 @@ namespace SpectrumAnalyzerControl
             }
             else if (index == REF_LINE_SHOW_STATUS_ID)
 			{
-				this._spectrumPanel.ShowMaskStatus = !rifButton.IsSelected;     
+				this._spectrumPanel.ShowMaskStatus = !refButton.IsSelected;     
 			}	
 			
 			manageResize();
