@@ -448,8 +448,8 @@ namespace SpectrumAnalyzerControl
 			_toolTip.SetToolTip(pMainMenu.Controls[TOOLS_ID], "Tools");
 			_toolTip.SetToolTip(pMainMenu.Controls[SYSTEM_ID], "System Settings");
 			
-			_toolTip.SetToolTip((_level3Menu[FREQ_ID][SPAN_ID].Controls[MIN_SPAN_ID] as Control), "Change SPAN value to minimal value");
-			_toolTip.SetToolTip((_level3Menu[FREQ_ID][SPAN_ID].Controls[MAX_SPAN_ID] as Control), "Change SPAN value to maximum value");
+			_toolTip.SetToolTip(_level3Menu[FREQ_ID][SPAN_ID].Controls[MIN_SPAN_ID], "Change SPAN value to minimal value");
+			_toolTip.SetToolTip(_level3Menu[FREQ_ID][SPAN_ID].Controls[MAX_SPAN_ID], "Change SPAN value to maximum value");
 			_toolTip.SetToolTip(_level2Menu[FREQ_ID].Controls[RBW_ID], "Change Resolution Bandwidth value");
 			_toolTip.SetToolTip(_level2Menu[FREQ_ID].Controls[VBW_ID], "Change Video Bandwidth value");
 
@@ -458,11 +458,11 @@ namespace SpectrumAnalyzerControl
 			_toolTip.SetToolTip(_level2Menu[TRACE_ID].Controls[SWEEP_ID], "Sweep Settings");
 			foreach (var ctrl in _level3Menu[TRACE_ID][AVG_ID].Controls)
 				_toolTip.SetToolTip(ctrl as Control, "Average trace from " + (ctrl as Control).Text + " last sweeps");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[0] as Control, "MAX Hold Trace + Current Sweep Trace");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[1] as Control, "MIN Hold Trace + Current Sweep Trace");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[2] as Control, "MIN/MAX Hold Traces + Current Sweep Trace");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[0] as Control, "Continious Sweep");
-			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[1] as Control, "Sweeps only once; If activated after continious sweep, current sweep is finished and stopped");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[0], "MAX Hold Trace + Current Sweep Trace");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[1], "MIN Hold Trace + Current Sweep Trace");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][HOLD_ID].Controls[2], "MIN/MAX Hold Traces + Current Sweep Trace");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[0], "Continious Sweep");
+			_toolTip.SetToolTip(_level3Menu[TRACE_ID][SWEEP_ID].Controls[1], "Sweeps only once; If activated after continious sweep, current sweep is finished and stopped");
 
 			_toolTip.SetToolTip(_level2Menu[TOOLS_ID].Controls[PIB_ID], "Power in Band Controls");
 			_toolTip.SetToolTip(_level3Menu[TOOLS_ID][PIB_ID].Controls[0], "Enable/Disable Power in Band Tool");
@@ -603,7 +603,7 @@ namespace SpectrumAnalyzerControl
 			refButtonState();
 
 			_level2Menu[SYSTEM_ID].Controls[UPDATEFW_ID].Enabled = !SA.ImportedMode && SA.Family == SpectrumFamily.V1.ToString();
-			_toolTip.SetToolTip(pMainMenu.Controls[TRACE_ID] as Control, (SA.ImportedMode) ? "Trace Controls : N/A In Imported Mode" : "Trace Controls");
+			_toolTip.SetToolTip(pMainMenu.Controls[TRACE_ID], (SA.ImportedMode) ? "Trace Controls : N/A In Imported Mode" : "Trace Controls");
 			_toolTip.SetToolTip(_level2Menu[SYSTEM_ID].Controls[PRESET_ID], SA.ImportedMode ? "Reset To Defaults : N/A In Imported Mode" : "Reset To Defaults");
 
 			// Without a reference line, its level, center and status buttons are disabled and the
