@@ -344,7 +344,7 @@ namespace SpectrumAnalyzerControl
                     {
                     }
 
-                    Point shitpoint = Point.Empty;
+                    Point displayPoint = Point.Empty;
                     if (SA.SampleCount > 2 || SA.avgStack.Count > 1)
                     {
                         int num = 0;
@@ -359,8 +359,8 @@ namespace SpectrumAnalyzerControl
                             }
                         }
 
-                        shitpoint = new Point(rawSpecPoint.X, (power + rawSpecPoint.Y) / (num + 1));
-                        _buffer.Points[i] = shitpoint;
+                        displayPoint = new Point(rawSpecPoint.X, (power + rawSpecPoint.Y) / (num + 1));
+                        _buffer.Points[i] = displayPoint;
 
                         Point pointOnScreen = specPointToScreen(_buffer.Points[i], _specRect);
                         _buffer.PathPoints[i] = pointOnScreen;
@@ -558,7 +558,7 @@ namespace SpectrumAnalyzerControl
                         }
                     }
 
-                    Point shitpoint = Point.Empty;
+                    Point displayPoint = Point.Empty;
                     // Averaging is skipped for imported traces and when too few samples are
                     // stacked; the raw point is shown as it is.
                     if (SA.SampleCount < 2 || SA.avgStack.Count < 1 || SA.ImportedMode == true) //no trace avg
@@ -568,7 +568,7 @@ namespace SpectrumAnalyzerControl
                         _buffer.PathPoints[i] = point_on_screen;
                         _buffer.Points[i] = raw_spec_point;
 
-                        shitpoint = raw_spec_point;
+                        displayPoint = raw_spec_point;
                     }
                     else //trace avg
                     {
@@ -586,8 +586,8 @@ namespace SpectrumAnalyzerControl
                         // The displayed point is the integer mean of the stored averaging traces
                         // plus the current raw sweep. Example: stacked levels -50 and -52 with raw
                         // -54 give (-102 - 54) / 3 = -52. Integer division truncates toward zero.
-                        shitpoint = new Point(raw_spec_point.X, (power + raw_spec_point.Y) / (num + 1));
-                        _buffer.Points[i] = shitpoint;
+                        displayPoint = new Point(raw_spec_point.X, (power + raw_spec_point.Y) / (num + 1));
+                        _buffer.Points[i] = displayPoint;
 
                         Point point_on_screen = specPointToScreen(_buffer.Points[i], _specRect);
                         _buffer.PathPoints[i] = point_on_screen;
@@ -604,23 +604,23 @@ namespace SpectrumAnalyzerControl
                     if ((raw_spec_point.X == _buffer.MaxPeak.X) && _buffer.MaxPeakInSweep.Y >= raw_spec_point.Y)
                         _buffer.MaxPeak = _buffer.MaxPeakInSweep;
 
-                    if (shitpoint.Y > _buffer.MaxInSweep.Y)
-                        _buffer.MaxInSweep = shitpoint;
-                    if (shitpoint.Y < _buffer.MinInSweep.Y)
-                        _buffer.MinInSweep = shitpoint;
+                    if (displayPoint.Y > _buffer.MaxInSweep.Y)
+                        _buffer.MaxInSweep = displayPoint;
+                    if (displayPoint.Y < _buffer.MinInSweep.Y)
+                        _buffer.MinInSweep = displayPoint;
 
-                    if (shitpoint.Y > _buffer.Max.Y)
-                        _buffer.Max = shitpoint;
+                    if (displayPoint.Y > _buffer.Max.Y)
+                        _buffer.Max = displayPoint;
                     // Same fallback as for the peak, but applied to the averaged maximum.
-                    if ((shitpoint.X == _buffer.Max.X) && (_buffer.MaxInSweep.Y >= shitpoint.Y))
+                    if ((displayPoint.X == _buffer.Max.X) && (_buffer.MaxInSweep.Y >= displayPoint.Y))
                         _buffer.Max = _buffer.MaxInSweep;
 
-                    if (shitpoint.Y < _buffer.Min.Y)
-                        _buffer.Min = shitpoint;
+                    if (displayPoint.Y < _buffer.Min.Y)
+                        _buffer.Min = displayPoint;
 
                     // Mirror of the max fallback: a stale minimum is replaced by this sweep's
                     // minimum.
-                    if ((shitpoint.X == _buffer.Min.X) && (_buffer.MinInSweep.Y <= shitpoint.Y))
+                    if ((displayPoint.X == _buffer.Min.X) && (_buffer.MinInSweep.Y <= displayPoint.Y))
                         _buffer.Min = _buffer.MinInSweep;
 
                     if (hasMki)
