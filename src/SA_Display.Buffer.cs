@@ -287,12 +287,12 @@ namespace SpectrumAnalyzerControl
 
             for (int i = 0; i < _buffer.Points.Length; i++)
             {
-                bool hasMki = false;
+                bool hasMarkers = false;
                 for (int j = 0; j < Markers.Count; j++)
                 {
                     if (Markers[j].Type == Marker.FREQ)
                     {
-                        hasMki = true;
+                        hasMarkers = true;
                         if (SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString())
                         {
                             //for sub3 and v2
@@ -333,7 +333,7 @@ namespace SpectrumAnalyzerControl
 
                 // While markers exist, the marker points are pre-averaged the same way as in
                 // updateBuffer. This lets marker levels match the averaged trace immediately.
-                if (hasMki)
+                if (hasMarkers)
                 {
                     Point rawSpecPoint = new Point(0, 0);
                     try
@@ -459,13 +459,13 @@ namespace SpectrumAnalyzerControl
         {
             bool updated = false;
             int lastPosition = SA.Position; //index number!!!!
-            bool hasMki = false;
+            bool hasMarkers = false;
 
             foreach (SA_Marker m in Markers)
             {
                 if (m.Type != Marker.INFO)
                 {
-                    hasMki = true;
+                    hasMarkers = true;
                     break;
                 }
             }
@@ -623,7 +623,7 @@ namespace SpectrumAnalyzerControl
                     if ((displayPoint.X == _buffer.Min.X) && (_buffer.MinInSweep.Y <= displayPoint.Y))
                         _buffer.Min = _buffer.MinInSweep;
 
-                    if (hasMki)
+                    if (hasMarkers)
                     {
                         try
                         {
