@@ -767,8 +767,8 @@ namespace SpectrumAnalyzerControl
                     }
 
                     int specPoint = (int)_powerMarkerFreq;
-                    int loIndex = specPoint - (_powerMarkerBw / 2);
-                    int hiIndex = specPoint + (_powerMarkerBw / 2);
+                    int loFreq = specPoint - (_powerMarkerBw / 2);
+                    int hiFreq = specPoint + (_powerMarkerBw / 2);
 
                     // In mode 1 the band edges come from the trace shape (the points levelDelta
                     // below the peak) rather than from the fixed _powerMarkerBw.
@@ -789,10 +789,9 @@ namespace SpectrumAnalyzerControl
                         }
                         else
                         {
-                            // The band edges are frequencies (the X values), not array indexes,
-                            // despite the variable names.
-                            loIndex = (int)bwpoints[1].X;
-                            hiIndex = (int)bwpoints[2].X;
+                            // The band edges are frequencies (the X values), not array indexes.
+                            loFreq = (int)bwpoints[1].X;
+                            hiFreq = (int)bwpoints[2].X;
                         }
                     }
 
@@ -819,7 +818,7 @@ namespace SpectrumAnalyzerControl
 
                     for (int i = 0; i < points.Length; i++)
                     {
-                        if (points[i].X >= loIndex && points[i].X <= hiIndex)
+                        if (points[i].X >= loFreq && points[i].X <= hiFreq)
                         {
                             numPointsInBand++;
 
@@ -839,7 +838,7 @@ namespace SpectrumAnalyzerControl
                         }
                         // Stops scanning once past the band. This relies on points being in
                         // ascending frequency order.
-                        if (points[i].X > hiIndex) { break; }
+                        if (points[i].X > hiFreq) { break; }
                     }
 
                     // The flag is cleared here, so the no-signal message is shown at most once per
@@ -858,9 +857,9 @@ namespace SpectrumAnalyzerControl
 
                     // Band power is the mean linear power per point scaled by band width over
                     // divider. Example: three points at -30 each give 0.001 each, so the sum is
-                    // 0.003 and the mean is 0.001. With hiIndex - loIndex = 2000 and divider =
+                    // 0.003 and the mean is 0.001. With hiFreq - loFreq = 2000 and divider =
                     // 1000 this becomes 0.002, and 10*log10 rounds it to -27.
-                    double powerInBandInLinear = ((hiIndex - loIndex) / divider) * powerInLinearSum / numPointsInBand;
+                    double powerInBandInLinear = ((hiFreq - loFreq) / divider) * powerInLinearSum / numPointsInBand;
 
                     powerInBand = (float)(Math.Round(10 * Math.Log10(powerInBandInLinear), 0));
 
@@ -875,7 +874,7 @@ namespace SpectrumAnalyzerControl
                     }
                     else
                     {
-                        return new object[] { loIndex, hiIndex, max, powerInBand, true };
+                        return new object[] { loFreq, hiFreq, max, powerInBand, true };
                     }
                 }
                 catch (Exception e)
