@@ -26,8 +26,8 @@ namespace SpectrumAnalyzerControl
 
             // All three results start at the zero PointF, which callers treat as "not found".
             PointF centerPoint = new PointF();
-            PointF firstPoint = new PointF();
-            PointF secondPoint = new PointF();
+            PointF rightEdge = new PointF();
+            PointF leftEdge = new PointF();
 
             if (centerPoint == new PointF())
             {
@@ -57,7 +57,7 @@ namespace SpectrumAnalyzerControl
                         {
                             if (points[i].X < centerPoint.X - (_powerMarkerBw / 2))
                             {
-                                secondPoint = points[i];
+                                leftEdge = points[i];
                                 lIndex = i;
                                 break;
                             }
@@ -73,7 +73,7 @@ namespace SpectrumAnalyzerControl
                             //second peak
                             if (centerPoint.Y - points[i].Y == levelDelta)
                             {
-                                secondPoint = points[i];
+                                leftEdge = points[i];
                                 lIndex = i;
                                 break;
                             }
@@ -81,7 +81,7 @@ namespace SpectrumAnalyzerControl
                             {
                                 if (i > 0 || i < points.Length)
                                 {
-                                    secondPoint = getInterpolatedPointByValue(points[i], points[i + 1], centerPoint.Y - levelDelta);
+                                    leftEdge = getInterpolatedPointByValue(points[i], points[i + 1], centerPoint.Y - levelDelta);
                                     lIndex = i - 1;
                                     break;
                                 }
@@ -96,7 +96,7 @@ namespace SpectrumAnalyzerControl
                         {
                             if (points[i].X >= centerPoint.X + (_powerMarkerBw / 2))
                             {
-                                firstPoint = points[i];
+                                rightEdge = points[i];
                                 break;
                             }
                         }
@@ -110,14 +110,14 @@ namespace SpectrumAnalyzerControl
 
                             if (centerPoint.Y - points[i].Y == levelDelta)
                             {
-                                firstPoint = points[i];
+                                rightEdge = points[i];
                                 break;
                             }
                             else if (centerPoint.Y - points[i].Y > levelDelta * 2)
                             {
                                 try
                                 {
-                                    firstPoint = getInterpolatedPointByValue(points[i - 1], points[i], centerPoint.Y - levelDelta);
+                                    rightEdge = getInterpolatedPointByValue(points[i - 1], points[i], centerPoint.Y - levelDelta);
                                 }
                                 catch
                                 {
@@ -131,7 +131,7 @@ namespace SpectrumAnalyzerControl
                 }
             }
 
-            return new PointF[] { centerPoint, secondPoint, firstPoint };
+            return new PointF[] { centerPoint, leftEdge, rightEdge };
         }
 
         private int roundToSAStep(float f)
