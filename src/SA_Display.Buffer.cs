@@ -916,8 +916,6 @@ namespace SpectrumAnalyzerControl
         {
             Color color = Color.Blue;
 
-            int num = value;
-
             try
             {
                 // Values of 1 or less return blue. 2 to 127 blend blue to cyan, 128 to 255 go
@@ -926,25 +924,25 @@ namespace SpectrumAnalyzerControl
                 if (value > 1)
                 {
                     //Blue to Cyan
-                    if (num < 128)
+                    if (value < 128)
                     {
-                        return Color.FromArgb(255, 0, num, 255);
+                        return Color.FromArgb(255, 0, value, 255);
                     }
 
                     //CyanToGreen
-                    if (num >= 128 && num < 256)
+                    if (value >= 128 && value < 256)
                     {
                         return Color.FromArgb(255,
                             0,
                             128,
-                            511 - num * 2);
+                            511 - value * 2);
                     }
 
                     //Green to Yellow to Red
-                    if (num >= 256 && num < 512)
+                    if (value >= 256 && value < 512)
                     {
                         // Example: 300 gives red 44 and green 105.
-                        return Color.FromArgb(255, num - 256, (511 - num) / 2, 0);
+                        return Color.FromArgb(255, value - 256, (511 - value) / 2, 0);
                     }
 
                     return Color.FromArgb(255, 255, 0, 0);
