@@ -278,7 +278,7 @@ namespace SpectrumAnalyzerControl
                 {
                     // Frequency markers outside the current sweep are clamped to its nearest edge
                     // before they are matched to points.
-                    if (Convert.ToInt32(Markers[i].LocationOnSpectrum.X) < SA.StartFrequency)
+                    if (Markers[i].LocationOnSpectrum.X < SA.StartFrequency)
                         Markers[i].LocationOnSpectrum = new Point((int)SA.StartFrequency, 0);
                     else if (Markers[i].LocationOnSpectrum.X > SA.EndFrequency)
                         Markers[i].LocationOnSpectrum = new Point((int)SA.EndFrequency, 0);
@@ -766,7 +766,7 @@ namespace SpectrumAnalyzerControl
                         _markerLabelsDrawn = 1;
                     }
 
-                    int specPoint = (int)_powerMarkerFreq;
+                    int specPoint = _powerMarkerFreq;
                     int loFreq = specPoint - (_powerMarkerBw / 2);
                     int hiFreq = specPoint + (_powerMarkerBw / 2);
 
@@ -833,7 +833,7 @@ namespace SpectrumAnalyzerControl
 
                             if (points[i].Y > max)
                             {
-                                max = (float)points[i].Y;
+                                max = points[i].Y;
                             }
                         }
                         // Stops scanning once past the band. This relies on points being in
@@ -965,7 +965,7 @@ namespace SpectrumAnalyzerControl
             overlayGraphics.Clip = new Region(rectangle);
 
             //number of overlay curves
-            float traceCount = (float)SA.Overlay.CurveCount;
+            float traceCount = SA.Overlay.CurveCount;
             float lineColorValue = 510f;
 
             // Progress is tracked only for foreground drawing; background threads leave it alone.
@@ -1108,7 +1108,7 @@ namespace SpectrumAnalyzerControl
                     // so they leave no gaps. Example: width 1000 and 250 points give 4 px per
                     // point, so d = d2 = 2. Two copies are shifted right and two left, making each
                     // column about 5 px wide.
-                    pixelPerPoint = specRect.Width / (float)SA.PointsCount;
+                    pixelPerPoint = specRect.Width / SA.PointsCount;
                 }
 
                 if (pixelPerPoint > 1)
