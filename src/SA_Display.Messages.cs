@@ -97,7 +97,7 @@ namespace SpectrumAnalyzerControl
             // by the old request.
             _stopOverlayCalc = false;
             _activeOverlayThreads++;
-            _overlayDrawProcess.Start((object)(new object[] { width, height, specRect }));
+            _overlayDrawProcess.Start(new object[] { width, height, specRect });
         }
 
         /// <summary>
@@ -212,10 +212,10 @@ namespace SpectrumAnalyzerControl
             {
                 try
                 {
-                    PointF DeltaMarkerPos = (PointF)Point.Empty;
+                    PointF DeltaMarkerPos = Point.Empty;
                     // Marker 0 is the delta reference even when it is off. Delta readouts are
                     // suppressed while it has no location yet.
-                    DeltaMarkerPos = (PointF)Markers[0].LocationOnSpectrum;
+                    DeltaMarkerPos = Markers[0].LocationOnSpectrum;
                     for (int n = 0; n < Markers.Count; n++)
                     {
                         switch (Markers[n].Type)
@@ -283,12 +283,12 @@ namespace SpectrumAnalyzerControl
                                     // For a FREQ marker, a level equal to MaxMarkerLevel already
                                     // counts as at the top. MAX and MIN markers need a level above
                                     // it.
-                                    drawMarker(grfx, (PointF)specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), 1, m, _specRect, (Markers[m].LocationOnSpectrum.Y >= _buffer.MaxMarkerLevel));
+                                    drawMarker(grfx, specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), 1, m, _specRect, (Markers[m].LocationOnSpectrum.Y >= _buffer.MaxMarkerLevel));
                                 } break;
                             case Marker.MAX:
                                 {
                                     Markers[m].LocationOnSpectrum = _buffer.MaxPeak;
-                                    drawMarker(grfx, (PointF)specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), 1, m, _specRect, (Markers[m].LocationOnSpectrum.Y > _buffer.MaxMarkerLevel));
+                                    drawMarker(grfx, specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), 1, m, _specRect, (Markers[m].LocationOnSpectrum.Y > _buffer.MaxMarkerLevel));
                                 }
                                 break;
                             case Marker.MIN:
@@ -296,7 +296,7 @@ namespace SpectrumAnalyzerControl
                                     Markers[m].LocationOnSpectrum = _buffer.Min;
                                     // A direction of -1 draws the MIN icon the other way up from
                                     // FREQ and MAX.
-                                    drawMarker(grfx, (PointF)specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), -1, m, _specRect, (Markers[m].LocationOnSpectrum.Y > _buffer.MaxMarkerLevel));
+                                    drawMarker(grfx, specPointToScreen(Markers[m].LocationOnSpectrum, _specRect), -1, m, _specRect, (Markers[m].LocationOnSpectrum.Y > _buffer.MaxMarkerLevel));
                                 }
                                 break;
                             default:
