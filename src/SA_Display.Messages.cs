@@ -615,7 +615,7 @@ namespace SpectrumAnalyzerControl
                                 {
                                     PointF pos = pointFromScreen(_mousePosition, _specRect);
                                     float x = pos.X;
-                                    int m = 0;
+                                    int curvesAbove = 0;
                                     // Truncated to whole units. For example, a step of 25 000
                                     // gives a window of plus or minus 12 500.
                                     int allowedDelta = (int)(SA.FrequencyStep / 2d);
@@ -631,19 +631,19 @@ namespace SpectrumAnalyzerControl
                                                 x = cp.Freq;
                                                 foreach (Point k in cp.Points)
                                                 {
-                                                    if (k.Y > pos.Y) m++;
+                                                    if (k.Y > pos.Y) curvesAbove++;
                                                 }
                                             }
                                         }
                                     }
                                     // Nothing is shown unless at least one overlay curve lies
                                     // above the mouse level.
-                                    if (m > 0)
+                                    if (curvesAbove > 0)
                                     {
                                         // The Unit enum value is the divisor. For example, x = 433
                                         // 920 000 with a unit value of 1 000 000 gives "433.9".
                                         // Invariant culture keeps the decimal point fixed.
-                                        drawFrequencyInfoAt(grfx, new string[] { Math.Round(((double)x / (int)SA.Unit), 1).ToString(CultureInfo.InvariantCulture) + " " + SA.Unit.ToString() + "\r\n" + pos.Y.ToString("0.0", CultureInfo.InvariantCulture) + "dBm\r\nOverlay = " + m.ToString() },
+                                        drawFrequencyInfoAt(grfx, new string[] { Math.Round(((double)x / (int)SA.Unit), 1).ToString(CultureInfo.InvariantCulture) + " " + SA.Unit.ToString() + "\r\n" + pos.Y.ToString("0.0", CultureInfo.InvariantCulture) + "dBm\r\nOverlay = " + curvesAbove.ToString() },
                                             _mousePosition, true, _specRect, false);
                                     }
 
