@@ -354,13 +354,13 @@ namespace SpectrumAnalyzerControl
                 // These are the fallbacks when no hold point matches the marker: the min readout
                 // shows MinimumPower, the max readout shows MaximumPower, and both delta readouts
                 // start from the same bounds.
-                float markerPower = SA.MinimumPower;
-                float markerPower2 = SA.MaximumPower;
-                float markerPower4 = SA.MinimumPower;
-                float markerPower3 = SA.MaximumPower;
+                float minHoldPower = SA.MinimumPower;
+                float maxHoldPower = SA.MaximumPower;
+                float minHoldDelta = SA.MinimumPower;
+                float maxHoldDelta = SA.MaximumPower;
 
-                string minfreq = "";
-                string maxfreq = "";
+                string minHoldText = "";
+                string maxHoldText = "";
 
                 if (SA.HoldMode == ValueHoldMode.MinHold)
                 {
@@ -371,19 +371,19 @@ namespace SpectrumAnalyzerControl
                         // match, the defaults set above are shown.
                         if (SA.minHoldSpectrumPoints[i].X == markerPosition.X)
                         {
-                            markerPower = (float)SA.minHoldSpectrumPoints[i].Y;
-                            markerPower4 = (float)SA.minHoldSpectrumPoints[i].Y - marker1Position.Y;
+                            minHoldPower = SA.minHoldSpectrumPoints[i].Y;
+                            minHoldDelta = SA.minHoldSpectrumPoints[i].Y - marker1Position.Y;
                         }
                     }
 
-                    minfreq = (delta ? "Δ " + Math.Round(markerPower4, 2).ToString(CultureInfo.InvariantCulture) :
-                                                Math.Round(markerPower, 2).ToString(CultureInfo.InvariantCulture));
+                    minHoldText = (delta ? "Δ " + Math.Round(minHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
+                                                Math.Round(minHoldPower, 2).ToString(CultureInfo.InvariantCulture));
 
                     // The first hold box sits 360 px into the row. With min/max hold, the max box
                     // follows 60 px further, matching the 60 px per box reserved above.
                     Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
-                    grfx.DrawString(minfreq, _markerTypeFont, _labelColorUnitDark,
+                    grfx.DrawString(minHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
                 }
@@ -393,16 +393,16 @@ namespace SpectrumAnalyzerControl
                     {
                         if (SA.maxHoldSpectrumPoints[i].X == markerPosition.X)
                         {
-                            markerPower2 = (float)SA.maxHoldSpectrumPoints[i].Y;
-                            markerPower3 = (float)SA.maxHoldSpectrumPoints[i].Y - marker1Position.Y;
+                            maxHoldPower = SA.maxHoldSpectrumPoints[i].Y;
+                            maxHoldDelta = SA.maxHoldSpectrumPoints[i].Y - marker1Position.Y;
                         }
                     }
-                    maxfreq = (delta ? "Δ " + Math.Round(markerPower3, 2).ToString(CultureInfo.InvariantCulture) :
-                                                Math.Round(markerPower2, 2).ToString(CultureInfo.InvariantCulture));
+                    maxHoldText = (delta ? "Δ " + Math.Round(maxHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
+                                                Math.Round(maxHoldPower, 2).ToString(CultureInfo.InvariantCulture));
 
                     Rectangle rectmax = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
-                    grfx.DrawString(maxfreq, _markerTypeFont, _labelColorUnitDark,
+                    grfx.DrawString(maxHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
                 }
@@ -414,27 +414,27 @@ namespace SpectrumAnalyzerControl
                     {
                         if (SA.maxHoldSpectrumPoints[i].X == markerPosition.X)
                         {
-                            markerPower = (float)SA.minHoldSpectrumPoints[i].Y;
-                            markerPower2 = (float)SA.maxHoldSpectrumPoints[i].Y;
-                            markerPower4 = (float)SA.minHoldSpectrumPoints[i].Y - marker1Position.Y;
-                            markerPower3 = (float)SA.maxHoldSpectrumPoints[i].Y - marker1Position.Y;
+                            minHoldPower = SA.minHoldSpectrumPoints[i].Y;
+                            maxHoldPower = SA.maxHoldSpectrumPoints[i].Y;
+                            minHoldDelta = SA.minHoldSpectrumPoints[i].Y - marker1Position.Y;
+                            maxHoldDelta = SA.maxHoldSpectrumPoints[i].Y - marker1Position.Y;
                         }
                     }
 
-                    minfreq = (delta ? "Δ " + Math.Round(markerPower4, 2).ToString(CultureInfo.InvariantCulture) :
-                                                Math.Round(markerPower, 2).ToString(CultureInfo.InvariantCulture));
-                    maxfreq = (delta ? "Δ " + Math.Round(markerPower3, 2).ToString(CultureInfo.InvariantCulture) :
-                                                Math.Round(markerPower2, 2).ToString(CultureInfo.InvariantCulture));
+                    minHoldText = (delta ? "Δ " + Math.Round(minHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
+                                                Math.Round(minHoldPower, 2).ToString(CultureInfo.InvariantCulture));
+                    maxHoldText = (delta ? "Δ " + Math.Round(maxHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
+                                                Math.Round(maxHoldPower, 2).ToString(CultureInfo.InvariantCulture));
 
                     Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
-                    grfx.DrawString(minfreq, _markerTypeFont, _labelColorUnitDark,
+                    grfx.DrawString(minHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
                                         45, s_height), _drawCenter);
 
                     Rectangle rectmax = new Rectangle(drawPoint.X + 420, drawPoint.Y + 3, 45, s_height - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
-                    grfx.DrawString(maxfreq, _markerTypeFont, _labelColorUnitDark,
+                    grfx.DrawString(maxHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 420, drawPoint.Y,
                                         45, s_height), _drawCenter);
                 }
