@@ -241,7 +241,7 @@ namespace SpectrumAnalyzerControl
                                     _valueInEdit) :
                         (delta ? "Δ " + SA.getFreqString(markerPosition.X - marker1Position.X, false) :
                                 SA.getFreqString(markerPosition.X, false))),
-                value;
+                freqUnit;
 
             // An edit text or formatted value of exactly "0" or "0.00" is replaced with the
             // absolute marker frequency. Delta texts start with "Δ ", so they never match here.
@@ -250,10 +250,10 @@ namespace SpectrumAnalyzerControl
                 freq = SA.getFreqString(markerPosition.X, false);
             }
 
-            value = SA.Unit.ToString(); //Dbm
+            freqUnit = SA.Unit.ToString(); //Dbm
             // The power readout is rounded to 2 decimals. In delta mode it is the difference from
             // M1, which is why the unit below becomes dB.
-            string unitV = delta ? "Δ " + Math.Round(markerPosition.Y - marker1Position.Y, 2).ToString(CultureInfo.InvariantCulture) :(Math.Round(markerPosition.Y, 2).ToString(CultureInfo.InvariantCulture));
+            string power = delta ? "Δ " + Math.Round(markerPosition.Y - marker1Position.Y, 2).ToString(CultureInfo.InvariantCulture) :(Math.Round(markerPosition.Y, 2).ToString(CultureInfo.InvariantCulture));
 
             // maxP is the number of hold readout boxes: one for min or max hold, two for min/max
             // hold. It also widens the edit outline through drawWidth.
@@ -327,25 +327,25 @@ namespace SpectrumAnalyzerControl
             }
 
             //Draw unit (e.g. "MHz", "°", etc)
-            grfx.DrawString(value, _markerInfoFont, _labelColorUnitDark,
+            grfx.DrawString(freqUnit, _markerInfoFont, _labelColorUnitDark,
                 new Rectangle(drawPoint.X + 170, drawPoint.Y,
                              80 + 20, m_height), _drawCenter);
 
-            if (unitV.Contains("Δ"))
+            if (power.Contains("Δ"))
             {
-                grfx.DrawString(unitV, _markerInfoFont, _markerColors[0],
+                grfx.DrawString(power, _markerInfoFont, _markerColors[0],
                     new Rectangle(drawPoint.X + 245, drawPoint.Y,
                                  60, m_height), _drawRight);
             }
             else
             {
-                grfx.DrawString(unitV, _markerInfoFont, _labelColorUnit,
+                grfx.DrawString(power, _markerInfoFont, _labelColorUnit,
                     new Rectangle(drawPoint.X + 245, drawPoint.Y,
                                  60, m_height), _drawRight);
             }
             //Draw power unit
-            string uniti = (delta ? "dB" : "dBm");
-            grfx.DrawString(uniti, _markerInfoFont, _labelColorUnitDark,
+            string powerUnit = (delta ? "dB" : "dBm");
+            grfx.DrawString(powerUnit, _markerInfoFont, _labelColorUnitDark,
                 new Rectangle(drawPoint.X + 280, drawPoint.Y,
                              delta ? 80 : 100, m_height), _drawCenter);
 
