@@ -255,28 +255,28 @@ namespace SpectrumAnalyzerControl
             // M1, which is why the unit below becomes dB.
             string power = delta ? "Δ " + Math.Round(markerPosition.Y - marker1Position.Y, 2).ToString(CultureInfo.InvariantCulture) :(Math.Round(markerPosition.Y, 2).ToString(CultureInfo.InvariantCulture));
 
-            // maxP is the number of hold readout boxes: one for min or max hold, two for min/max
+            // holdBoxes is the number of hold readout boxes: one for min or max hold, two for min/max
             // hold. It also widens the edit outline through drawWidth.
-            int maxP = 0;
+            int holdBoxes = 0;
             switch (SA.HoldMode)
             {
                 case ValueHoldMode.MaxHold:
-                    maxP = 1;
+                    holdBoxes = 1;
                     break;
                 case ValueHoldMode.MinHold:
-                    maxP = 1;
+                    holdBoxes = 1;
                     break;
                 case ValueHoldMode.MinMaxHold:
-                    maxP = 2;
+                    holdBoxes = 2;
                     break;
                 default:
-                    maxP = 0;
+                    holdBoxes = 0;
                     break;
             }
 
             // The row is shifted left by 60 px per hold box so its right end stays put. For
             // example, with X 0, width 800 and min/max hold: 800 - 350 - 15 - 120 = 315.
-            int offsetMax = (_specRect.X + _specRect.Width) - 350 - 15 - 60 * maxP;
+            int offsetMax = (_specRect.X + _specRect.Width) - 350 - 15 - 60 * holdBoxes;
 
             Point start =
                 new Point(offsetMax,
@@ -288,7 +288,7 @@ namespace SpectrumAnalyzerControl
             int s_height = 26;
             // The 24 px ball in a 26 px row leaves 1 px above and below it.
             int drawHeight = 24;
-            int drawWidth = 60 * maxP;
+            int drawWidth = 60 * holdBoxes;
             // _markerLabelsDrawn counts the rows already drawn, so each call lands 26 px below the
             // previous one. It has to go back to zero before each paint pass, or the rows keep
             // sliding down.
@@ -349,7 +349,7 @@ namespace SpectrumAnalyzerControl
                 new Rectangle(drawPoint.X + 280, drawPoint.Y,
                              delta ? 80 : 100, m_height), _drawCenter);
 
-            if (maxP != 0)
+            if (holdBoxes != 0)
             {
                 // These are the fallbacks when no hold point matches the marker: the min readout
                 // shows MinimumPower, the max readout shows MaximumPower, and both delta readouts
