@@ -620,7 +620,7 @@ namespace SpectrumAnalyzerControl
                 // Right-aligned: the box's right edge sits on onLoc.X, with the name flush right.
                 // Any other alignment keeps the top-left placement.
                 valueRect = new Rectangle((int)onLoc.X - _freqInfoRectWidth, (int)onLoc.Y + (nameOnTop ? neededForName.Height : 0),
-                    (int)(_freqInfoRectWidth), _freqInfoRectHeight);
+                    _freqInfoRectWidth, _freqInfoRectHeight);
                 namePt = new PointF(valueRect.X + valueRect.Width - neededForName.Width, nameOnTop ? onLoc.Y : valueRect.Y + _freqInfoRectHeight + 2);
             }
 
