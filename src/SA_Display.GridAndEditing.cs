@@ -236,11 +236,11 @@ namespace SpectrumAnalyzerControl
 			int bias = max - displayDistance;
 			if (max % 10 != 0)
 			{
-				int ostatek = max % 10;
+				int remainder = max % 10;
 				if (max > 0)
-					bias = max - ostatek;
+					bias = max - remainder;
 				else
-					bias = max - (10 + ostatek);
+					bias = max - (10 + remainder);
 			}
 
 			// Only values strictly above min are added, so min is appended once below, e.g. max 0
@@ -257,7 +257,7 @@ namespace SpectrumAnalyzerControl
 
 
 			horizontalMinorGridNames = new string[(int)(horizontalMinorGrid + 1)];
-			float posun = (SA.EndFrequency - SA.StartFrequency) / horizontalMinorGrid;
+			float divisionSpan = (SA.EndFrequency - SA.StartFrequency) / horizontalMinorGrid;
 			// Only the middle entry (mode 1) or both ends and the middle (mode 3) are filled, and
 			// the rest stay null. Values are divided by 1000000.
 			for (int i = 0; i < (horizontalMinorGrid + 1); i++)
@@ -265,12 +265,12 @@ namespace SpectrumAnalyzerControl
 				if (_horizontalAxisValuesShown == 1)
 				{
 					if (i == horizontalMinorGrid / 2)
-						horizontalMinorGridNames[i] = ((SA.StartFrequency + i * posun) / 1000000f).ToString();
+						horizontalMinorGridNames[i] = ((SA.StartFrequency + i * divisionSpan) / 1000000f).ToString();
 				}
 				else if (_horizontalAxisValuesShown == 3)
 				{
 					if (i == horizontalMinorGrid / 2 || i == 0 || i == horizontalMinorGrid)
-						horizontalMinorGridNames[i] = ((SA.StartFrequency + i * posun) / 1000000f).ToString();
+						horizontalMinorGridNames[i] = ((SA.StartFrequency + i * divisionSpan) / 1000000f).ToString();
 				}
 			}
 		}
