@@ -67,11 +67,11 @@ namespace SpectrumAnalyzerControl
 
 			// Rectangle is a struct, so this copy widens the frame by one pixel on each side and
 			// two pixels lower without altering _specRect.
-			Rectangle _specRect2 = _specRect;
-			_specRect2.Height += 2;
-			_specRect2.X = _specRect2.X - 1;
-			_specRect2.Width = _specRect2.Width + 2;
-			grfx.DrawRectangle(_borderPen, _specRect2);
+			Rectangle borderRect = _specRect;
+			borderRect.Height += 2;
+			borderRect.X = borderRect.X - 1;
+			borderRect.Width = borderRect.Width + 2;
+			grfx.DrawRectangle(_borderPen, borderRect);
 
 			if (_showMiddleFreqLine)
 			{
