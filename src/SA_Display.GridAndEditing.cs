@@ -185,13 +185,13 @@ namespace SpectrumAnalyzerControl
             // right, e.g. 1110 adds 50.
             if (SA.Overlay != null && _specRect.Width > 910)
             {
-                int legend_width = 8;
+                int legend_radius = 8;
                 int legend_X = 160;
                 Rectangle legendRect = new Rectangle(_specRect.X + legend_X + (_specRect.Width - 910) / 4, _specRect.Y + _specRect.Height + 12, 210, 29);
 
 
                 grfx.SmoothingMode = SmoothingMode.AntiAlias;
-                GraphicsPath roundedRect = getRoundedRectangle(legendRect, legend_width);
+                GraphicsPath roundedRect = getRoundedRectangle(legendRect, legend_radius);
                 // The brush is one pixel wider on each side so the end colours reach the rounded
                 // edges. Its two colours are replaced by the blend set below.
                 LinearGradientBrush gLgb = new LinearGradientBrush(new Rectangle(legendRect.X - 1, legendRect.Y, legendRect.Width + 2, legendRect.Height), getOverlayColor(1), getOverlayColor(1), 0f, false);
