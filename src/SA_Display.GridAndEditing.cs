@@ -215,7 +215,7 @@ namespace SpectrumAnalyzerControl
                 using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString(str, _legendFont, brush, new Point(legendRect.X + (legendRect.Width + 1) - len.Width / 2, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 // The middle label appears only above four curves, as count/2 rounded up, e.g. 7
                 // gives 4.
-                using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString((SA.Overlay.CurveCount > 4 ? ((int)Math.Ceiling((double)(SA.Overlay.CurveCount / 2.0f))).ToString() : ""), _legendFont, brush, new Point(legendRect.X + (int)(legendRect.Width * 0.500f) + 1, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
+                using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString((SA.Overlay.CurveCount > 4 ? ((int)Math.Ceiling(SA.Overlay.CurveCount / 2.0f)).ToString() : ""), _legendFont, brush, new Point(legendRect.X + (int)(legendRect.Width * 0.500f) + 1, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 grfx.SmoothingMode = SmoothingMode.None;
             }
 		}
@@ -225,7 +225,7 @@ namespace SpectrumAnalyzerControl
 			int displayDistance = 10;
 			int max = (int)SA.MaximumPower;
 			int min = (int)SA.MinimumPower;
-			this.verticalMinorGrid = (int)(max - min)/10;
+			this.verticalMinorGrid = (max - min)/10;
 
 			// Rounding top value
 			List<int> _verticalGridNames = new List<int>();
