@@ -617,8 +617,8 @@ namespace SpectrumAnalyzerControl
 				#region -- Offset validation --
 				case SAProperty.RefOffset:
 					// The offset is checked on the raw typed number, not on the scaled frequency.
-					int maxOffset = SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString() ? 85 : 100;
-					int minOffset = SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString() ? -50 : 0;
+					int maxOffset = SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString() ? TelnoZa.OFFSET_MAX_SUB3 : TelnoZa.OFFSET_MAX;
+					int minOffset = SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString() ? TelnoZa.OFFSET_MIN_SUB3 : 0;
 
 					if (newValue > maxOffset || newValue < minOffset)
 					{
