@@ -53,7 +53,7 @@ namespace SpectrumAnalyzerControl
                                 // becomes 2400123.456 after dividing by 1000, rounds to
                                 // 2400123.456 at three decimals, and multiplies back to
                                 // 2400123456, so only sub-hertz float noise is removed.
-                                val = (int)(Math.Round((double)(val / 1000f), 3) * 1000);
+                                val = (int)(Math.Round(val / 1000f, 3) * 1000);
 
                                 // A delta marker is entered relative to its parent, so the
                                 // parent's frequency is added before clamping. M1 never counts as
@@ -86,7 +86,7 @@ namespace SpectrumAnalyzerControl
                             float fFreq = (int)SA.Unit * num;
                             // Rounds the power-marker bandwidth the same way the marker frequency
                             // is rounded.
-                            fFreq = (int)(Math.Round((double)(fFreq / 1000f), 3) * 1000);
+                            fFreq = (int)(Math.Round(fFreq / 1000f, 3) * 1000);
                             // The bandwidth is applied only in power-marker mode 0. In any other
                             // mode the typed value is dropped.
                             if (_powerMarkerMode == 0)
@@ -653,11 +653,11 @@ namespace SpectrumAnalyzerControl
                             _buffer.IsReady = false;
                             break;
                         case SAProperty.Stop:
-                            SA.EndFrequency = (int)roundToSAStep(pointFromScreen(_trackingPos, specArea).X);
+                            SA.EndFrequency = roundToSAStep(pointFromScreen(_trackingPos, specArea).X);
                             setAxisUnits();
                             break;
                         case SAProperty.Start:
-                            SA.StartFrequency = (int)roundToSAStep(pointFromScreen(_trackingPos, specArea).X);
+                            SA.StartFrequency = roundToSAStep(pointFromScreen(_trackingPos, specArea).X);
                             setAxisUnits();
                             break;
                         case SAProperty.Center:
