@@ -482,9 +482,8 @@ namespace SpectrumAnalyzerControl
         /// Converts the mouse position to a float point. When limitToGraphArea is set, it clamps
         /// the point to the edges of the spectrum rectangle, edges included.
         /// </summary>
-        private PointF getTrackingPositionFromMouse(int mouseX, int mouseY, bool limitToGraphArea, Rectangle _specRect)
+        private PointF getTrackingPositionFromMouse(int mouseX, int mouseY, bool limitToGraphArea, Rectangle specRect)
         {
-            Rectangle specRect = _specRect;
             PointF empty = new PointF((float)mouseX, (float)mouseY);
             if (limitToGraphArea)
             {
