@@ -484,27 +484,27 @@ namespace SpectrumAnalyzerControl
         /// </summary>
         private PointF getTrackingPositionFromMouse(int mouseX, int mouseY, bool limitToGraphArea, Rectangle specRect)
         {
-            PointF empty = new PointF((float)mouseX, (float)mouseY);
+            PointF position = new PointF(mouseX, mouseY);
             if (limitToGraphArea)
             {
-                if (empty.X < specRect.X)
+                if (position.X < specRect.X)
                 {
-                    empty.X = specRect.X;
+                    position.X = specRect.X;
                 }
-                else if (empty.X > (specRect.X + specRect.Width))
+                else if (position.X > (specRect.X + specRect.Width))
                 {
-                    empty.X = specRect.X + specRect.Width;
+                    position.X = specRect.X + specRect.Width;
                 }
-                if (empty.Y < specRect.Y)
+                if (position.Y < specRect.Y)
                 {
-                    empty.Y = specRect.Y;
+                    position.Y = specRect.Y;
                 }
-                else if (empty.Y > (specRect.Y + specRect.Height))
+                else if (position.Y > (specRect.Y + specRect.Height))
                 {
-                    empty.Y = specRect.Y + specRect.Height;
+                    position.Y = specRect.Y + specRect.Height;
                 }
             }
-            return empty;
+            return position;
         }
 
         /// <summary>
