@@ -531,8 +531,8 @@ namespace SpectrumAnalyzerControl
                     Point p = specPointToScreen(marker.LocationOnSpectrum, _buffer.SpectrumArea);
                     // A marker at or above the top marker level draws below its point, so its hit
                     // box is placed downward from the point rather than upward.
-                    bool flag = marker.LocationOnSpectrum.Y >= _buffer.MaxMarkerLevel;
-                    Rectangle markerRec = new Rectangle(p.X - (int)_markerSize, p.Y - ((flag) ? (0) : ((int)_markerSize * 3)), (int)_markerSize * 2, (int)_markerSize * 3);
+                    bool reversed = marker.LocationOnSpectrum.Y >= _buffer.MaxMarkerLevel;
+                    Rectangle markerRec = new Rectangle(p.X - (int)_markerSize, p.Y - ((reversed) ? (0) : ((int)_markerSize * 3)), (int)_markerSize * 2, (int)_markerSize * 3);
                     if (!markerRec.Contains(_mouseDownPos))
                     {
                         continue;
