@@ -211,7 +211,7 @@ namespace SpectrumAnalyzerControl
                 if (SA.Overlay.CurveCount < 2)
                     str = "2";
 
-                Size len = getStringWidth(str, _legendFont);
+                Size len = getStringSize(str, _legendFont);
                 using (SolidBrush brush = new SolidBrush(Color.White)) grfx.DrawString(str, _legendFont, brush, new Point(legendRect.X + (legendRect.Width + 1) - len.Width / 2, legendRect.Y + legendRect.Height / 2 + 2), _drawCenter);
                 // The middle label appears only above four curves, as count/2 rounded up, e.g. 7
                 // gives 4.
@@ -275,7 +275,7 @@ namespace SpectrumAnalyzerControl
 			}
 		}
 
-		private Size getStringWidth(string str, Font font)
+		private Size getStringSize(string str, Font font)
 		{
 			return TextRenderer.MeasureText(str, font);
 		}

@@ -15,14 +15,14 @@ namespace SpectrumAnalyzerControl
     {
         private void drawRVMessages(Graphics grfx, Rectangle _specRect, RBW Rbw, VBW Vbw)
         {
-            int rbwStrW = getStringWidth("RBW : " + (int)Rbw + " kHz", _unitFont).Width;
+            int rbwStrW = getStringSize("RBW : " + (int)Rbw + " kHz", _unitFont).Width;
             // The enum's integer value is shown as kHz. For V2 at RBW_1000 it is divided by 1000
             // with integer division and shown in MHz instead.
             if (SA.Family == SpectrumFamily.V2.ToString() && Rbw == RBW.RBW_1000)
             {
-                rbwStrW = getStringWidth("RBW : " + (int)Rbw / 1000 + " MHz", _unitFont).Width;
+                rbwStrW = getStringSize("RBW : " + (int)Rbw / 1000 + " MHz", _unitFont).Width;
             }
-            int vbwStrW = getStringWidth("VBW : " + (int)Vbw + " kHz", _unitFont).Width;
+            int vbwStrW = getStringSize("VBW : " + (int)Vbw + " kHz", _unitFont).Width;
             if (rbwStrW % 2 != 0) rbwStrW++; //ensure an even width to avoid off-by 1 pixels
             if (vbwStrW % 2 != 0) vbwStrW++; //ensure an even width to avoid off-by 1 pixels
 
@@ -147,9 +147,9 @@ namespace SpectrumAnalyzerControl
             int height = 26;
             // Only the frequency and bandwidth widths are measured, so the pieces after them shift
             // right by those widths. All other offsets are fixed pixel steps.
-            Size freqWidth = getStringWidth(freq, _markerInfoFont);
-            Size bwValueWidth = getStringWidth(bwValue, _markerInfoFont);
-            Size bwUnitWidth = getStringWidth(bwUnit, _markerInfoFont);
+            Size freqWidth = getStringSize(freq, _markerInfoFont);
+            Size bwValueWidth = getStringSize(bwValue, _markerInfoFont);
+            Size bwUnitWidth = getStringSize(bwUnit, _markerInfoFont);
 
             // Smoothing is switched on for text and rounded shapes and reset to None at the end.
             // Every drawing method here leaves the Graphics in that state.
@@ -596,9 +596,9 @@ namespace SpectrumAnalyzerControl
             // The box is split at nameWidth. The left 105 px holds the right-aligned value on
             // valueBg, and the rest holds the centered unit.
             int nameWidth = 105;
-            Size neededForValue = getStringWidth(value, _saPropertyValueFont);
-            Size neededForName = getStringWidth(name, _saPropertyNameFont);
-            Size neededForUnit = getStringWidth(unit, _saPropertyUnitFont);
+            Size neededForValue = getStringSize(value, _saPropertyValueFont);
+            Size neededForName = getStringSize(name, _saPropertyNameFont);
+            Size neededForUnit = getStringSize(unit, _saPropertyUnitFont);
 
             // By default onLoc is the top-left corner. With the name on top, the box moves down by
             // the name's height; otherwise the name goes 2 px below the box.

@@ -336,7 +336,7 @@ namespace SpectrumAnalyzerControl
             // example, Gain 10, Att 5, Offset 0, Lna 0 gives -25.
             string str2 = (-40 - SA.Gain + SA.Attenuation + SA.RefOffset + (SA.Lna==1?0:20)).ToString();
             string str3 = " dB";
-            int width = getStringWidth(str1 + str2, _unitFont).Width;
+            int width = getStringSize(str1 + str2, _unitFont).Width;
             Point pos = new Point(_specRect.Width - width - 10, _specRect.Bottom - 25);
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
             grfx.DrawString(str1 + str2 + str3, _saPropertyUnitFont, _REFBrush, pos);
@@ -347,7 +347,7 @@ namespace SpectrumAnalyzerControl
                 if (_blinkOn)
                 {
                     int dia = 10, siz = 1;
-                    Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringWidth(str1 + str2 + str3, _saPropertyUnitFont));
+                    Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringSize(str1 + str2 + str3, _saPropertyUnitFont));
                     r.Inflate(siz, siz);
                     grfx.DrawPath(new Pen(_propertyInEditColors[this._propertyInEditState], 2), getRoundedRectangle(r, dia));
                 }
@@ -391,7 +391,7 @@ namespace SpectrumAnalyzerControl
                     if (_blinkOn)
                     {
                         int dia = 10, siz = 1;
-                        Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringWidth(str1 + str2 + str3, _saPropertyUnitFont));
+                        Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringSize(str1 + str2 + str3, _saPropertyUnitFont));
                         r.Inflate(siz, siz);
                         grfx.DrawPath(new Pen(_propertyInEditColors[this._propertyInEditState], 2), getRoundedRectangle(r, dia));
                     }
@@ -419,7 +419,7 @@ namespace SpectrumAnalyzerControl
                 if (_propertyInEdit == SAProperty.Attenuation && _blinkOn)
                 {
                     int dia = 10, siz = 1;
-                    Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringWidth(str1 + str2 + str3, _saPropertyUnitFont));
+                    Rectangle r = new Rectangle(new Point(pos.X, pos.Y + 2), getStringSize(str1 + str2 + str3, _saPropertyUnitFont));
                     r.Inflate(siz, siz);
                     grfx.DrawPath(new Pen(_propertyInEditColors[this._propertyInEditState], 2), getRoundedRectangle(r, dia));
                 }
@@ -513,7 +513,7 @@ namespace SpectrumAnalyzerControl
             {
                 pos = new Point(_specRect.X + 20, _specRect.Y + 245);
                 grfx.DrawString(t, _saPropertyValueFont, _errorBrush, pos);
-                Size sz = getStringWidth(t, _saPropertyValueFont);
+                Size sz = getStringSize(t, _saPropertyValueFont);
                 if (_blinkOn)
                 {
                     int dia = 10, siz = 1;
@@ -537,7 +537,7 @@ namespace SpectrumAnalyzerControl
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
             if ((int)SA.TemporaryMessage[1] > 0)
             {
-                Size sizeNeeded = getStringWidth(SA.TemporaryMessage[0].ToString(), _tmpErrorMsgFont);
+                Size sizeNeeded = getStringSize(SA.TemporaryMessage[0].ToString(), _tmpErrorMsgFont);
                 int dia = 15, siz = 5;
 
                 grfx.SmoothingMode = SmoothingMode.AntiAlias;
@@ -680,7 +680,7 @@ namespace SpectrumAnalyzerControl
             }
 
             string _unit = SA.Unit.ToString();
-            Size _drawSizeFields = getStringWidth(_drawMsg, _saPropertyValueFont);
+            Size _drawSizeFields = getStringSize(_drawMsg, _saPropertyValueFont);
             // Taller text, such as the three-line overlay label, gets a larger margin.
             if (_drawSizeFields.Height > 75)
             {
@@ -689,7 +689,7 @@ namespace SpectrumAnalyzerControl
             Size _drawSizeUnits = new Size(0, 0);
             if (drawUnit)
             {
-                _drawSizeUnits = getStringWidth(_unit, _saPropertyValueFont);
+                _drawSizeUnits = getStringSize(_unit, _saPropertyValueFont);
             }
 
             Point _drawLoc = new Point((int)drawOn.X + (int)_trackingLinePen.Width * 2 + fontMargin, (int)drawOn.Y - (_drawSizeFields.Height + fontMargin) - draw_off);
@@ -732,7 +732,7 @@ namespace SpectrumAnalyzerControl
         /// <param name="_specRect"></param>
         private void drawErrorMessage(Graphics grfx, Rectangle _specRect)
         {
-            Size sizeNeeded = getStringWidth(SA.SAError, _errorMsgFont);
+            Size sizeNeeded = getStringSize(SA.SAError, _errorMsgFont);
             int dia = 15, siz = 5;
 
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
@@ -833,14 +833,14 @@ namespace SpectrumAnalyzerControl
                 {
                     grfx.DrawString(minDisplay, _saPropertyValueFont,
                     _minSpectrumPen.Brush, p);
-                    w = getStringWidth(minDisplay, _saPropertyValueFont).Width;
+                    w = getStringSize(minDisplay, _saPropertyValueFont).Width;
                 }
                 
                 if (SA.HoldMode == ValueHoldMode.MaxHold || SA.HoldMode == ValueHoldMode.MinMaxHold)
                 {
                     grfx.DrawString(maxDisplay, _saPropertyValueFont,
                     _maxSpectrumPen.Brush, new PointF(p.X + w, p.Y));
-                    w += getStringWidth(maxDisplay, _saPropertyValueFont).Width;
+                    w += getStringSize(maxDisplay, _saPropertyValueFont).Width;
                 }
                 
                 grfx.DrawString(holdDisplay + " " + SA.HoldSampleCount, _saPropertyValueFont,
@@ -899,7 +899,7 @@ namespace SpectrumAnalyzerControl
             string str1 = "DETECT : ";
             string str2 = SA.Detect_mode.ToString();
             // The text is centred on half the plot width, then shifted right by 15.
-            int width = getStringWidth(str1 + str2, _unitFont).Width;
+            int width = getStringSize(str1 + str2, _unitFont).Width;
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
             grfx.DrawString(str1 + str2, _saPropertyUnitFont, _REFBrush, new PointF(_specRect.Width / 2 - width / 2 + 15, _specRect.Bottom - 25));
             grfx.SmoothingMode = SmoothingMode.None;
