@@ -424,9 +424,9 @@ namespace SpectrumAnalyzerControl
             Markers = new List<SA_Marker>();
             for (int i = 0; i < Count; i++)
             {
-                SA_Marker delta1 = null;
-                if (i > 0) { delta1 = Markers[0]; }
-                Markers.Add(new SA_Marker(i + 1, markerName(i), delta1));
+                SA_Marker deltaParent = null;
+                if (i > 0) { deltaParent = Markers[0]; }
+                Markers.Add(new SA_Marker(i + 1, markerName(i), deltaParent));
             }
         }
 
