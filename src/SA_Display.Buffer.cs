@@ -766,9 +766,9 @@ namespace SpectrumAnalyzerControl
                         _markerLabelsDrawn = 1;
                     }
 
-                    int specPoint = _powerMarkerFreq;
-                    int loFreq = specPoint - (_powerMarkerBw / 2);
-                    int hiFreq = specPoint + (_powerMarkerBw / 2);
+                    int centerFreq = _powerMarkerFreq;
+                    int loFreq = centerFreq - (_powerMarkerBw / 2);
+                    int hiFreq = centerFreq + (_powerMarkerBw / 2);
 
                     // In mode 1 the band edges come from the trace shape (the points levelDelta
                     // below the peak) rather than from the fixed _powerMarkerBw.
