@@ -171,10 +171,10 @@ namespace SpectrumAnalyzerControl
                     // Truncated to whole seconds. After more than 10 seconds the notice is added
                     // and the line turns to the error colour, for example "Last responded 14
                     // seconds ago".
-                    int successfullReadsAgo = (int)(DateTime.Now - SA.successfullRead).TotalSeconds;
-                    if (successfullReadsAgo > 10)
+                    int secondsSinceRead = (int)(DateTime.Now - SA.successfullRead).TotalSeconds;
+                    if (secondsSinceRead > 10)
                     {
-                        drawMsg += " Last responded " + successfullReadsAgo + " seconds ago";
+                        drawMsg += " Last responded " + secondsSinceRead + " seconds ago";
                         errorMsg = true;
                     }
 
