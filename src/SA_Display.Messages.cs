@@ -188,10 +188,10 @@ namespace SpectrumAnalyzerControl
                 if (SimpleSettings.AppSettings.ShowSweepPosition && SA.SweepTime > 0.05 && !SA.ImportedMode)
                 {
                     // The cursor marks the point before pos, and index 0 when pos is 0.
-                    int pn = pos == 0 ? 0 : pos - 1;
+                    int cursorIndex = pos == 0 ? 0 : pos - 1;
                     grfx.DrawLine(_cursorPen,
-                        specPointToScreen(new Point(_buffer.Points[pn].X, (int)SA.MinimumPower), _specRect),
-                        specPointToScreen(new Point(_buffer.Points[pn].X, (int)SA.MaximumPower), _specRect)
+                        specPointToScreen(new Point(_buffer.Points[cursorIndex].X, (int)SA.MinimumPower), _specRect),
+                        specPointToScreen(new Point(_buffer.Points[cursorIndex].X, (int)SA.MaximumPower), _specRect)
                         );
                 }
             }
