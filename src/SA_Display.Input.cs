@@ -83,10 +83,10 @@ namespace SpectrumAnalyzerControl
                             setAxisUnits();
                             break;
                         case SAProperty.PMBW:
-                            float fFreq = (int)SA.Unit * num;
+                            float bw = (int)SA.Unit * num;
                             // Rounds the power-marker bandwidth the same way the marker frequency
                             // is rounded.
-                            fFreq = (int)(Math.Round(fFreq / 1000f, 3) * 1000);
+                            bw = (int)(Math.Round(bw / 1000f, 3) * 1000);
                             // The bandwidth is applied only in power-marker mode 0. In any other
                             // mode the typed value is dropped.
                             if (_powerMarkerMode == 0)
@@ -98,19 +98,19 @@ namespace SpectrumAnalyzerControl
                                 // the span is cut to the span. A value of exactly 17 MHz, or a
                                 // span of 17 MHz or less with a larger value, can match none of
                                 // these branches, and then the bandwidth stays unchanged.
-                                if (fFreq <= SA.Span && fFreq < 17000000 && fFreq > 1000)
+                                if (bw <= SA.Span && bw < 17000000 && bw > 1000)
                                 {
-                                    _powerMarkerBw = (int)fFreq;
+                                    _powerMarkerBw = (int)bw;
                                 }
-                                else if (fFreq > 17000000 && fFreq < SA.Span)
+                                else if (bw > 17000000 && bw < SA.Span)
                                 {
                                     _powerMarkerBw = 17000000;
                                 }
-                                else if (fFreq < 2000)
+                                else if (bw < 2000)
                                 {
-                                    if (SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString()) { _powerMarkerBw = (int)fFreq; } else { _powerMarkerBw = 2000; }
+                                    if (SA.Family == SpectrumFamily.Sub3.ToString() || SA.Family == SpectrumFamily.V2.ToString()) { _powerMarkerBw = (int)bw; } else { _powerMarkerBw = 2000; }
                                 }
-                                else if (fFreq > SA.Span)
+                                else if (bw > SA.Span)
                                 {
                                     _powerMarkerBw = (int)(SA.Span);
                                 }
