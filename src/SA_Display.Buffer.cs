@@ -362,8 +362,7 @@ namespace SpectrumAnalyzerControl
                         displayPoint = new Point(rawSpecPoint.X, (power + rawSpecPoint.Y) / (num + 1));
                         _buffer.Points[i] = displayPoint;
 
-                        Point pointOnScreen = specPointToScreen(_buffer.Points[i], _specRect);
-                        _buffer.PathPoints[i] = pointOnScreen;
+                        _buffer.PathPoints[i] = specPointToScreen(_buffer.Points[i], _specRect);
                     }
                 }
             }
@@ -563,9 +562,7 @@ namespace SpectrumAnalyzerControl
                     // stacked; the raw point is shown as it is.
                     if (SA.SampleCount < 2 || SA.avgStack.Count < 1 || SA.ImportedMode == true) //no trace avg
                     {
-                        Point point_on_screen = specPointToScreen(raw_spec_point, _specRect);
-
-                        _buffer.PathPoints[i] = point_on_screen;
+                        _buffer.PathPoints[i] = specPointToScreen(raw_spec_point, _specRect);
                         _buffer.Points[i] = raw_spec_point;
 
                         displayPoint = raw_spec_point;
@@ -589,8 +586,7 @@ namespace SpectrumAnalyzerControl
                         displayPoint = new Point(raw_spec_point.X, (power + raw_spec_point.Y) / (num + 1));
                         _buffer.Points[i] = displayPoint;
 
-                        Point point_on_screen = specPointToScreen(_buffer.Points[i], _specRect);
-                        _buffer.PathPoints[i] = point_on_screen;
+                        _buffer.PathPoints[i] = specPointToScreen(_buffer.Points[i], _specRect);
                     }
 
                     //3 Find all max, min and max peak points
