@@ -671,56 +671,56 @@ namespace SpectrumAnalyzerControl
         {
             int fontMargin = 2;
             int draw_off = 75;
-            string _drawMsg = freqInfo[0];
+            string drawMsg = freqInfo[0];
             // At most two entries are shown, joined by " ... ". Further entries are ignored. The
             // array needs at least one entry.
             if (freqInfo.Length > 1)
             {
-                _drawMsg += " ... " + freqInfo[1];
+                drawMsg += " ... " + freqInfo[1];
             }
 
-            string _unit = SA.Unit.ToString();
-            Size _drawSizeFields = getStringSize(_drawMsg, _saPropertyValueFont);
+            string unit = SA.Unit.ToString();
+            Size msgSize = getStringSize(drawMsg, _saPropertyValueFont);
             // Taller text, such as the three-line overlay label, gets a larger margin.
-            if (_drawSizeFields.Height > 75)
+            if (msgSize.Height > 75)
             {
                 fontMargin = 7;
             }
-            Size _drawSizeUnits = new Size(0, 0);
+            Size unitSize = new Size(0, 0);
             if (drawUnit)
             {
-                _drawSizeUnits = getStringSize(_unit, _saPropertyValueFont);
+                unitSize = getStringSize(unit, _saPropertyValueFont);
             }
 
-            Point _drawLoc = new Point((int)drawOn.X + (int)_trackingLinePen.Width * 2 + fontMargin, (int)drawOn.Y - (_drawSizeFields.Height + fontMargin) - draw_off);
+            Point drawLoc = new Point((int)drawOn.X + (int)_trackingLinePen.Width * 2 + fontMargin, (int)drawOn.Y - (msgSize.Height + fontMargin) - draw_off);
             // In the right half of the plot the label is placed left of the cursor so it stays
             // inside the plot.
             if (drawOn.X > _specRect.X + (_specRect.Width / 2))
             {
-                _drawLoc = new Point((int)drawOn.X - _drawSizeFields.Width - _drawSizeUnits.Width - (int)_trackingLinePen.Width * 2 - fontMargin - 10, (int)drawOn.Y - (_drawSizeFields.Height + fontMargin) - draw_off);
+                drawLoc = new Point((int)drawOn.X - msgSize.Width - unitSize.Width - (int)_trackingLinePen.Width * 2 - fontMargin - 10, (int)drawOn.Y - (msgSize.Height + fontMargin) - draw_off);
             }
 
             // The label sits 75 pixels above the point but never above the top of the plot.
-            if (_drawLoc.Y < _specRect.Y)
+            if (drawLoc.Y < _specRect.Y)
             {
-                _drawLoc.Y = _specRect.Y;
+                drawLoc.Y = _specRect.Y;
             }
 
             //Draw background
-            Rectangle r = new Rectangle(_drawLoc, new Size(_drawSizeFields.Width + _drawSizeUnits.Width + 10, _drawSizeFields.Height));
+            Rectangle r = new Rectangle(drawLoc, new Size(msgSize.Width + unitSize.Width + 10, msgSize.Height));
             r.Inflate(fontMargin, fontMargin);
             GraphicsPath gp = getRoundedRectangle(r, 10);
 
             grfx.FillPath(_labelColorBGLight, gp);
 
             //Draw label
-            grfx.DrawString(_drawMsg, _saPropertyValueFont,
-                _labelColorUnit, new Rectangle(_drawLoc, new Size(_drawSizeFields.Width + 20, _drawSizeFields.Height + fontMargin)), _drawCenter);
+            grfx.DrawString(drawMsg, _saPropertyValueFont,
+                _labelColorUnit, new Rectangle(drawLoc, new Size(msgSize.Width + 20, msgSize.Height + fontMargin)), _drawCenter);
 
             //Draw unit
             if (drawUnit)
             {
-                grfx.DrawString(_unit, _saPropertyValueFont, _labelColorUnitDark,
+                grfx.DrawString(unit, _saPropertyValueFont, _labelColorUnitDark,
                 r, _drawRight);
             }
         }
