@@ -79,18 +79,18 @@ namespace SpectrumAnalyzerControl
 			}
 
 			// Trying to find the good vertical position for the y unit label
-            int lastValue = (_verticalMinorGridNames[0] + _verticalMinorGridNames[_verticalMinorGridNames.Length - 1]) / 2; //prumer
+            int unitLabelLevel = (_verticalMinorGridNames[0] + _verticalMinorGridNames[_verticalMinorGridNames.Length - 1]) / 2; //prumer
             for (int i = 0; i < _verticalMinorGridNames.Length; i++)
             {
-                if (_verticalMinorGridNames[i] < lastValue)
+                if (_verticalMinorGridNames[i] < unitLabelLevel)
                 {
-                    lastValue = _verticalMinorGridNames[i] + 5;
+                    unitLabelLevel = _verticalMinorGridNames[i] + 5;
                     break;
                 }
             }
 
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
-            Point y_p = specPointToScreen(new Point(0, lastValue), _specRect);
+            Point y_p = specPointToScreen(new Point(0, unitLabelLevel), _specRect);
             grfx.DrawString(_yAxisUnit, _unitLabelFont, _labelColorAxisUnit, new Point(3, y_p.Y - 10));
             grfx.SmoothingMode = SmoothingMode.None;
 
