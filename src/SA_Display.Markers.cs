@@ -283,25 +283,25 @@ namespace SpectrumAnalyzerControl
                           _specRect.Y + 2 + 12);
 
             //Marker spacing
-            int m_height = 26;
+            int rowHeight = 26;
             //Marker icon and value height
-            int s_height = 26;
+            int valueHeight = 26;
             // The 24 px ball in a 26 px row leaves 1 px above and below it.
             int drawHeight = 24;
             int drawWidth = 60 * holdBoxes;
             // _markerLabelsDrawn counts the rows already drawn, so each call lands 26 px below the
             // previous one. It has to go back to zero before each paint pass, or the rows keep
             // sliding down.
-            Point drawPoint = new Point(start.X, start.Y + (_markerLabelsDrawn * m_height));
+            Point drawPoint = new Point(start.X, start.Y + (_markerLabelsDrawn * rowHeight));
 
             grfx.SmoothingMode = SmoothingMode.AntiAlias;
             //Draw label for name (e.g. "Freq", "Phase", etc)
             grfx.DrawString(name, _markerTypeFont, _labelColorUnitDark,
                 new Rectangle(drawPoint.X, drawPoint.Y,
-                             50, m_height), _drawRight);
+                             50, rowHeight), _drawRight);
 
             //Draw ball for index
-            Rectangle idRect = new Rectangle(new Point(drawPoint.X + 55, drawPoint.Y + (m_height - drawHeight) / 2), new Size(drawHeight, drawHeight));
+            Rectangle idRect = new Rectangle(new Point(drawPoint.X + 55, drawPoint.Y + (rowHeight - drawHeight) / 2), new Size(drawHeight, drawHeight));
             grfx.FillEllipse(_markerColors[markerIndex], idRect);
             idRect.Location = new Point(idRect.Location.X, idRect.Location.Y);
             if (id != "C")
@@ -317,37 +317,37 @@ namespace SpectrumAnalyzerControl
             {
                 grfx.DrawString(freq, _markerInfoFont, _markerColors[0],
                     new Rectangle(drawPoint.X + 65, drawPoint.Y,
-                                 130, m_height), _drawRight);
+                                 130, rowHeight), _drawRight);
             }
             else
             {
                 grfx.DrawString(freq, _markerInfoFont, _labelColorUnit,
                     new Rectangle(drawPoint.X + 65, drawPoint.Y,
-                                 130, m_height), _drawRight);
+                                 130, rowHeight), _drawRight);
             }
 
             //Draw unit (e.g. "MHz", "°", etc)
             grfx.DrawString(freqUnit, _markerInfoFont, _labelColorUnitDark,
                 new Rectangle(drawPoint.X + 170, drawPoint.Y,
-                             80 + 20, m_height), _drawCenter);
+                             80 + 20, rowHeight), _drawCenter);
 
             if (power.Contains("Δ"))
             {
                 grfx.DrawString(power, _markerInfoFont, _markerColors[0],
                     new Rectangle(drawPoint.X + 245, drawPoint.Y,
-                                 60, m_height), _drawRight);
+                                 60, rowHeight), _drawRight);
             }
             else
             {
                 grfx.DrawString(power, _markerInfoFont, _labelColorUnit,
                     new Rectangle(drawPoint.X + 245, drawPoint.Y,
-                                 60, m_height), _drawRight);
+                                 60, rowHeight), _drawRight);
             }
             //Draw power unit
             string powerUnit = (delta ? "dB" : "dBm");
             grfx.DrawString(powerUnit, _markerInfoFont, _labelColorUnitDark,
                 new Rectangle(drawPoint.X + 280, drawPoint.Y,
-                             delta ? 80 : 100, m_height), _drawCenter);
+                             delta ? 80 : 100, rowHeight), _drawCenter);
 
             if (holdBoxes != 0)
             {
@@ -381,11 +381,11 @@ namespace SpectrumAnalyzerControl
 
                     // The first hold box sits 360 px into the row. With min/max hold, the max box
                     // follows 60 px further, matching the 60 px per box reserved above.
-                    Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
+                    Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, valueHeight - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
                     grfx.DrawString(minHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
-                                        45, s_height), _drawCenter);
+                                        45, valueHeight), _drawCenter);
                 }
                 else if (SA.HoldMode == ValueHoldMode.MaxHold)
                 {
@@ -400,11 +400,11 @@ namespace SpectrumAnalyzerControl
                     maxHoldText = (delta ? "Δ " + Math.Round(maxHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
                                                 Math.Round(maxHoldPower, 2).ToString(CultureInfo.InvariantCulture));
 
-                    Rectangle rectmax = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
+                    Rectangle rectmax = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, valueHeight - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
                     grfx.DrawString(maxHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
-                                        45, s_height), _drawCenter);
+                                        45, valueHeight), _drawCenter);
                 }
                 else if (SA.HoldMode == ValueHoldMode.MinMaxHold)
                 {
@@ -426,17 +426,17 @@ namespace SpectrumAnalyzerControl
                     maxHoldText = (delta ? "Δ " + Math.Round(maxHoldDelta, 2).ToString(CultureInfo.InvariantCulture) :
                                                 Math.Round(maxHoldPower, 2).ToString(CultureInfo.InvariantCulture));
 
-                    Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, s_height - 8);
+                    Rectangle rectmin = new Rectangle(drawPoint.X + 360, drawPoint.Y + 3, 45, valueHeight - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmin, 8)) grfx.FillPath(_minSpectrumPen.Brush, p);
                     grfx.DrawString(minHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 360, drawPoint.Y,
-                                        45, s_height), _drawCenter);
+                                        45, valueHeight), _drawCenter);
 
-                    Rectangle rectmax = new Rectangle(drawPoint.X + 420, drawPoint.Y + 3, 45, s_height - 8);
+                    Rectangle rectmax = new Rectangle(drawPoint.X + 420, drawPoint.Y + 3, 45, valueHeight - 8);
                     using (GraphicsPath p = getRoundedRectangle(rectmax, 8)) grfx.FillPath(_maxSpectrumPen.Brush, p);
                     grfx.DrawString(maxHoldText, _markerTypeFont, _labelColorUnitDark,
                                         new Rectangle(drawPoint.X + 420, drawPoint.Y,
-                                        45, s_height), _drawCenter);
+                                        45, valueHeight), _drawCenter);
                 }
             }
 
@@ -447,7 +447,7 @@ namespace SpectrumAnalyzerControl
                     int roundRadius = 8;
                     int tOffset = 0;
                     // 360 px covers the base readout, and drawWidth adds room for the hold boxes.
-                    Rectangle r = new Rectangle(drawPoint.X, drawPoint.Y, 360 + drawWidth, s_height);
+                    Rectangle r = new Rectangle(drawPoint.X, drawPoint.Y, 360 + drawWidth, valueHeight);
                     r.Inflate(tOffset, tOffset);
 
                     using (GraphicsPath p = getRoundedRectangle(r, roundRadius)) using (Pen pen = new Pen(_propertyInEditColors[_propertyInEditState], 2)) grfx.DrawPath(pen, p);
