@@ -94,6 +94,7 @@ namespace SpectrumAnalyzerControl
                     answerString = "";
                     _client = client;
                     _stream = stream;
+                    _sa.successfullRead = DateTime.Now;
                 }
                 catch (Exception ex)
                 {

@@ -76,6 +76,25 @@ namespace SpectrumAnalyzerControl.Tests
             }
         }
 
+        // Start Realtime pressed after the start-up dialog has waited longer than the no-response time.
+        [Fact]
+        public void LiveReading_StartedAfterALongWait_SweepsWithoutReconnect()
+        {
+            using (StandIn dev = DeviceFixture.StartDevice())
+            {
+                TelnoZa sa = server(dev.Port);
+                sa.openDetect();
+                Assert.True(sa.IsDetected, sa.SAError);
+                Thread.Sleep(TelnoZa.NO_RESPONSE_TIMEOUT + 2000);
+                sa.startSCRealtimeThread();
+                sa.reset(true, true);
+                DeviceFixture.NextSweep(sa);
+                Assert.Equal(new Point(2450000, -30), peak(DeviceFixture.NextSweep(sa)));
+                Assert.Equal(0, sa.server.reconnects);
+                sa.close();
+            }
+        }
+
         // The point count follows the RBW; the level the device reads through attenuation and gain
         // comes back with them added and the offset on top.
         [Fact]
